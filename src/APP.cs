@@ -9,6 +9,8 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 using Autodesk.AutoCAD.EditorInput;
 
+[assembly: ExtensionApplication(typeof(ALNOTRO.App))]
+
 namespace ALNOTRO
 {
     public class App : IExtensionApplication
@@ -229,7 +231,7 @@ namespace ALNOTRO
                 return;
             }
 
-            if (SettingsManager.ModoMenu != TipoMenu.MenuGrafico)
+            if (SettingsManager.ModoMenu != TipoMenu.Grafico)
             {
                 MessageBox.Show(
                     "El menú gráfico está desactivado. Cambia a menú gráfico desde Configuración.",
@@ -260,7 +262,7 @@ namespace ALNOTRO
                 return;
             }
 
-            if (SettingsManager.ModoMenu != TipoMenu.MenuGrafico)
+            if (SettingsManager.ModoMenu != TipoMenu.Grafico)
             {
                 MessageBox.Show(
                     "El menú gráfico está desactivado. Cambia a menú gráfico desde Configuración.",

@@ -16,8 +16,6 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using NetTopologySuite.Geometries;
-using TriangleNet.Geometry;
-using TriangleNet;
 
 // ALIAS PARA EVITAR AMBIGÜEDAD DE TIPOS
 using AcadPolyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
@@ -25,7 +23,6 @@ using AcadPoint3d = Autodesk.AutoCAD.Geometry.Point3d;
 using AcadPoint2d = Autodesk.AutoCAD.Geometry.Point2d;
 using NtsLineString = NetTopologySuite.Geometries.LineString; // Alias para NTS
 using NtsGeometry = NetTopologySuite.Geometries.Geometry;     // Alias para NTS
-using TriangleNet.Topology;
 
 namespace ALNOTRO
 {

@@ -321,7 +321,7 @@ namespace ALNOTRO
                     AcomodarAncho(SettingsManager.MenuEstrecho ? 130 : 260);
                     SettingsManager.ModoMenu = form.OpcionSeleccionada;
                     SettingsManager.SaveSettings();
-                    if (SettingsManager.ModoMenu == MenuConfiguracionForm.ModoMenuConfig.Grafico)
+                    if (SettingsManager.ModoMenu == TipoMenu.Grafico)
                     {
                         App.CrearYMostrarPaleta();
                         RibbonMenu.Instance.QuitarRibbon();

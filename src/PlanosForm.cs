@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
 using System.Drawing;
+using Color = System.Drawing.Color;
 
 namespace ALNOTRO
 {
