@@ -271,13 +271,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var a = Vs[i].P; var b = Vs[(i + 1) % Vs.Count].P; double bu = Vs[i].Bulge;
             if (bu == 0) return new Point2d(a.X + (b.X - a.X) * f, a.Y + (b.Y - a.Y) * f);
-            double th = 4 * Math.Atan(bu), c = a.GetDistanceTo(b), r = c / (2 * Math.Sin(th / 2));
+            // the centre lies on the chord's left normal for a counter-clockwise arc (positive bulge)
+            double th = 4 * Math.Atan(bu), c = a.GetDistanceTo(b), radius = Math.Abs(c / (2 * Math.Sin(th / 2)));
             var mid = new Point2d((a.X + b.X) / 2, (a.Y + b.Y) / 2);
-            var dir = a.GetVectorTo(b).GetNormal();
-            double h = r * Math.Cos(th / 2);
-            var center = mid + dir.GetPerpendicularVector() * h;
-            double a0 = Math.Atan2(a.Y - center.Y, a.X - center.X), ang = a0 + th * f, rr = Math.Abs(r);
-            return new Point2d(center.X + rr * Math.Cos(ang) * Math.Sign(r), center.Y + rr * Math.Sin(ang) * Math.Sign(r));
+            var center = mid + a.GetVectorTo(b).GetNormal().GetPerpendicularVector() * (c / 2 / Math.Tan(th / 2));
+            double ang = Math.Atan2(a.Y - center.Y, a.X - center.X) + th * f;
+            return new Point2d(center.X + radius * Math.Cos(ang), center.Y + radius * Math.Sin(ang));
         }
 
         public double Length { get { double l = 0; for (int i = 0; i < Segments; i++) l += SegLength(i); return l; } }
