@@ -929,6 +929,138 @@ namespace ALNOTRO
             ed.WriteMessage($"\n[Refinar] Frontera densificada: {refined.Count} puntos.");
         }
 
+        /// <summary>
+        /// Triangula (Delaunay, NetTopologySuite) los puntos seleccionados, POINT o puntos COGO,
+        /// crea la TIN activa y la dibuja. Los vértices llevan Id 1..N en el orden de la lista.
+        /// </summary>
+        public static void CreateTINFromPoints()
+        {
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            Editor ed = doc.Editor;
+            var selOpts = new PromptSelectionOptions { MessageForAdding = "\nSeleccione los puntos (POINT o puntos COGO): " };
+            var filter = new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "POINT,AECC_COGO_POINT") });
+            var selResult = ed.GetSelection(selOpts, filter);
+            if (selResult.Status != PromptStatus.OK) return;
+
+            // Un punto repetido en planta se toma una sola vez: el primero de la selección.
+            var vertices = new Dictionary<Tuple<double, double>, TinVertex>();
+            var tin = new TinSurface(NombreTINUnico(tinLayerName));
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                foreach (SelectedObject so in selResult.Value)
+                    foreach (var p in ExtraerPuntos(tr.GetObject(so.ObjectId, OpenMode.ForRead)))
+                    {
+                        var clave = Tuple.Create(p.X, p.Y);
+                        if (vertices.ContainsKey(clave)) continue;
+                        vertices[clave] = new TinVertex(tin.Vertices.Count + 1, p);
+                        tin.Vertices.Add(vertices[clave]);
+                    }
+                tr.Commit();
+            }
+            if (tin.Vertices.Count < 3)
+            {
+                ed.WriteMessage("\nSe necesitan al menos 3 puntos distintos para crear una TIN.");
+                MessageBox.Show("Se necesitan al menos 3 puntos distintos para crear una TIN.", "Crear TIN", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            var builder = new NetTopologySuite.Triangulate.DelaunayTriangulationBuilder();
+            builder.SetSites(tin.Vertices.Select(v => new Coordinate(v.Coordinates.X, v.Coordinates.Y)).ToList());
+            foreach (var tri in builder.GetTriangles(new GeometryFactory()).Geometries)
+            {
+                var c = tri.Coordinates;
+                tin.AddTriangle(vertices[Tuple.Create(c[0].X, c[0].Y)], vertices[Tuple.Create(c[1].X, c[1].Y)], vertices[Tuple.Create(c[2].X, c[2].Y)]);
+            }
+            if (tin.Triangles.Count == 0)
+            {
+                ed.WriteMessage("\nLos puntos están alineados: no forman triángulos.");
+                MessageBox.Show("Los puntos están alineados: no forman triángulos.", "Crear TIN", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            CurrentSurfaceManager.AddSurface(tin);
+            DibujarTIN(doc, tin);
+            if (SettingsManager.EnableRefineSurface)
+                RefineActiveSurface(SettingsManager.RefineBorderSpacing);
+        }
+
+        /// <summary>
+        /// Nombre libre para una TIN: el dado, o el dado con "_2", "_3"... si ya está en uso.
+        /// </summary>
+        private static string NombreTINUnico(string nombre)
+        {
+            string candidato = nombre;
+            for (int k = 2; CurrentSurfaceManager.AllSurfaces.Any(s => s.Name == candidato); k++)
+                candidato = nombre + "_" + k;
+            return candidato;
+        }
+
+        /// <summary>
+        /// Dibuja los triángulos en la capa con el nombre de la TIN y su contorno en "TIN_Boundary",
+        /// las capas que borra "Eliminar TIN".
+        /// </summary>
+        private static void DibujarTIN(Document doc, TinSurface tin)
+        {
+            Database db = doc.Database;
+            using (doc.LockDocument())
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                CreateLayerIfNotExists(db, tr, tin.Name, 8);
+                CreateLayerIfNotExists(db, tr, "TIN_Boundary", 1);
+                var btr = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+                var entidades = tin.Triangles.Select(t => new Polyline3d(Poly3dType.SimplePoly,
+                    new Point3dCollection(new[] { t.V1.Coordinates, t.V2.Coordinates, t.V3.Coordinates }), true) { Layer = tin.Name }).ToList();
+                // El contorno sigue la envolvente convexa; cada vértice toma la Z de su vértice TIN.
+                var contorno = ComputeConvexHull2D(tin.Vertices.Select(v => v.Coordinates).ToList())
+                    .Select(p => tin.Vertices.First(v => v.Coordinates.X == p.X && v.Coordinates.Y == p.Y).Coordinates).ToArray();
+                entidades.Add(new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(contorno), true) { Layer = "TIN_Boundary" });
+                foreach (var ent in entidades)
+                {
+                    btr.AppendEntity(ent);
+                    tr.AddNewlyCreatedDBObject(ent, true);
+                }
+                tr.Commit();
+            }
+            doc.Editor.WriteMessage($"\nTIN '{tin.Name}' creada: {tin.Vertices.Count} vértices, {tin.Triangles.Count} triángulos.");
+        }
+
+        /// <summary>
+        /// Lee una superficie LandXML tal como la escribe ALNOTRO_ExportarLandXML (P = "X Y Z",
+        /// F = tres Id de P), la añade como TIN activa y la dibuja. Los Id se renumeran 1..N.
+        /// </summary>
+        public static void ImportTINFromLandXML()
+        {
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            var ofd = new OpenFileDialog { Filter = "LandXML files (*.xml)|*.xml|All files (*.*)|*.*", Title = "Importar Superficie LandXML" };
+            if (ofd.ShowDialog() != DialogResult.OK) return;
+            try
+            {
+                var xml = System.Xml.Linq.XDocument.Load(ofd.FileName);
+                var surface = xml.Descendants().First(e => e.Name.LocalName == "Surface");
+                var tin = new TinSurface(NombreTINUnico((string)surface.Attribute("name") ?? tinLayerName));
+                var porId = new Dictionary<string, TinVertex>();
+                foreach (var p in surface.Descendants().Where(e => e.Name.LocalName == "P"))
+                {
+                    var xyz = p.Value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
+                    porId[(string)p.Attribute("id")] = new TinVertex(tin.Vertices.Count + 1, new AcadPoint3d(xyz[0], xyz[1], xyz[2]));
+                    tin.Vertices.Add(porId[(string)p.Attribute("id")]);
+                }
+                foreach (var f in surface.Descendants().Where(e => e.Name.LocalName == "F"))
+                {
+                    var ids = f.Value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    tin.AddTriangle(porId[ids[0]], porId[ids[1]], porId[ids[2]]);
+                }
+                CurrentSurfaceManager.AddSurface(tin);
+                DibujarTIN(doc, tin);
+            }
+            catch (System.Exception thisEx)
+            {
+                doc.Editor.WriteMessage($"\nError importando LandXML: {thisEx.Message}");
+                MessageBox.Show($"Error importando LandXML: {thisEx.Message}", "Importar LandXML", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
         /// Permite eliminar la frontera manual asociada a un nombre de TIN
         public static void RemoveManualBoundary(string tinName)
         {

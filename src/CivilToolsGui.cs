@@ -104,6 +104,7 @@ namespace ALNOTRO
 
         private void btnImportLandXML_Click(object sender, EventArgs e)
         {
+            CivilActions.ImportTINFromLandXML();
             ActualizarListaTIN();
             UpdateStatusLabel();
         }

@@ -82,8 +82,8 @@ namespace ALNOTRO
 
             grpPerfil = new GroupBox { Text = "Muestreo de Perfil", Left = 10, Top = 50, Width = 420, Height = 100 };
             rbByInterval = new RadioButton { Text = "Cada intervalo (m)", Left = 10, Top = 20, Width = 140 };
-            // The initial value is cast from PerfilGenerator's current default, so a default
-            // outside 0.01 to 10000 makes setting Value throw.
+            // The initial value is PerfilGenerator's current default, or its initial 5 m when a
+            // run in samples mode stored 0, which is below the minimum.
             nudInterval = new NumericUpDown
             {
                 Left = 160,
@@ -92,7 +92,7 @@ namespace ALNOTRO
                 DecimalPlaces = 2,
                 Minimum = 0.01M,
                 Maximum = 10000,
-                Value = (decimal)PerfilGenerator.DefaultIntervaloLong
+                Value = PerfilGenerator.DefaultIntervaloLong > 0 ? (decimal)PerfilGenerator.DefaultIntervaloLong : 5M
             };
             lblInterval = new Label { Text = "Intervalo:", Left = 250, Top = 20, Width = 50 };
             rbBySamples = new RadioButton { Text = "Número de puntos", Left = 10, Top = 50, Width = 120 };
@@ -127,7 +127,8 @@ namespace ALNOTRO
                 DecimalPlaces = 2,
                 Minimum = 0.1M,
                 Maximum = 10000,
-                Value = (decimal)PerfilGenerator.DefaultEtiquetaIntervalo
+                // 0 (labels off in the last run) is below the minimum; the initial 100 m is shown.
+                Value = PerfilGenerator.DefaultEtiquetaIntervalo > 0 ? (decimal)PerfilGenerator.DefaultEtiquetaIntervalo : 100M
             };
             lblLabelStyle = new Label { Text = "Estilo etiqueta:", Left = 10, Top = 50, Width = 100 };
             cboLabelStyle = new ComboBox
