@@ -51,9 +51,14 @@ namespace ALNOTRO
                 return;
             }
             double corte = 0, relleno = 0, areaComun = 0;
+            var cajas = original.Triangles.Concat(diseno.Triangles).Distinct().ToDictionary(t => t, Caja);
             foreach (var to in original.Triangles)
                 foreach (var td in diseno.Triangles)
                 {
+                    // Descarte rápido: los rectángulos envolventes en planta no se tocan.
+                    var a = cajas[to];
+                    var b = cajas[td];
+                    if (a.maxX < b.minX || b.maxX < a.minX || a.maxY < b.minY || b.maxY < a.minY) continue;
                     var comun = Vertices2D(to);
                     foreach (var borde in Bordes(td))
                         comun = Recortar(comun, borde);
@@ -80,6 +85,12 @@ namespace ALNOTRO
         {
             Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + texto);
             MessageBox.Show(texto, titulo, MessageBoxButtons.OK, icono);
+        }
+
+        private static (double minX, double minY, double maxX, double maxY) Caja(TinTriangle t)
+        {
+            var p = Vertices2D(t);
+            return (p.Min(q => q.X), p.Min(q => q.Y), p.Max(q => q.X), p.Max(q => q.Y));
         }
 
         private static List<Point2d> Vertices2D(TinTriangle t) =>

@@ -1021,7 +1021,7 @@ namespace ALNOTRO
                 }
                 tr.Commit();
             }
-            doc.Editor.WriteMessage($"\nTIN '{tin.Name}' creada: {tin.Vertices.Count} vértices, {tin.Triangles.Count} triángulos.");
+            doc.Editor.WriteMessage($"\nTIN '{tin.Name}' activa: {tin.Vertices.Count} vértices, {tin.Triangles.Count} triángulos.");
         }
 
         /// <summary>
