@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
-using ALNOTRO.Solution;
 
 namespace ALNOTRO
 {
