@@ -169,7 +169,7 @@ namespace ALNOTRO
                 }
 
                 // Texto del área, centrado bajo la primera tabla
-                string area = Math.Abs(poly.Area).ToString("F" + DerroteroSettings.DecimalesArea, CultureInfo.InvariantCulture);
+                string area = poly.Area.ToString("F" + DerroteroSettings.DecimalesArea, CultureInfo.InvariantCulture);
                 var textoArea = new MText
                 {
                     Contents = $"{DerroteroSettings.PrefijoArea}{area} {DerroteroSettings.SufijoArea}".Trim(),
