@@ -15,8 +15,11 @@ namespace ALNOTRO.Tests
     /// Surfaces on the plane z = 0.1·x + 100, sampled at x = 5, 12, … 54 and y = 0, 10, 20
     /// (24 points, 28 Delaunay triangles over 49 × 20 m).
     /// </summary>
-    public class SurfaceTests
+    public class SurfaceTests : IDisposable
     {
+        /// <summary>Closes the palette each test opened.</summary>
+        public void Dispose() => Cad.OnUi(() => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Name == "PaletteSet").ToList()) f.Hide(); return 0; });
+
         static readonly double[] Xs = { 5, 12, 19, 26, 33, 40, 47, 54 };
 
         static string Puntos(IEnumerable<double> xs, IEnumerable<double> ys, Func<double, double> z) =>
