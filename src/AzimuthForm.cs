@@ -883,7 +883,7 @@ namespace ALNOTRO
                 return (deg % 360 + 360) % 360 + (min / 60.0);
             }
 
-            if (TryParseGMS(input, out double gmsVal)) return gmsVal;
+            if (TryParseGMS(input.Replace("*", "°"), out double gmsVal)) return gmsVal;
 
             // NumberStyles.Float allows a sign, a decimal point and an exponent, but no thousands
             // separators.

@@ -80,7 +80,7 @@ namespace ALNOTRO
         private async System.Threading.Tasks.Task<string> RealizarOCRGoogleAsync(string imagePath)
         {
             string apiKey = "YOUR_GOOGLE_VISION_API_KEY";
-            string url = "https://vision.googleapis.com/v1/images:annotate?key=" + apiKey;
+            string url = SettingsManager.OcrUrl + "?key=" + apiKey;
 
             try
             {

@@ -121,6 +121,13 @@ namespace ALNOTRO
             set { SetDouble("DistanciaTextoEtiqueta", value); }
         }
 
+        // Dirección del servicio de reconocimiento de texto que usa OCRForm
+        public static string OcrUrl
+        {
+            get { return GetSetting("OcrUrl") ?? "https://vision.googleapis.com/v1/images:annotate"; }
+            set { SetSetting("OcrUrl", value); }
+        }
+
         // Propiedad para exportar CSV al generar Curva de Nivel (Booleano)
         public static bool ExportarCsvAutomatico
         {
@@ -447,6 +454,7 @@ namespace ALNOTRO
                     { "MenuEstrecho", MenuEstrecho.ToString().ToLowerInvariant() },
                     { KEY_AbrirAutoStart, AbrirAutoStart.ToString().ToLowerInvariant() },
                     { KEY_BuscarActualizacionesAuto, BuscarActualizacionesAuto.ToString().ToLowerInvariant() },
+                    { "OcrUrl", OcrUrl },
 
                     { "# --- Cajetín Manual ---", null },
                     { "Cajetin_ResponsableNombre", Cajetin_ResponsableNombre },
