@@ -199,7 +199,7 @@ namespace ALNOTRO
             return new List<Tuple<double, double>>
             {
                 Tuple.Create(240.0, 340.0),
-                Tuple.Create(330.0, 460.0),
+                Tuple.Create(340.0, 460.0),
                 Tuple.Create(460.0, 660.0),
                 Tuple.Create(660.0, 900.0),
                 Tuple.Create(900.0, 1300.0)

@@ -289,6 +289,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (r.ObjectId.IsNull) Database.Add(r);
             r.OwnerId = ObjectId;
             Records.Add(r.ObjectId);
+            (r as BlockTableRecord)?.AddPending();
             return r.ObjectId;
         }
         internal ObjectId AddRecord(SymbolTableRecord r) { Database.Add(r); r.OwnerId = ObjectId; Records.Add(r.ObjectId); return r.ObjectId; }
@@ -343,15 +344,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public UnitsValue Units { get; set; }
         public bool HasAttributeDefinitions => Entities().OfType<AttributeDefinition>().Any();
 
+        readonly List<Entity> pending = new List<Entity>();
         public ObjectId AppendEntity(Entity e)
         {
-            var db = ObjectId.Database ?? throw new InvalidOperationException("eNoDatabase");
+            var db = ObjectId.Database;
+            // a definition not yet in the drawing keeps its entities until the block table adds it
+            if (db == null) { pending.Add(e); return ObjectId.Null; }
             if (e.ObjectId.IsNull) db.Add(e);
             e.OwnerId = ObjectId;
             e.BlockId = ObjectId;
             ents.Add(e.ObjectId);
             return e.ObjectId;
         }
+        internal void AddPending() { foreach (var e in pending) AppendEntity(e); pending.Clear(); }
         internal void RemoveEntity(ObjectId id) => ents.Remove(id);
         internal IEnumerable<Entity> Entities() => ents.Select(i => i.Target).OfType<Entity>().Where(e => !e.IsErased);
         public IEnumerator<ObjectId> GetEnumerator() => ents.Where(i => i.Target != null && !i.IsErased).ToList().GetEnumerator();
