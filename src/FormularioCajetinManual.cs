@@ -28,7 +28,7 @@ namespace ALNOTRO
         private TextBox txtIdPredial;
 
         // Campos específicos de En Posesion
-        private TextBox txtEnPosesion, txtEnPosesionDe;
+        private TextBox txtInfoRegistroPosesion, txtEnPosesion, txtEnPosesionDe;
         private TextBox txtCedulaTitulo, txtCedula;
 
         // Paneles para contenido dinámico
@@ -122,7 +122,7 @@ namespace ALNOTRO
             // Panel En Posesion
             panelEnPosesion = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Visible = false };
             TableLayoutPanel posesionLayout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
-            AgregarFila(posesionLayout, "Informacion de Registro:", "INFORMACION DE REGISTRO");
+            txtInfoRegistroPosesion = AgregarFila(posesionLayout, "Informacion de Registro:", "INFORMACION DE REGISTRO");
             txtEnPosesion = AgregarFila(posesionLayout, "EN POSESION:", "EN POSESION");
             txtEnPosesionDe = AgregarFila(posesionLayout, "Nombre:", "");
             txtCedulaTitulo = AgregarFila(posesionLayout, "CEDULA:", "CEDULA");
@@ -307,7 +307,7 @@ namespace ALNOTRO
                 Canton = txtCanton.Text,
                 Provincia = txtProvincia.Text,
                 TipoInscripcion = rbFolioReal.Checked ? "Folio Real" : "En Posesion",
-                InfoRegistro = txtInfoRegistro.Text,
+                InfoRegistro = rbFolioReal.Checked ? txtInfoRegistro.Text : txtInfoRegistroPosesion.Text,
                 NumeroInscripcion = rbFolioReal.Checked ? txtFolioRealMatricula.Text : txtEnPosesionDe.Text,
                 AreaRegistro = rbFolioReal.Checked ? txtAreaM2Valor.Text : "",
                 IdentificadorPredial = rbFolioReal.Checked ? txtIdPredial.Text : "",
@@ -333,18 +333,7 @@ namespace ALNOTRO
             // even if the colour button was never clicked.
             SettingsManager.SaveSettings();
 
-            // Insertar en el cajetín
-            try
-            {
-                // Insertion errors are caught and shown in a message box, so no exception leaves
-                // this handler.
-                InsertarCajetinDatos.InsertarDesdeFormulario(DatosCapturados);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show($"Error al insertar en cajetín:\n{ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-
+            // El comando InsertarDatosCajetin inserta los datos en el cajetín al cerrarse con OK.
             this.DialogResult = DialogResult.OK;
             this.Close();
         }

@@ -175,7 +175,7 @@ namespace ALNOTRO
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc != null)
             {
-                doc.SendStringToExecute("CAJETINMANUAL ", true, false, false);
+                doc.SendStringToExecute("InsertarDatosCajetin ", true, false, false);
             }
             else
             {

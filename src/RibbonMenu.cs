@@ -136,7 +136,7 @@ namespace ALNOTRO
                 }
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 if (doc != null)
-                    doc.SendStringToExecute("CAJETINMANUAL ", true, false, false);
+                    doc.SendStringToExecute("InsertarDatosCajetin ", true, false, false);
                 else
                     MessageBox.Show("No hay ningún dibujo activo en AutoCAD.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }));
