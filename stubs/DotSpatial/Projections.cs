@@ -62,8 +62,9 @@ namespace DotSpatial.Projections
             var t = new CoordinateTransformationFactory().CreateFromCoordinateSystems(source.System, dest.System).MathTransform;
             for (int i = startIndex; i < startIndex + numPoints; i++)
             {
-                var r = t.Transform(xy[2 * i], xy[2 * i + 1]);
-                xy[2 * i] = r.x; xy[2 * i + 1] = r.y;
+                // the array form, not the tuple one: the test host may load another System.ValueTuple
+                var r = t.Transform(new[] { xy[2 * i], xy[2 * i + 1] });
+                xy[2 * i] = r[0]; xy[2 * i + 1] = r[1];
             }
         }
     }
