@@ -701,7 +701,9 @@ namespace ALNOTRO
                 if (!(row.Tag is CampoDestino d)) continue;
                 d.ColCsvSeleccionada = ParseIndex(row.Cells["colCSV"].Value?.ToString());
                 // A field with no column is forced inactive in both the model and the grid.
-                if (d.ColCsvSeleccionada == null) { d.Activo = false; row.Cells["colActivo"].Value = false; continue; }
+                // Mono raises CellValueChanged even for an unchanged value, so the cell is written only
+                // when it changes; otherwise this handler would call itself without end.
+                if (d.ColCsvSeleccionada == null) { d.Activo = false; if (!Equals(row.Cells["colActivo"].Value, false)) row.Cells["colActivo"].Value = false; continue; }
                 // EditedFormattedValue holds the checkbox's pending value before the grid commits
                 // it.
                 bool chk = Convert.ToBoolean(row.Cells["colActivo"].EditedFormattedValue ?? row.Cells["colActivo"].Value);
@@ -976,13 +978,15 @@ namespace ALNOTRO
 
         private void SincronizarRadioButtons()
         {
-            bool isWhite = char.IsWhiteSpace(SeparadorActual);
-            rbComa.Checked = SeparadorActual == ',';
-            rbPuntoComa.Checked = SeparadorActual == ';';
-            rbTab.Checked = SeparadorActual == '\t';
-            rbEspacio.Checked = isWhite && SeparadorActual != '\t';
+            // Each radio change re-reads SeparadorActual from the radios, so the detected one is kept aside.
+            char sep = SeparadorActual;
+            bool isWhite = char.IsWhiteSpace(sep);
+            rbComa.Checked = sep == ',';
+            rbPuntoComa.Checked = sep == ';';
+            rbTab.Checked = sep == '\t';
+            rbEspacio.Checked = isWhite && sep != '\t';
             rbOtro.Checked = !(rbComa.Checked || rbPuntoComa.Checked || rbTab.Checked || rbEspacio.Checked);
-            if (rbOtro.Checked) txtOtroSep.Text = SeparadorActual.ToString();
+            if (rbOtro.Checked) txtOtroSep.Text = sep.ToString();
         }
 
         private static bool TryParseNum(object val, out double num)

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Autodesk.AutoCAD;
+using Autodesk.AutoCAD.DatabaseServices;
+using NetTopologySuite.IO.Esri;
+using Xunit;
+
+namespace ALNOTRO.Tests
+{
+    /// <summary>ImportarCSV, ExportarPolCSV, ExportarSHP and the Importar / Exportar menu.</summary>
+    public class ImportarExportarTests
+    {
+        const string Puntos = "P1{0}491234.567{0}1101234.890{0}1150.25{0}LINDERO\nP2{0}491300{0}1101300{0}1152.5{0}CERCA\n" +
+                              "P3{0}491350.125{0}1101250.75{0}1149{0}POSTE\nP4{0}491280.5{0}1101200.25{0}1151.75{0}ESQUINA\n";
+
+        static string Archivo(string nombre, string texto = null)
+        {
+            var ruta = Path.Combine(Cad.Home, Guid.NewGuid().ToString("N"), nombre);
+            Directory.CreateDirectory(Path.GetDirectoryName(ruta));
+            if (texto != null) File.WriteAllText(ruta, texto);
+            return ruta;
+        }
+
+        /// <summary>Answers Mono's open or save dialog with the path.</summary>
+        static Func<Form, bool> Dialogo(string ruta) => f =>
+        {
+            if (f.GetType().Name != "DialogForm") return false;
+            Cad.All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = ruta;
+            var b = Cad.All(f).OfType<Button>().First(x => x.Text == "Open" || x.Text == "Save");
+            f.BeginInvoke(new Action(b.PerformClick));
+            return true;
+        };
+
+        static Exception fallo;
+
+        /// <summary>Takes the first window of type T and, later, runs the steps on it in order (a failing step closes it).</summary>
+        static Func<Form, bool> Con<T>(params Action<T>[] pasos) where T : Form => f =>
+        {
+            if (!(f is T t)) return false;
+            f.BeginInvoke(new Action(() =>
+            {
+                try { foreach (var p in pasos) p(t); }
+                catch (Exception e) { fallo = e; t.Close(); }
+            }));
+            return true;
+        };
+
+        /// <summary>Cad.Run, failing with the error of a step run on a window.</summary>
+        static string Correr(string entrada, params Func<Form, bool>[] manejadores)
+        {
+            fallo = null;
+            var salida = Cad.Run(entrada, manejadores);
+            if (fallo != null) throw new Exception("In a window: " + fallo, fallo);
+            return salida;
+        }
+
+        static void Pulsar(Form f, string texto) => Cad.All(f).OfType<Button>().First(b => b.Text == texto).PerformClick();
+        static void Marcar(Form f, string texto) => Cad.All(f).OfType<RadioButton>().First(r => r.Text == texto).Checked = true;
+
+        /// <summary>Checked options, mapping rows and the first preview row of the import dialog.</summary>
+        static string Estado(Form f)
+        {
+            var grids = Cad.All(f).OfType<DataGridView>().ToList();
+            return string.Join(" ", Cad.All(f).OfType<RadioButton>().Where(r => r.Checked).Select(r => r.Text)) + " | " +
+                string.Join(" ", grids[0].Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[0].Value}={r.Cells[1].Value?.ToString().Split(' ')[0]}:{r.Cells[2].Value}")) + " | " +
+                string.Join(" ", grids[1].Rows.Cast<DataGridViewRow>().Take(1).SelectMany(r => r.Cells.Cast<DataGridViewCell>().Select(c => c.Value)));
+        }
+
+        /// <summary>Layers of the attributes of the block references in the current drawing.</summary>
+        static string[] CapasAtributos() => Cad.OnUi(() =>
+        {
+            var db = HostApplicationServices.WorkingDatabase;
+            var capas = new SortedSet<string>();
+            using (var tr = db.TransactionManager.StartTransaction())
+                foreach (ObjectId id in (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead))
+                    if (tr.GetObject(id, OpenMode.ForRead) is BlockReference br)
+                        foreach (ObjectId a in br.AttributeCollection) capas.Add(((AttributeReference)tr.GetObject(a, OpenMode.ForRead)).Layer);
+            return capas.ToArray();
+        });
+
+        [Fact]
+        public void ImportarCsvDetectsCrtm05AndInsertsPointsAndLabelledBlocks()
+        {
+            Cad.Start();
+            Cad.OnUi(() => Host.NewDrawing());
+            var csv = Archivo("lote.csv", string.Format(Puntos, ","));
+            string estado = null;
+            var salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv));
+
+            Assert.Equal("Coma (,) CRTM05 | Etiqueta=0:True Este (X)=1:True Norte (Y)=2:True Altitud=3:True Descripción=4:True | P1 491234.567 1101234.89 1150.25 LINDERO", estado);
+            Assert.Equal(4, Regex.Matches(salida, @"POINT capa=PUNTOS_lote ").Count);
+            Assert.Contains("POINT capa=PUNTOS_lote color=BYLAYER en X=491280.5 Y=1101200.25 Z=1151.75", salida);
+            Assert.Contains("INSERT capa=PUNTOS_lote color=BYLAYER bloque=\"PUNTOS_lote_BLK\" en X=491234.567 Y=1101234.89 Z=0 rotación=0 escala=1\n" +
+                            "    atributo ETIQ=\"P1\"\n    atributo DESC=\"LINDERO\"\n    atributo ALT=\"1150.25\"", salida);
+            Assert.Equal(4, Regex.Matches(salida, "INSERT capa=PUNTOS_lote ").Count);
+            Assert.Equal(new[] { "ALT_lote", "DESC_lote", "ETIQ_lote" }, CapasAtributos());
+        }
+
+        [Fact]
+        public void ImportarCsvReadsSemicolonsFromRowTwoWithTheColumnsMappedByHand()
+        {
+            Cad.Start();
+            Cad.OnUi(() => Host.NewDrawing());
+            var csv = Archivo("finca.txt", "Punto;Este;Norte;Altitud;Descripcion\n" + string.Format(Puntos, ";"));
+            string estado = null;
+            Action<Form> mapear = f =>
+            {
+                var grid = Cad.All(f).OfType<DataGridView>().First();
+                var opciones = ((DataGridViewComboBoxColumn)grid.Columns["colCSV"]).Items.Cast<string>().ToList();
+                foreach (DataGridViewRow r in grid.Rows)
+                {
+                    r.Cells["colCSV"].Value = opciones[r.Index + 1];
+                    r.Cells["colActivo"].Value = true;
+                }
+                Cad.All(f).OfType<TextBox>().First(t => t.Text == "1").Text = "2";
+                estado = Estado(f);
+            };
+            var salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => Pulsar(f, "Aceptar"), mapear, f => Pulsar(f, "Aceptar")), Dialogo(csv));
+
+            Assert.Contains("Mapeo incompleto", Cad.Seen);
+            Assert.Equal("Punto y coma (;) Local | Etiqueta=0:True Este (X)=1:True Norte (Y)=2:True Altitud=3:True Descripción=4:True | P1 491234.567 1101234.89 1150.25 LINDERO", estado);
+            Assert.Equal(4, Regex.Matches(salida, @"POINT capa=PUNTOS_finca ").Count);
+            Assert.Contains("INSERT capa=PUNTOS_finca color=BYLAYER bloque=\"PUNTOS_finca_BLK\" en X=491350.125 Y=1101250.75 Z=0 rotación=0 escala=1\n" +
+                            "    atributo ETIQ=\"P3\"\n    atributo DESC=\"POSTE\"\n    atributo ALT=\"1149\"", salida);
+            Assert.DoesNotContain("Punto", salida);
+        }
+
+        [Fact]
+        public void ImportarCsvConvertsWgs84ToCrtm05()
+        {
+            Cad.Start();
+            Cad.OnUi(() => Host.NewDrawing());
+            var csv = Archivo("gps.csv", "A,-84.08,9.93,1150,X\nB,-84.081,9.931,1151,Y\nC,-84.082,9.932,1152,Z\nD,-84.083,9.933,1153,W\n");
+            string estado = null;
+            var salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => Marcar(f, "WGS84 → CRTM05"), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv));
+
+            GeoUtils.WGS84_a_CRTM05_Proyectado(9.932, -84.082, 1152, out double norte, out double este, out _);
+            Assert.StartsWith("Coma (,) WGS84 WGS84 → CRTM05 | Etiqueta=0:True Este (X)=1:True Norte (Y)=2:True", estado);
+            var punto = Regex.Match(salida, @"POINT capa=PUNTOS_gps color=BYLAYER en X=([\d.]+) Y=([\d.]+)").NextMatch().NextMatch();
+            Assert.Equal(este, double.Parse(punto.Groups[1].Value, CultureInfo.InvariantCulture), 3);
+            Assert.Equal(norte, double.Parse(punto.Groups[2].Value, CultureInfo.InvariantCulture), 3);
+            Assert.InRange(este, 480000, 500000);
+            Assert.Equal(4, Regex.Matches(salida, "INSERT capa=PUNTOS_gps ").Count);
+        }
+    }
+}
