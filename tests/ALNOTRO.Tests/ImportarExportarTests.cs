@@ -147,5 +147,65 @@ namespace ALNOTRO.Tests
             Assert.InRange(este, 480000, 500000);
             Assert.Equal(4, Regex.Matches(salida, "INSERT capa=PUNTOS_gps ").Count);
         }
+
+        const string Polilineas = "PLINE\n0,0,5\n10,0\n10,6\nC\nPLINE\n20,0\n30,4\n40,4\n\n";
+
+        [Fact]
+        public void ExportarPolCsvWritesVerticesAndMidpointsOfTheSelectedOrPickedPoints()
+        {
+            Cad.Start();
+            Cad.OnUi(() => Host.NewDrawing());
+            var csv = Archivo("auto.csv");
+            Action<ExportarPolCsvForm> puntoYComa = f => Cad.All(f).OfType<ComboBox>().First().SelectedItem = ";";
+            var salida = Correr(Polilineas + "ExportarPolCSV\nALL",
+                Con(puntoYComa, f => Pulsar(f, "Selección Automática"), f => Pulsar(f, "Exportar CSV")), Dialogo(csv));
+            Assert.Equal(new[]
+            {
+                "Pol1-INICIO;0.0000;0.0000;5.0000", "Pol1-MEDIO1;0.0000;5.0000;5.0000", "Pol1-VERTICE1;0.0000;10.0000;5.0000",
+                "Pol1-MEDIO2;3.0000;10.0000;5.0000", "Pol1-VERTICE2;6.0000;10.0000;5.0000", "Pol1-MEDIO3;3.0000;5.0000;5.0000",
+                "Pol2-INICIO;0.0000;20.0000;0.0000", "Pol2-MEDIO1;2.0000;25.0000;0.0000", "Pol2-VERTICE1;4.0000;30.0000;0.0000",
+                "Pol2-MEDIO2;4.0000;35.0000;0.0000", "Pol2-VERTICE2;4.0000;40.0000;0.0000", "Pol2-FINAL;4.0000;40.0000;0.0000"
+            }, File.ReadAllLines(csv));
+
+            var manual = Archivo("manual.csv");
+            string abierta = Regex.Matches(salida, @"Creado (\w+)")[1].Groups[1].Value;
+            salida = Correr($"ExportarPolCSV\n{abierta}\n25,2\nL1\n12.5\nesquina norte\nS\n35,4\n\n\n\nN\nLIST",
+                Con<ExportarPolCsvForm>(f => Pulsar(f, "Selección Manual"), f => Pulsar(f, "Exportar CSV")), Dialogo(manual));
+            Assert.Equal(new[] { "L1,2.0000,25.0000,12.5000,esquina norte", "L2,4.0000,35.0000,0.0000" }, File.ReadAllLines(manual));
+            Assert.DoesNotContain("CIRCLE", salida);
+        }
+
+        [Fact]
+        public void ExportarShpWritesClosedPolylinesAsPolygonsAndOpenOnesAsLines()
+        {
+            Cad.Start();
+            Cad.OnUi(() => Host.NewDrawing());
+            var shp = Archivo("lotes.shp");
+            Correr(Polilineas + "ExportarSHP\nALL");
+            Assert.Contains("Guardar Shapefile", Cad.Seen);
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(shp)));
+
+            var salida = Correr("ExportarSHP\nALL", Dialogo(shp));
+            var poligono = Shapefile.ReadAllFeatures(Path.ChangeExtension(shp, null) + "_poligonos.shp").Single();
+            var linea = Shapefile.ReadAllFeatures(Path.ChangeExtension(shp, null) + "_lineas.shp").Single();
+            // Shapefiles keep outer rings clockwise.
+            Assert.Equal("MULTIPOLYGON (((0 0, 10 6, 10 0, 0 0)))", poligono.Geometry.AsText());
+            Assert.Equal("MULTILINESTRING ((20 0, 30 4, 40 4))", linea.Geometry.AsText());
+            Assert.Equal("0", linea.Attributes["CAPA"]);
+        }
+
+        [Fact]
+        public void MenuImportarExportarButtonsRunTheirCommands()
+        {
+            Cad.Start();
+            foreach (var (comando, vista) in new[] { ("ExportarSHP", "Seleccione las polilíneas a exportar"), ("ImportarCSV", "Importar Coordenadas CSV"),
+                ("ABRIRPLOTDIALOGMARCO", "Seleccione el marco"), ("ExportarPolCSV", "Exportar Polígonos/Polilíneas a CSV") })
+            {
+                Cad.OnUi(() => { using (var m = new MenuImportarExportarForm()) return m.ShowDialog(); },
+                    Con<MenuImportarExportarForm>(m => Cad.Find<Button>(m, comando).PerformClick()));
+                var salida = Correr("");
+                Assert.Contains(vista, salida + string.Join("|", Cad.Seen));
+            }
+        }
     }
 }
