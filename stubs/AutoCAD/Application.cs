@@ -14,7 +14,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         /// <summary>Raised by the host while it waits for input.</summary>
         public static event EventHandler Idle;
         internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
-        internal static int IdleHandlerCount => Idle?.GetInvocationList().Length ?? 0;
 
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form form) => form.ShowDialog();
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window owner, System.Windows.Forms.Form form) => form.ShowDialog(owner);
@@ -50,7 +49,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         readonly List<Document> docs = new List<Document>();
         public Document MdiActiveDocument { get; internal set; }
-        public int Count => docs.Count;
         internal Document Open(Database db)
         {
             var d = new Document(db);
@@ -72,12 +70,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsReadOnly => false;
         public TransactionManager TransactionManager => Database.TransactionManager;
         public DocumentLock LockDocument() => new DocumentLock();
-        public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails) => new DocumentLock();
         /// <summary>Queues the text for the command line; it runs after the current command.</summary>
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => Host.Queue(command);
     }
 
-    public enum DocumentLockMode { NotLocked = 0, AutoWrite = 1, Write = 2, ProtectedAutoWrite = 4, Read = 32, ExclusiveWrite = 64 }
 
     public sealed class DocumentLock : IDisposable
     {
@@ -91,8 +87,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public class WorldDraw
     {
         public WorldGeometry Geometry { get; } = new WorldGeometry();
-        public SubEntityTraits SubEntityTraits { get; } = new SubEntityTraits();
-        public bool RegenAbort => false;
     }
 
     public class WorldGeometry
@@ -100,24 +94,10 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public bool Draw(DatabaseServices.Entity e) => true;
         public bool Polyline(Geometry.Point3dCollection pts, Geometry.Vector3d normal, IntPtr subEntityMarker) => true;
         public bool WorldLine(Geometry.Point3d a, Geometry.Point3d b) => true;
-        public bool Circle(Geometry.Point3d c, double r, Geometry.Vector3d normal) => true;
     }
 
-    public class SubEntityTraits
-    {
-        public short Color { get; set; }
-        public Colors.EntityColor TrueColor { get; set; }
-        public DatabaseServices.LineWeight LineWeight { get; set; }
-    }
 }
 
 namespace Autodesk.AutoCAD.Colors
 {
-    public struct EntityColor
-    {
-        public EntityColor(byte r, byte g, byte b) { Red = r; Green = g; Blue = b; }
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
-    }
 }

@@ -25,7 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId(Database db, long h) { Db = db; H = h; }
         public static ObjectId Null => default;
         public bool IsNull => Db == null;
-        public bool IsValid => Db != null && Db.Objects.ContainsKey(H);
         public bool IsErased => Db != null && Db.Objects.TryGetValue(H, out var o) && o.IsErased;
         public Handle Handle => new Handle(H);
         public Database Database => Db;
@@ -46,21 +45,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection(ObjectId[] ids) : base(ids) { }
     }
 
-    public class DBObjectCollection : List<DBObject>
-    {
-    }
 
     public class DBObject : RXObject
     {
         public ObjectId ObjectId { get; internal set; }
-        public ObjectId Id => ObjectId;
         public ObjectId OwnerId { get; internal set; }
         public Database Database => ObjectId.Database;
         public Handle Handle => ObjectId.Handle;
         public bool IsErased { get; internal set; }
         public bool IsWriteEnabled { get; internal set; } = true;
-        public bool IsReadEnabled => true;
-        public bool IsNewObject => ObjectId.IsNull;
         public void UpgradeOpen() { IsWriteEnabled = true; }
         public void DowngradeOpen() { IsWriteEnabled = false; }
         public void Erase() => Erase(true);
@@ -154,13 +147,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId CurrentSpaceId { get; internal set; }
         public ObjectId Clayer { get; set; }
         public ObjectId Textstyle { get; set; }
-        public Point3d Extmin => Extents().MinPoint;
-        public Point3d Extmax => Extents().MaxPoint;
-        public double Ltscale { get; set; } = 1;
-        public int Insunits { get; set; } = 6;
         public string Filename { get; internal set; } = "";
-        public bool TileMode { get; set; } = true;
-        public ObjectId PaperSpaceVportId => ObjectId.Null;
 
         /// <summary>Resolves a handle to an object id.</summary>
         public ObjectId GetObjectId(bool createIfNotFound, Handle h, int identifier) =>
@@ -200,11 +187,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transaction StartTransaction() { var t = new Transaction(db, this); Open.Push(t); return t; }
         public Transaction StartOpenCloseTransaction() => StartTransaction();
         public Transaction TopTransaction => Open.Count > 0 ? Open.Peek() : null;
-        public int NumberOfActiveTransactions => Open.Count;
         public DBObject GetObject(ObjectId id, OpenMode mode) => TopTransaction != null ? TopTransaction.GetObject(id, mode) : id.Target;
         public void AddNewlyCreatedDBObject(DBObject o, bool add) => TopTransaction?.AddNewlyCreatedDBObject(o, add);
         public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
     }
 
     public class Transaction : IDisposable
@@ -260,19 +245,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => ((BlockTable)db.BlockTableId.Target)[BlockTableRecord.ModelSpace];
-        public static ObjectId GetBlockPaperSpaceId(Database db) => ((BlockTable)db.BlockTableId.Target)[BlockTableRecord.PaperSpace];
         public static void ValidateSymbolName(string name, bool allowVerticalBar)
         {
             if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny("<>/\\\":;?*|,=`".ToCharArray()) >= 0)
                 throw new ArgumentException("eInvalidInput");
         }
-        public static bool IsCompatibilityMode(Database db) => false;
     }
 
     public class SymbolTableRecord : DBObject
     {
         public string Name { get; set; }
-        public bool IsDependent => false;
     }
 
     public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
@@ -306,23 +288,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
-        public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
-        public ObjectId LinetypeObjectId { get; set; }
-        public string Description { get; set; }
         public Colors.Transparency Transparency { get; set; }
     }
 
     public class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "";
-        public string BigFontFileName { get; set; } = "";
-        public double TextSize { get; set; }
-        public double XScale { get; set; } = 1;
-        public double ObliquingAngle { get; set; }
     }
 
     public class LinetypeTableRecord : SymbolTableRecord { }
@@ -333,16 +305,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public const string PaperSpace = "*Paper_Space";
         readonly List<ObjectId> ents = new List<ObjectId>();
         public Point3d Origin { get; set; }
-        public string Comments { get; set; }
-        public bool IsLayout => Name != null && Name.StartsWith("*") && (Name.Equals(ModelSpace, StringComparison.OrdinalIgnoreCase) || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase));
-        public bool IsAnonymous => Name != null && Name.StartsWith("*") && !IsLayout;
-        public bool IsFromExternalReference => false;
         public bool IsDynamicBlock => false;
         public ObjectId LayoutId { get; set; }
-        public BlockScaling BlockScaling { get; set; }
-        public bool Explodable { get; set; } = true;
-        public UnitsValue Units { get; set; }
-        public bool HasAttributeDefinitions => Entities().OfType<AttributeDefinition>().Any();
 
         readonly List<Entity> pending = new List<Entity>();
         public ObjectId AppendEntity(Entity e)
@@ -370,8 +334,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public enum BlockScaling { Any = 0, Uniform = 1 }
-    public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Millimeters = 4, Centimeters = 5, Meters = 6 }
 
     public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     {
@@ -387,7 +349,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return o.ObjectId;
         }
         public void Remove(string key) => items.Remove(key);
-        public int Count => items.Count;
         public IEnumerator<DBDictionaryEntry> GetEnumerator() => items.Select(kv => new DBDictionaryEntry(kv.Key, kv.Value)).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -399,10 +360,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Value { get; }
     }
 
-    public class Xrecord : DBObject
-    {
-        public ResultBuffer Data { get; set; }
-    }
 
     public enum DxfCode { Start = 0, Text = 1, LayerName = 8, Color = 62, ExtendedDataRegAppName = 1001, ExtendedDataAsciiString = 1000, Int32 = 90, Real = 40 }
 
@@ -413,17 +370,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public object Value { get; }
     }
 
-    public class ResultBuffer : IDisposable, IEnumerable<TypedValue>
-    {
-        readonly List<TypedValue> values = new List<TypedValue>();
-        public ResultBuffer() { }
-        public ResultBuffer(params TypedValue[] v) { values.AddRange(v); }
-        public void Add(TypedValue v) => values.Add(v);
-        public TypedValue[] AsArray() => values.ToArray();
-        public IEnumerator<TypedValue> GetEnumerator() => values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public void Dispose() { }
-    }
 
     public enum LineWeight
     {

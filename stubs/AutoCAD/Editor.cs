@@ -41,7 +41,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public void Add(string global, string local, string display) => Add(global, local, display, true, true);
         public void Add(string global, string local, string display, bool visible, bool enabled) =>
             list.Add(new Keyword { GlobalName = global, LocalName = local, DisplayName = display, Visible = visible, Enabled = enabled });
-        public void Clear() => list.Clear();
         public string GetDisplayString(bool showNoDefault) => list.Count == 0 ? "" : " [" + string.Join("/", list.Select(k => k.DisplayName)) + "]";
         /// <summary>The keyword the text names: exact (case-insensitive) or a unique prefix.</summary>
         internal Keyword Match(string text)
@@ -78,7 +77,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowNone { get; set; }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
         public bool AllowArbitraryInput { get; set; }
     }
 
@@ -99,14 +97,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public double DefaultValue { get => def; set { def = value; UseDefaultValue = true; } }
     }
 
-    public class PromptIntegerOptions : PromptNumericalOptions
-    {
-        public PromptIntegerOptions(string message) : base(message) { }
-        int def;
-        public int DefaultValue { get => def; set { def = value; UseDefaultValue = true; } }
-        public int LowerLimit { get; set; } = int.MinValue;
-        public int UpperLimit { get; set; } = int.MaxValue;
-    }
 
     public class PromptStringOptions : PromptEditorOptions
     {
@@ -130,10 +120,8 @@ namespace Autodesk.AutoCAD.EditorInput
         string reject = "\nObjeto no válido.";
         public PromptEntityOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
-        public bool AllowObjectOnLockedLayer { get; set; }
         public void SetRejectMessage(string m) { reject = m; }
         public void AddAllowedClass(Type t, bool exactMatch) => allowed.Add((t, exactMatch));
-        public void RemoveAllowedClass(Type t) => allowed.RemoveAll(a => a.type == t);
         internal string RejectMessage => reject;
         internal bool Allows(Type t) => allowed.Count == 0 || allowed.Any(a => a.exact ? a.type == t : a.type.IsAssignableFrom(t));
     }
@@ -142,11 +130,7 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public PromptSelectionOptions() : base("Seleccione objetos") { }
         public string MessageForAdding { get => Message; set => Message = value; }
-        public string MessageForRemoval { get; set; }
         public bool SingleOnly { get; set; }
-        public bool SinglePickInSpace { get; set; }
-        public bool AllowDuplicates { get; set; }
-        public bool RejectObjectsOnLockedLayers { get; set; }
     }
 
     public class PromptResult
@@ -169,11 +153,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public double Value { get; }
     }
 
-    public class PromptIntegerResult : PromptResult
-    {
-        internal PromptIntegerResult(PromptStatus s, int v, string kw = null) : base(s, kw) { Value = v; }
-        public int Value { get; }
-    }
 
     public class PromptEntityResult : PromptResult
     {
@@ -200,7 +179,6 @@ namespace Autodesk.AutoCAD.EditorInput
         internal SelectionSet(List<ObjectId> i) { ids = i; }
         public int Count => ids.Count;
         public SelectedObject this[int i] => new SelectedObject(ids[i]);
-        public ObjectId[] GetObjectIds() => ids.ToArray();
         public IEnumerator<SelectedObject> GetEnumerator() => ids.Select(i => new SelectedObject(i)).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -210,7 +188,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         readonly TypedValue[] values;
         public SelectionFilter(TypedValue[] v) { values = v; }
-        public TypedValue[] GetFilter() => values;
         internal bool Passes(Entity e)
         {
             foreach (var v in values)
@@ -233,7 +210,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public double Height { get; set; }
         public double Width { get; set; }
         public Point3d Target { get; set; }
-        public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
     }
 
     public class Editor
@@ -286,27 +262,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptIntegerResult GetInteger(string message) => GetInteger(new PromptIntegerOptions(message));
-        public PromptIntegerResult GetInteger(PromptIntegerOptions o)
-        {
-            while (true)
-            {
-                var t = Host.ReadToken(o.Text + (o.UseDefaultValue ? $"<{o.DefaultValue}> " : ""));
-                if (t == null) return new PromptIntegerResult(PromptStatus.Cancel, 0);
-                if (t.Length == 0)
-                {
-                    if (o.UseDefaultValue) return new PromptIntegerResult(PromptStatus.OK, o.DefaultValue);
-                    if (o.AllowNone) return new PromptIntegerResult(PromptStatus.None, 0);
-                    continue;
-                }
-                if (int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) && v >= o.LowerLimit && v <= o.UpperLimit
-                    && (v != 0 || o.AllowZero) && (v >= 0 || o.AllowNegative))
-                    return new PromptIntegerResult(PromptStatus.OK, v);
-                var k = o.Keywords.Match(t);
-                if (k != null) return new PromptIntegerResult(PromptStatus.Keyword, 0, k.GlobalName);
-                Host.Write("\nSe requiere un entero válido.");
-            }
-        }
 
         public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
         public PromptResult GetString(PromptStringOptions o)
@@ -390,8 +345,6 @@ namespace Autodesk.AutoCAD.EditorInput
         }
         public PromptSelectionResult SelectAll(SelectionFilter f) =>
             new PromptSelectionResult(PromptStatus.OK, new SelectionSet(CurrentSpace().Entities().Where(e => f == null || f.Passes(e)).Select(e => e.ObjectId).ToList()));
-        public PromptSelectionResult SelectImplied() => new PromptSelectionResult(PromptStatus.Error, null);
-        public void SetImpliedSelection(ObjectId[] ids) { }
 
         /// <summary>Reads one point, hands it to the jig's sampler, lets it draw once and returns the result.</summary>
         public PromptResult Drag(Jig jig)
@@ -412,10 +365,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 Width = Math.Max(1, e.MaxPoint.X - e.MinPoint.X), Height = Math.Max(1, e.MaxPoint.Y - e.MinPoint.Y)
             };
         }
-        public void SetCurrentView(ViewTableRecord v) { }
         public void Regen() { }
-        public void UpdateScreen() { }
-        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
         /// <summary>Sends the arguments to the command line, run after the current command.</summary>
         public void Command(params object[] args) => Host.Queue(string.Join(" ", args.Select(a => Convert.ToString(a, CultureInfo.InvariantCulture))) + "\n");
@@ -443,7 +393,6 @@ namespace Autodesk.AutoCAD.EditorInput
     }
 
     public enum SamplerStatus { OK = 0, NoChange = 1, Cancel = 2 }
-    public enum DragStatus { Normal = 0, Cancel = -5002, Keyword = -5005, None = 5000 }
 
     public class JigPromptOptions : PromptOptions
     {
@@ -462,12 +411,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseBasePoint { get; set; }
     }
 
-    public class JigPromptDistanceOptions : JigPromptOptions
-    {
-        public JigPromptDistanceOptions(string message) : base(message) { }
-        public Point3d BasePoint { get; set; }
-        public bool UseBasePoint { get; set; }
-    }
 
     public abstract class JigPrompts
     {
@@ -505,13 +448,4 @@ namespace Autodesk.AutoCAD.EditorInput
         internal override void RunDraw() => WorldDraw(new GraphicsInterface.WorldDraw());
     }
 
-    public abstract class EntityJig : Jig
-    {
-        protected EntityJig(Entity e) { Entity = e; }
-        public Entity Entity { get; }
-        protected abstract SamplerStatus Sampler(JigPrompts prompts);
-        protected abstract bool Update();
-        internal override SamplerStatus RunSampler() => Sampler(new HostJigPrompts());
-        internal override void RunDraw() => Update();
-    }
 }

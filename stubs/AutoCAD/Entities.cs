@@ -68,13 +68,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         public int ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
-        public string Linetype { get; set; } = "ByLayer";
-        public double LinetypeScale { get; set; } = 1;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public Transparency Transparency { get; set; }
         public bool Visible { get; set; } = true;
         public ObjectId BlockId { get; internal set; }
-        public string BlockName => BlockId.Target is BlockTableRecord b ? b.Name : "";
 
         public void SetDatabaseDefaults() => SetDatabaseDefaults(null);
         public void SetDatabaseDefaults(Database db)
@@ -93,11 +90,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual Extents3d GeometricExtents => Extents3d.Of(BoundPoints());
         public Extents3d? Bounds { get { try { return GeometricExtents; } catch (InvalidOperationException) { return null; } } }
         public Entity GetTransformedCopy(Matrix3d m) { var c = (Entity)Clone(); c.TransformBy(m); return c; }
-        public void Highlight() { }
-        public void Unhighlight() { }
         public void Draw() { }
-        public void RecordGraphicsModified(bool b) { }
-        public virtual void Explode(DBObjectCollection result) => throw new InvalidOperationException("eNotApplicable");
 
         internal static string F(double v) => v.ToString("0.####", CultureInfo.InvariantCulture);
         internal static string F(Point3d p) => $"X={F(p.X)} Y={F(p.Y)} Z={F(p.Z)}";
@@ -119,7 +112,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (d < -1e-9 || d > GetDistanceAtParameter(EndParam) + 1e-9) throw new ArgumentOutOfRangeException(nameof(d), "eInvalidInput");
             return GetPointAtParameter(GetParameterAtDistance(d));
         }
-        public double GetDistAtPoint(Point3d p) => GetDistanceAtParameter(GetParameterAtPoint(p));
         public virtual double GetParameterAtPoint(Point3d p)
         {
             // by sampling the curve: the parameter whose point is closest
@@ -133,7 +125,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return best;
         }
-        public virtual Point3d GetClosestPointTo(Point3d p, bool extend) => GetPointAtParameter(GetParameterAtPoint(p));
         public Vector3d GetFirstDerivative(double param)
         {
             double h = Math.Max(1e-7, (EndParam - StartParam) * 1e-7);
@@ -151,7 +142,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Point3d EndPoint { get => e; set => e = value; }
         public double Length => s.DistanceTo(e);
         public double Angle { get { double a = Math.Atan2(e.Y - s.Y, e.X - s.X); return a < 0 ? a + 2 * Math.PI : a; } }
-        public Vector3d Delta => e - s;
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
         public override double EndParam => Length;
@@ -162,7 +152,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override IEnumerable<Point3d> BoundPoints() => new[] { s, e };
         public override void TransformBy(Matrix3d m) { s = s.TransformBy(m); e = e.TransformBy(m); }
         internal override void List(StringBuilder sb) => sb.Append($" desde {F(s)} hasta {F(e)} Longitud={F(Length)} Ángulo={F(Angle * 180 / Math.PI)}");
-        public override void Explode(DBObjectCollection r) => r.Add((Line)Clone());
     }
 
     public class Circle : Curve
@@ -172,8 +161,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Center { get; set; }
         public double Radius { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
-        public double Circumference => 2 * Math.PI * Radius;
         public override bool Closed => true;
         public override double Area => Math.PI * Radius * Radius;
         public override double EndParam => 2 * Math.PI;
@@ -185,31 +172,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void List(StringBuilder sb) => sb.Append($" centro {F(Center)} radio={F(Radius)} Área={F(Area)}");
     }
 
-    public class Arc : Curve
-    {
-        public Arc() { }
-        public Arc(Point3d center, double radius, double startAngle, double endAngle) { Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
-        public Point3d Center { get; set; }
-        public double Radius { get; set; }
-        public double StartAngle { get; set; }
-        public double EndAngle { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        double Sweep { get { double s = EndAngle - StartAngle; while (s < 0) s += 2 * Math.PI; return s; } }
-        public double Length => Sweep * Radius;
-        public override double StartParam => StartAngle;
-        public override double EndParam => StartAngle + Sweep;
-        public override Point3d GetPointAtParameter(double t) => Center + new Vector3d(Math.Cos(t), Math.Sin(t), 0) * Radius;
-        public override double GetDistanceAtParameter(double t) => (t - StartAngle) * Radius;
-        public override double GetParameterAtDistance(double d) => StartAngle + d / Radius;
-        internal override IEnumerable<Point3d> BoundPoints() { for (int i = 0; i <= 64; i++) yield return GetPointAtParameter(StartParam + Sweep * i / 64); }
-        public override void TransformBy(Matrix3d m)
-        {
-            var a = StartPoint.TransformBy(m); var b = EndPoint.TransformBy(m);
-            Center = Center.TransformBy(m); Radius *= m.ScaleFactor;
-            StartAngle = Math.Atan2(a.Y - Center.Y, a.X - Center.X); EndAngle = Math.Atan2(b.Y - Center.Y, b.X - Center.X);
-        }
-        internal override void List(StringBuilder sb) => sb.Append($" centro {F(Center)} radio={F(Radius)} inicio={F(StartAngle * 180 / Math.PI)} fin={F(EndAngle * 180 / Math.PI)}");
-    }
 
     public class DBPoint : Entity
     {
@@ -233,14 +195,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
-        public bool Plinegen { get; set; }
         public double ConstantWidth
         {
             get => Vs.Count > 0 ? Vs[0].Sw : 0;
             set { for (int i = 0; i < Vs.Count; i++) { var v = Vs[i]; v.Sw = v.Ew = value; Vs[i] = v; } }
         }
         public bool HasBulges => Vs.Any(v => v.Bulge != 0);
-        public bool IsOnlyLines => !HasBulges;
         protected override void CloneDeep() { Vs = new List<V>(Vs); }
 
         public void AddVertexAt(int index, Point2d p, double bulge, double startWidth, double endWidth) =>
@@ -248,16 +208,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void RemoveVertexAt(int index) => Vs.RemoveAt(index);
         public Point2d GetPoint2dAt(int i) => Vs[i].P;
         public Point3d GetPoint3dAt(int i) => new Point3d(Vs[i].P.X, Vs[i].P.Y, Elevation);
-        public void SetPointAt(int i, Point2d p) { var v = Vs[i]; v.P = p; Vs[i] = v; }
-        public double GetBulgeAt(int i) => Vs[i].Bulge;
-        public void SetBulgeAt(int i, double b) { var v = Vs[i]; v.Bulge = b; Vs[i] = v; }
         public double GetStartWidthAt(int i) => Vs[i].Sw;
         public double GetEndWidthAt(int i) => Vs[i].Ew;
-        public void SetStartWidthAt(int i, double w) { var v = Vs[i]; v.Sw = w; Vs[i] = v; }
-        public void SetEndWidthAt(int i, double w) { var v = Vs[i]; v.Ew = w; Vs[i] = v; }
-        public SegmentType GetSegmentType(int i) => i >= Segments ? SegmentType.Empty : Vs[i].Bulge == 0 ? SegmentType.Line : SegmentType.Arc;
-        public LineSegment3d GetLineSegmentAt(int i) => new LineSegment3d(GetPoint3dAt(i), GetPoint3dAt((i + 1) % Vs.Count));
-        public LineSegment2d GetLineSegment2dAt(int i) => new LineSegment2d(GetPoint2dAt(i), GetPoint2dAt((i + 1) % Vs.Count));
 
         int Segments => Vs.Count < 2 ? 0 : closed ? Vs.Count : Vs.Count - 1;
         double SegLength(int i)
@@ -361,11 +313,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             if (Vs.Count > 0) Elevation = new Point3d(0, 0, Elevation).TransformBy(m).Z;
         }
-        public override void Explode(DBObjectCollection r)
-        {
-            for (int i = 0; i < Segments; i++)
-                r.Add(new Line(GetPoint3dAt(i), GetPoint3dAt((i + 1) % Vs.Count)) { Layer = Layer, Color = Color });
-        }
         internal override void List(StringBuilder sb)
         {
             sb.Append($" {(closed ? "cerrada" : "abierta")} vértices={Vs.Count} Área={F(Area)} Longitud={F(Length)}");
@@ -374,25 +321,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
 
-    public class LineSegment3d
-    {
-        public LineSegment3d(Point3d a, Point3d b) { StartPoint = a; EndPoint = b; }
-        public Point3d StartPoint { get; }
-        public Point3d EndPoint { get; }
-        public double Length => StartPoint.DistanceTo(EndPoint);
-        public Point3d MidPoint => StartPoint + (EndPoint - StartPoint) * 0.5;
-    }
 
-    public class LineSegment2d
-    {
-        public LineSegment2d(Point2d a, Point2d b) { StartPoint = a; EndPoint = b; }
-        public Point2d StartPoint { get; }
-        public Point2d EndPoint { get; }
-        public double Length => StartPoint.GetDistanceTo(EndPoint);
-        public Point2d MidPoint => new Point2d((StartPoint.X + EndPoint.X) / 2, (StartPoint.Y + EndPoint.Y) / 2);
-    }
 
     /// <summary>Common part of the vertex-list polylines (2D and 3D): straight segments through their vertices.</summary>
     public abstract class VertexPolyline : Curve, IEnumerable<ObjectId>
@@ -449,22 +379,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             sb.Append($" {(closed ? "cerrada" : "abierta")} vértices={Pts.Count} Área={F(Area)} Longitud={F(Length)}");
             for (int i = 0; i < Pts.Count; i++) sb.Append($"\n    vértice {i}: {F(Pts[i])}");
         }
-        public override void Explode(DBObjectCollection r)
-        {
-            for (int i = 0; i < Segments; i++) r.Add(new Line(Pts[i], Pts[(i + 1) % Pts.Count]) { Layer = Layer, Color = Color });
-        }
     }
 
-    public enum Poly2dType { SimplePoly = 0, FitCurvePoly = 1, QuadSplinePoly = 2, CubicSplinePoly = 3 }
     public enum Poly3dType { SimplePoly = 0, QuadSplinePoly = 1, CubicSplinePoly = 2 }
 
     public class Polyline2d : VertexPolyline
     {
         public Polyline2d() { }
-        public Polyline2d(Poly2dType type, Point3dCollection vertices, double elevation, bool closed, double sw, double ew, DoubleCollection bulges)
-        { Pts.AddRange(vertices); Elevation = elevation; Closed = closed; }
         public double Elevation { get; set; }
-        public Poly2dType PolyType { get; set; }
         public ObjectId AppendVertex(Vertex2d v) { Pts.Add(v.Position); return ObjectId.Null; }
         internal override DBObject MakeVertex(Point3d p) => new Vertex2d(p, 0, 0, 0, 0);
     }
@@ -473,7 +395,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Polyline3d() { }
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed) { Pts.AddRange(vertices); Closed = closed; }
-        public Poly3dType PolyType { get; set; }
         public ObjectId AppendVertex(PolylineVertex3d v) { Pts.Add(v.Position); return ObjectId.Null; }
         internal override DBObject MakeVertex(Point3d p) => new PolylineVertex3d(p);
     }
@@ -506,8 +427,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Spline(Point3dCollection fitPoints, int order, double fitTolerance) { Fit.AddRange(fitPoints); }
         public Spline(Point3dCollection fitPoints, Vector3d startTangent, Vector3d endTangent, int order, double fitTolerance) { Fit.AddRange(fitPoints); }
         protected override void CloneDeep() { Fit = new List<Point3d>(Fit); }
-        public int NumFitPoints => Fit.Count;
-        public Point3d GetFitPointAt(int i) => Fit[i];
         // the spline is followed through its fit points
         Polyline3d Path => new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(Fit.ToArray()), false);
         public override double EndParam => Math.Max(0, Fit.Count - 1);
@@ -536,7 +455,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextString { get; set; } = "";
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1;
-        public double Oblique { get; set; }
         public ObjectId TextStyleId { get; set; }
         public string TextStyleName => TextStyleId.Target is TextStyleTableRecord t ? t.Name : "Standard";
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
@@ -563,7 +481,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         bool IsAligned => HorizontalMode != TextHorizontalMode.TextLeft || VerticalMode != TextVerticalMode.TextBase;
         /// <summary>The point the text hangs on: the alignment point when it is justified, else the position.</summary>
         internal Point3d Anchor => IsAligned ? AlignmentPoint : Position;
-        public void AdjustAlignment(Database db) { if (IsAligned) Position = AlignmentPoint; }
         internal double TextWidth => Height * WidthFactor * 0.9 * (TextString ?? "").Length;
         internal override IEnumerable<Point3d> BoundPoints()
         {
@@ -590,9 +507,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Prompt { get; set; } = "";
         public bool Constant { get; set; }
         public bool Invisible { get; set; }
-        public bool Verifiable { get; set; }
-        public bool Preset { get; set; }
-        public bool LockPositionInBlock { get; set; }
         internal override void List(StringBuilder sb) { sb.Append($" etiqueta={Tag}"); base.List(sb); }
     }
 
@@ -617,7 +531,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly BlockReference owner;
         internal List<ObjectId> Ids = new List<ObjectId>();
         internal AttributeCollection(BlockReference b) { owner = b; }
-        public int Count => Ids.Count;
         public ObjectId this[int i] => Ids[i];
         public ObjectId AppendAttribute(AttributeReference a)
         {
@@ -646,11 +559,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextStyleName => TextStyleId.Target is TextStyleTableRecord t ? t.Name : "Standard";
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double LineSpacingFactor { get; set; } = 1;
-        public LineSpacingStyle LineSpacingStyle { get; set; }
         public bool BackgroundFill { get; set; }
-        public bool UseBackgroundColor { get; set; }
         public double BackgroundScaleFactor { get; set; } = 1.5;
-        public Color BackgroundFillColor { get; set; }
         internal string[] Lines => Text.Split('\n');
         public double ActualWidth => TextHeight * 0.9 * Lines.Max(l => l.Length);
         public double ActualHeight => TextHeight * (1 + 1.6667 * LineSpacingFactor * (Lines.Length - 1));
@@ -673,7 +583,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             sb.Append($" en {F(Location)} altura={F(TextHeight)} anclaje={Attachment} texto=\"{Contents}\"");
     }
 
-    public enum LineSpacingStyle { AtLeast = 1, Exactly = 2 }
 
     public class BlockReference : Entity
     {
@@ -724,12 +633,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ScaleFactors = new Scale3d(ScaleFactors.X * s, ScaleFactors.Y * s, ScaleFactors.Z * s);
             foreach (var id in Attributes) (id.Target as AttributeReference)?.TransformBy(m);
         }
-        public override void Explode(DBObjectCollection r)
-        {
-            if (!(BlockTableRecord.Target is BlockTableRecord b)) return;
-            var m = BlockTransform;
-            foreach (var e in b.Entities().Where(e => !(e is AttributeDefinition))) r.Add(e.GetTransformedCopy(m));
-        }
         internal override void List(StringBuilder sb)
         {
             sb.Append($" bloque=\"{Name}\" en {F(Position)} rotación={F(Rotation * 180 / Math.PI)} escala={F(ScaleFactors.X)}");
@@ -740,19 +643,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
     [Flags] public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
-    public enum HatchObjectType { HatchObject = 0, GradientObject = 1 }
 
     public class Hatch : Entity
     {
         internal List<List<Point3d>> Loops = new List<List<Point3d>>();
         public string PatternName { get; private set; } = "";
         public HatchPatternType PatternType { get; private set; }
-        public double PatternScale { get; set; } = 1;
-        public double PatternAngle { get; set; }
         public bool Associative { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Elevation { get; set; }
-        public int NumberOfLoops => Loops.Count;
         protected override void CloneDeep() { Loops = Loops.Select(l => new List<Point3d>(l)).ToList(); }
         public void SetHatchPattern(HatchPatternType t, string name) { PatternType = t; PatternName = name; }
         public void AppendLoop(HatchLoopTypes type, ObjectIdCollection ids)

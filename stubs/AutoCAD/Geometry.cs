@@ -20,11 +20,9 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point2d Origin => new Point2d(0, 0);
         public double GetDistanceTo(Point2d p) => Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y));
         public Vector2d GetVectorTo(Point2d p) => new Vector2d(p.X - X, p.Y - Y);
-        public Point3d To3d() => new Point3d(X, Y, 0);
         public bool IsEqualTo(Point2d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point2d p, Tolerance t) => GetDistanceTo(p) <= t.EqualPoint;
         public Point2d Add(Vector2d v) => this + v;
-        public Point2d TransformBy(Matrix2d m) => m.Apply(this);
         public double[] ToArray() => new[] { X, Y };
         public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
         public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
@@ -62,19 +60,6 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => $"({X},{Y})";
     }
 
-    public struct Matrix2d
-    {
-        readonly double a, b, c, d, tx, ty;
-        Matrix2d(double a, double b, double c, double d, double tx, double ty) { this.a = a; this.b = b; this.c = c; this.d = d; this.tx = tx; this.ty = ty; }
-        public static Matrix2d Identity => new Matrix2d(1, 0, 0, 1, 0, 0);
-        public static Matrix2d Displacement(Vector2d v) => new Matrix2d(1, 0, 0, 1, v.X, v.Y);
-        public static Matrix2d Rotation(double ang, Point2d c)
-        {
-            double cs = Math.Cos(ang), sn = Math.Sin(ang);
-            return new Matrix2d(cs, -sn, sn, cs, c.X - cs * c.X + sn * c.Y, c.Y - sn * c.X - cs * c.Y);
-        }
-        internal Point2d Apply(Point2d p) => new Point2d(a * p.X + b * p.Y + tx, c * p.X + d * p.Y + ty);
-    }
 
     public struct Point3d
     {
@@ -86,9 +71,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d Origin => new Point3d(0, 0, 0);
         public double DistanceTo(Point3d p) => Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y) + (p.Z - Z) * (p.Z - Z));
         public Vector3d GetVectorTo(Point3d p) => new Vector3d(p.X - X, p.Y - Y, p.Z - Z);
-        public Point2d Convert2d(Plane plane) => new Point2d(X, Y);
         public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point3d p, Tolerance t) => DistanceTo(p) <= t.EqualPoint;
@@ -126,9 +109,7 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d RotateBy(double ang, Vector3d axis) => TransformBy(Matrix3d.Rotation(ang, axis, Point3d.Origin));
         public Vector3d TransformBy(Matrix3d m) => m.Apply(Point3d.Origin + this) - m.Apply(Point3d.Origin);
         public Vector3d Negate() => new Vector3d(-X, -Y, -Z);
-        public Vector2d Convert2d(Plane plane) => new Vector2d(X, Y);
         public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
-        public bool IsParallelTo(Vector3d v) => CrossProduct(v).Length <= 1e-9 * Math.Max(1, Length * v.Length);
         public static Vector3d operator *(Vector3d v, double s) => new Vector3d(v.X * s, v.Y * s, v.Z * s);
         public static Vector3d operator *(double s, Vector3d v) => v * s;
         public static Vector3d operator /(Vector3d v, double s) => new Vector3d(v.X / s, v.Y / s, v.Z / s);
@@ -138,11 +119,6 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => $"({X},{Y},{Z})";
     }
 
-    public class Plane
-    {
-        public Plane() { }
-        public Plane(Point3d origin, Vector3d normal) { }
-    }
 
     /// <summary>4x4 affine matrix, row-major.</summary>
     public struct Matrix3d
@@ -151,7 +127,6 @@ namespace Autodesk.AutoCAD.Geometry
         Matrix3d(double[] v) { m = v; }
         double[] M => m ?? new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
         public double this[int r, int c] => M[r * 4 + c];
-        public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
         public static Matrix3d Displacement(Vector3d v) => new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
         public static Matrix3d Scaling(double s, Point3d c) =>
             new Matrix3d(new double[] { s, 0, 0, c.X * (1 - s), 0, s, 0, c.Y * (1 - s), 0, 0, s, c.Z * (1 - s), 0, 0, 0, 1 });
@@ -170,15 +145,6 @@ namespace Autodesk.AutoCAD.Geometry
             double tz = c.Z - (r[6] * c.X + r[7] * c.Y + r[8] * c.Z);
             return new Matrix3d(new[] { r[0], r[1], r[2], tx, r[3], r[4], r[5], ty, r[6], r[7], r[8], tz, 0, 0, 0, 1 });
         }
-        public static Matrix3d Mirroring(Line3d line)
-        {
-            var d = (line.EndPoint - line.StartPoint).GetNormal();
-            var p = line.StartPoint;
-            double a = 2 * d.X * d.X - 1, b = 2 * d.X * d.Y, e = 2 * d.Y * d.Y - 1;
-            return new Matrix3d(new[] { a, b, 0, p.X - a * p.X - b * p.Y, b, e, 0, p.Y - b * p.X - e * p.Y, 0, 0, 1, 0, 0, 0, 0, 1 });
-        }
-        public Matrix3d PostMultiplyBy(Matrix3d o) => this * o;
-        public Matrix3d PreMultiplyBy(Matrix3d o) => o * this;
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
         {
             var r = new double[16];
@@ -220,12 +186,6 @@ namespace Autodesk.AutoCAD.Geometry
         internal double ScaleFactor => new Vector3d(M[0], M[4], M[8]).Length;
     }
 
-    public class Line3d
-    {
-        public Line3d(Point3d a, Point3d b) { StartPoint = a; EndPoint = b; }
-        public Point3d StartPoint { get; }
-        public Point3d EndPoint { get; }
-    }
 
     public class Point3dCollection : List<Point3d>
     {

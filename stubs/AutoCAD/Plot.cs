@@ -12,7 +12,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
     public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
-    public enum StdScaleType { ScaleToFit = 0, StdScale1To1 = 16 }
 
     public struct CustomScale
     {
@@ -61,7 +60,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string LayoutName { get; set; }
         public ObjectId BlockTableRecordId { get; set; }
         public int TabOrder { get; set; }
-        public bool TabSelected { get; set; }
         internal new bool ModelType { get => base.ModelType; set => base.ModelType = value; }
     }
 
@@ -84,7 +82,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var d = (DBDictionary)Db.LayoutDictionaryId.Target;
             return d.Contains(name) ? d.GetAt(name) : ObjectId.Null;
         }
-        public int LayoutCount => ((DBDictionary)Db.LayoutDictionaryId.Target).Count;
     }
 
     /// <summary>
@@ -119,8 +116,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var m in Media(ps.PlotConfigurationName)) c.Add(m.name);
             return c;
         }
-        public string GetLocaleMediaName(PlotSettings ps, string canonical) => canonical;
-        public void RefreshLists(PlotSettings ps) { }
         public void SetPlotConfigurationName(PlotSettings ps, string device, string media)
         {
             if (!File.Exists(Path.Combine(PlottersFolder, device ?? ""))) throw new InvalidOperationException("eInvalidInput: " + device);
@@ -144,8 +139,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetCustomPrintScale(PlotSettings ps, CustomScale s) => ps.CustomPrintScale = s;
         public void SetPlotPaperUnits(PlotSettings ps, PlotPaperUnit u) => ps.PlotPaperUnits = u;
         public void SetPlotRotation(PlotSettings ps, PlotRotation r) => ps.PlotRotation = r;
-        public void SetStdScaleType(PlotSettings ps, StdScaleType t) => ps.UseStandardScale = true;
-        public void SetCurrentStyleSheet(PlotSettings ps, string name) => ps.CurrentStyleSheet = name;
-        public void SetZoomToPaperOnUpdate(PlotSettings ps, bool z) { }
     }
 }

@@ -30,16 +30,12 @@ namespace Autodesk.AutoCAD.Windows
         public string Name { get; set; }
         public PaletteSetStyles Style { get; set; }
         public DockSides DockEnabled { get; set; }
-        public DockSides Dock { get; set; }
-        public bool KeepFocus { get; set; }
         public Icon Icon { get => window.Icon; set => window.Icon = value; }
         public Size Size { get => window.Size; set => window.Size = value; }
         public Size MinimumSize { get => window.MinimumSize; set => window.MinimumSize = value; }
         public bool Visible { get => window.Visible; set { if (value) window.Show(); else window.Hide(); } }
         public bool IsDisposed => window.IsDisposed;
-        public int Count => tabs.TabPages.Count;
         /// <summary>The window that shows the palette.</summary>
-        public Form Window => window;
         public void Add(string name, Control control)
         {
             var page = new TabPage(name);
@@ -55,7 +51,6 @@ namespace Autodesk.AutoCAD.Windows
     public class ColorDialog : IDisposable
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
-        public bool IncludeByBlockByLayer { get; set; }
         public DialogResult ShowDialog()
         {
             using (var d = new System.Windows.Forms.ColorDialog { Color = Color.ColorValue, FullOpen = true })
@@ -86,7 +81,6 @@ namespace Autodesk.Windows
     {
         public string Title { get; set; }
         public string Id { get; set; }
-        public bool IsActive { get; set; }
         public ObservableCollection<RibbonPanel> Panels { get; } = new ObservableCollection<RibbonPanel>();
     }
 
@@ -113,13 +107,10 @@ namespace Autodesk.Windows
         public RibbonItemSize Size { get; set; }
     }
 
-    public class RibbonRowBreak : RibbonItem { }
 
     public class RibbonButton : RibbonItem
     {
         public System.Windows.Controls.Orientation Orientation { get; set; }
-        public bool ShowImage { get; set; }
         public System.Windows.Input.ICommand CommandHandler { get; set; }
-        public object CommandParameter { get; set; }
     }
 }
