@@ -149,9 +149,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Textstyle { get; set; }
         public string Filename { get; internal set; } = "";
 
-        /// <summary>Resolves a handle to an object id.</summary>
-        public ObjectId GetObjectId(bool createIfNotFound, Handle h, int identifier) =>
-            Objects.ContainsKey(h.Value) ? new ObjectId(this, h.Value) : throw new ArgumentException("Handle not found");
         public bool TryGetObjectId(Handle h, out ObjectId id)
         {
             id = Objects.ContainsKey(h.Value) ? new ObjectId(this, h.Value) : ObjectId.Null;
@@ -245,11 +242,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => ((BlockTable)db.BlockTableId.Target)[BlockTableRecord.ModelSpace];
-        public static void ValidateSymbolName(string name, bool allowVerticalBar)
-        {
-            if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny("<>/\\\":;?*|,=`".ToCharArray()) >= 0)
-                throw new ArgumentException("eInvalidInput");
-        }
     }
 
     public class SymbolTableRecord : DBObject
@@ -325,13 +317,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal IEnumerable<Entity> Entities() => ents.Select(i => i.Target).OfType<Entity>().Where(e => !e.IsErased);
         public IEnumerator<ObjectId> GetEnumerator() => ents.Where(i => i.Target != null && !i.IsErased).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool includeErased)
-        {
-            var r = new ObjectIdCollection();
-            foreach (var o in ObjectId.Database.Objects.Values.ToList())
-                if (o is BlockReference br && br.BlockTableRecord == ObjectId && (includeErased || !br.IsErased)) r.Add(br.ObjectId);
-            return r;
-        }
     }
 
 

@@ -343,8 +343,6 @@ namespace Autodesk.AutoCAD.EditorInput
             Host.Write($"\n{ids.Count} encontrados");
             return new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
         }
-        public PromptSelectionResult SelectAll(SelectionFilter f) =>
-            new PromptSelectionResult(PromptStatus.OK, new SelectionSet(CurrentSpace().Entities().Where(e => f == null || f.Passes(e)).Select(e => e.ObjectId).ToList()));
 
         /// <summary>Reads one point, hands it to the jig's sampler, lets it draw once and returns the result.</summary>
         public PromptResult Drag(Jig jig)

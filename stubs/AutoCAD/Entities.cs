@@ -125,12 +125,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return best;
         }
-        public Vector3d GetFirstDerivative(double param)
-        {
-            double h = Math.Max(1e-7, (EndParam - StartParam) * 1e-7);
-            double a = Math.Max(StartParam, param - h), b = Math.Min(EndParam, param + h);
-            return (GetPointAtParameter(b) - GetPointAtParameter(a)) / (b - a);
-        }
     }
 
     public class Line : Curve

@@ -104,12 +104,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 .Select(p => (p[0].Trim(), double.Parse(p[1], CultureInfo.InvariantCulture), double.Parse(p[2], CultureInfo.InvariantCulture))).ToArray();
         }
 
-        public StringCollection GetPlotDeviceList()
-        {
-            var c = new StringCollection();
-            if (Directory.Exists(PlottersFolder)) foreach (var f in Directory.GetFiles(PlottersFolder, "*.pc3")) c.Add(Path.GetFileName(f));
-            return c;
-        }
         public StringCollection GetCanonicalMediaNameList(PlotSettings ps)
         {
             var c = new StringCollection();
