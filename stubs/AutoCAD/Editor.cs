@@ -66,7 +66,14 @@ namespace Autodesk.AutoCAD.EditorInput
             Message = messageAndKeywords;
             foreach (var k in globalKeywords.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) Keywords.Add(k);
         }
-        internal string Text => Message + (AppendKeywordsToMessage ? Keywords.GetDisplayString(true) : "") + ": ";
+        internal string Text => Prompt(null);
+        /// <summary>The message with its keywords and default, ended by one colon.</summary>
+        internal string Prompt(string def)
+        {
+            var m = ((Message ?? "") + (AppendKeywordsToMessage ? Keywords.GetDisplayString(true) : "")).TrimEnd();
+            if (m.EndsWith(":")) m = m.Substring(0, m.Length - 1).TrimEnd();
+            return m + (string.IsNullOrEmpty(def) ? "" : $" <{def}>") + ": ";
+        }
     }
 
     public class PromptEditorOptions : PromptOptions { protected PromptEditorOptions(string m) : base(m) { } }
@@ -242,7 +249,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             while (true)
             {
-                var t = Host.ReadToken(o.Text + (o.UseDefaultValue ? $"<{o.DefaultValue.ToString(CultureInfo.InvariantCulture)}> " : ""));
+                var t = Host.ReadToken(o.Prompt(o.UseDefaultValue ? o.DefaultValue.ToString(CultureInfo.InvariantCulture) : null));
                 if (t == null) return new PromptDoubleResult(PromptStatus.Cancel, 0);
                 if (t.Length == 0)
                 {
@@ -266,7 +273,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
         public PromptResult GetString(PromptStringOptions o)
         {
-            string prompt = o.Message + (o.UseDefaultValue && !string.IsNullOrEmpty(o.DefaultValue) ? $" <{o.DefaultValue}>" : "") + ": ";
+            string prompt = o.Prompt(o.UseDefaultValue ? o.DefaultValue : null);
             var t = o.AllowSpaces ? Host.ReadLine(prompt) : Host.ReadToken(prompt);
             if (t == null) return new PromptResult(PromptStatus.Cancel, null);
             if (t.Length == 0 && o.UseDefaultValue) t = o.DefaultValue;
@@ -283,7 +290,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             while (true)
             {
-                var t = Host.ReadToken(o.Text + (o.Keywords.Default != null ? $"<{o.Keywords.Default}> " : ""));
+                var t = Host.ReadToken(o.Prompt(o.Keywords.Default));
                 if (t == null) return new PromptResult(PromptStatus.Cancel, null);
                 if (t.Length == 0)
                 {
