@@ -12,8 +12,8 @@ namespace ALNOTRO
     public class AUTOMATICOUPDATE : IExtensionApplication
     {
         // URLs Oficiales
-        private readonly string urlVersion = "https://updates.example/descargar/version.txt";
-        private readonly string urlExe = "https://updates.example/descargar/Instalador_Agrimesura_CAD_Costa_Rica.exe";
+        private readonly string urlVersion = SettingsManager.ActualizacionesUrl + "version.txt";
+        private readonly string urlExe = SettingsManager.ActualizacionesUrl + "Instalador_Agrimesura_CAD_Costa_Rica.exe";
 
         // Carga versión dinámica desde SettingsManager
         private readonly string versionLocal = SettingsManager.VersionActual;

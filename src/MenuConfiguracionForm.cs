@@ -370,8 +370,8 @@ namespace ALNOTRO
         {
             try
             {
-                string urlVersion = "https://updates.example/descargar/version.txt";
-                string urlExe = "https://updates.example/descargar/Instalador_Agrimesura_CAD_Costa_Rica.exe";
+                string urlVersion = SettingsManager.ActualizacionesUrl + "version.txt";
+                string urlExe = SettingsManager.ActualizacionesUrl + "Instalador_Agrimesura_CAD_Costa_Rica.exe";
 
                 string versionRemota;
                 using (var client = new WebClient())

@@ -128,6 +128,13 @@ namespace ALNOTRO
             set { SetSetting("OcrUrl", value); }
         }
 
+        // Carpeta del servicio de actualizaciones (version.txt y el instalador) que usan AUTOMATICOUPDATE y MenuConfiguracionForm
+        public static string ActualizacionesUrl
+        {
+            get { return GetSetting("ActualizacionesUrl") ?? "https://updates.example/descargar/"; }
+            set { SetSetting("ActualizacionesUrl", value); }
+        }
+
         // Propiedad para exportar CSV al generar Curva de Nivel (Booleano)
         public static bool ExportarCsvAutomatico
         {
@@ -455,6 +462,7 @@ namespace ALNOTRO
                     { KEY_AbrirAutoStart, AbrirAutoStart.ToString().ToLowerInvariant() },
                     { KEY_BuscarActualizacionesAuto, BuscarActualizacionesAuto.ToString().ToLowerInvariant() },
                     { "OcrUrl", OcrUrl },
+                    { "ActualizacionesUrl", ActualizacionesUrl },
 
                     { "# --- Cajetín Manual ---", null },
                     { "Cajetin_ResponsableNombre", Cajetin_ResponsableNombre },

@@ -36,12 +36,23 @@ namespace ALNOTRO.Tests
             t.Start();
         }
 
-        /// <summary>Loads the plug-in once; the licence window and its message are closed.</summary>
+        /// <summary>Texts of the licence window's labels after VALIDAR was pressed with no key.</summary>
+        public static string[] StartLicenceLabels = new string[0];
+
+        /// <summary>Loads the plug-in once; on the licence window VALIDAR is pressed with no key, then
+        /// the window and its message are closed.</summary>
         public static void Start()
         {
             if (started) return;
             started = true;
-            OnUi(() => Host.Start(typeof(App).Assembly.Location));
+            OnUi(() => Host.Start(typeof(App).Assembly.Location), f =>
+            {
+                if (!(f is LicenciaForm)) return false;
+                All(f).OfType<Button>().Single(b => b.Text == "VALIDAR LICENCIA / INGRESAR").PerformClick();
+                StartLicenceLabels = All(f).OfType<Label>().Select(l => l.Text).ToArray();
+                f.BeginInvoke(new Action(f.Close));
+                return true;
+            });
             StartWindows = Seen.ToArray();
         }
 
