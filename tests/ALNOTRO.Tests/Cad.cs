@@ -110,6 +110,10 @@ namespace ALNOTRO.Tests
         public static IEnumerable<Control> All(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
+        /// <summary>The text of a message box (Mono's MessageBoxForm keeps it in a private field).</summary>
+        public static string Texto(Form messageBox) =>
+            (string)messageBox.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(messageBox);
+
         /// <summary>Clicks, later, the button whose text is given.</summary>
         public static void Click(Form form, string text)
         {

@@ -49,7 +49,7 @@ namespace ALNOTRO.Tests
         static Func<Form, bool> Mensaje(string titulo, List<string> textos, string boton = "OK") => f =>
         {
             if (f.GetType().Name != "MessageBoxForm" || titulo != null && f.Text != titulo) return false;
-            textos.Add((string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f));
+            textos.Add(Cad.Texto(f));
             Cad.Click(f, boton);
             return true;
         };
