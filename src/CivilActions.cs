@@ -546,9 +546,11 @@ namespace ALNOTRO
                         double my = (s.P1.Y + s.P2.Y) * 0.5;
                         bool midInside = InsidePolygon2D(new AcadPoint3d(mx, my, 0), frontera2D);
                         if (!midInside) return false;
-                        // Segments with both ends on the boundary run along its edge. Those are
-                        // dropped so the boundary itself is not drawn as a contour.
-                        if (IsOnBoundary(s.P1, frontera2D, tolBorde) && IsOnBoundary(s.P2, frontera2D, tolBorde))
+                        // Segments with both ends and the midpoint on the boundary run along its
+                        // edge. Those are dropped so the boundary itself is not drawn as a contour;
+                        // a segment across a corner triangle has its midpoint inside and stays.
+                        if (IsOnBoundary(s.P1, frontera2D, tolBorde) && IsOnBoundary(s.P2, frontera2D, tolBorde)
+                            && IsOnBoundary(new AcadPoint3d(mx, my, 0), frontera2D, tolBorde))
                             return false;
                         return true;
                     }).ToList();

@@ -149,6 +149,23 @@ namespace ALNOTRO.Tests
         }
 
         [Fact]
+        public void GenerarCurvasKeepsContoursThatCrossOnlyACornerTriangle()
+        {
+            // z = 100 + 0.05·x + 0.02·y on a 3 × 3 grid plus 25,75: levels 101 and 106 each cross
+            // only a corner triangle.
+            NuevoDibujo();
+            var g = new double[] { 0, 50, 100 };
+            CrearTin(string.Concat(from p in (from x in g from y in g select new[] { x, y }).Concat(new[] { new double[] { 25, 75 } })
+                                   select FormattableString.Invariant($"POINT\n{p[0]},{p[1]},{100 + 0.05 * p[0] + 0.02 * p[1]}\n")));
+            Assert.Contains("6 curvas generadas", Cad.Run("ALNOTRO_GenerarCurvas\n1"));
+            var curvas = Capa("C3D_Contours").Cast<Polyline>().OrderBy(p => p.Elevation).ToList();
+            Assert.Equal(new double[] { 101, 102, 103, 104, 105, 106 }, curvas.Select(p => Math.Round(p.Elevation, 9)));
+            foreach (var c in curvas)
+                for (int i = 0; i < c.NumberOfVertices; i++)
+                    Assert.Equal(c.Elevation - 100, 0.05 * c.GetPoint2dAt(i).X + 0.02 * c.GetPoint2dAt(i).Y, 6);
+        }
+
+        [Fact]
         public void EtiquetarCurvasExistentesLabelsAndColoursOnlyTheIndexContours()
         {
             NuevoDibujo();
