@@ -44,7 +44,7 @@ namespace ALNOTRO
             var btnCalcular = new MaterialButton { Name = "btnCalcular", Text = "Calcular", Location = new Point(200, 120), Width = 90, Height = 32, Type = MaterialButton.MaterialButtonType.Contained };
             btnCalcular.Click += (s, e) => Calcular();
 
-            lblResultado = new Label { Name = "lblResultado", Location = new Point(20, 170), Width = 280, Height = 24, Font = new Font("Segoe UI", 11, FontStyle.Bold) };
+            lblResultado = new Label { Name = "lblResultado", Location = new Point(20, 170), AutoSize = true, Font = new Font("Segoe UI", 11, FontStyle.Bold) };
             var btnCerrar = new MaterialButton { Text = "Cerrar", Location = new Point(210, 210), Width = 90, Height = 36, Type = MaterialButton.MaterialButtonType.Contained };
             btnCerrar.Click += (s, e) => this.Close();
 

@@ -463,6 +463,7 @@ namespace ALNOTRO
                     { KEY_BuscarActualizacionesAuto, BuscarActualizacionesAuto.ToString().ToLowerInvariant() },
                     { "OcrUrl", OcrUrl },
                     { "ActualizacionesUrl", ActualizacionesUrl },
+                    { "IndiceInflacionario", IndiceInflacionario.ToString(CultureInfo.InvariantCulture) },
 
                     { "# --- Cajetín Manual ---", null },
                     { "Cajetin_ResponsableNombre", Cajetin_ResponsableNombre },

@@ -12,20 +12,25 @@ namespace ALNOTRO.Tests
     public class MenuTests
     {
         [Fact]
-        public void FeeCalculatorUpdatesTheBaseFeeByTheSavedIndexAndRejectsText()
+        public void FeeCalculatorShowsTheWholeUpdatedFeeKeepsTheSavedIndexInTheFileAndRejectsText()
         {
             string resultado = null;
+            bool visible = false;
+            string[] guardado = null;
             CalculoHonorariosMenu menu = null;
             Cad.Start();
             Cad.OnUi(() => { using (menu = new CalculoHonorariosMenu()) return menu.ShowDialog(); },
                 f =>
                 {
                     if (!(f is CalculoHonorariosMenu)) return false;
-                    Cad.Find<TextBox>(f, "txtIndice").Text = "10";
-                    Cad.Find<TextBox>(f, "txtBase").Text = "1000";
+                    Cad.Find<TextBox>(f, "txtIndice").Text = "5.5";
+                    Cad.Find<TextBox>(f, "txtBase").Text = "250000";
                     Cad.Find<Button>(f, "btnCalcular").PerformClick();
-                    resultado = Cad.Find<Label>(f, "lblResultado").Text;
+                    var etiqueta = Cad.Find<Label>(f, "lblResultado");
+                    resultado = etiqueta.Text;
+                    visible = etiqueta.Width >= etiqueta.PreferredWidth && etiqueta.Right <= f.ClientSize.Width;
                     Cad.Find<Button>(f, "btnGuardar").PerformClick();
+                    guardado = File.ReadAllLines(Ini);
                     Cad.Find<TextBox>(f, "txtBase").Text = "mil";
                     Cad.Click(f, "Calcular");
                     return true;
@@ -37,9 +42,15 @@ namespace ALNOTRO.Tests
                     menu.BeginInvoke(new System.Action(menu.Close));
                     return true;
                 });
-            Assert.Equal("Honorario actualizado: ₡1,100.00", resultado);
-            Assert.Equal(10, SettingsManager.IndiceInflacionario);
+            Assert.Equal("Honorario actualizado: ₡263,750.00", resultado);
+            Assert.True(visible);
+            Assert.Contains("IndiceInflacionario=5.5", guardado);
             Assert.Contains("Dato inválido", Cad.Seen);
+            // Saving from elsewhere keeps it, and the file read again gives it back.
+            SettingsManager.SaveSettings();
+            Assert.Contains("IndiceInflacionario=5.5", File.ReadAllLines(Ini));
+            SettingsManager.LoadSettings();
+            Assert.Equal(5.5, SettingsManager.IndiceInflacionario);
         }
 
         static readonly string Ini = Path.Combine(Cad.Home, ".config", "ALNOTRO", "ALNOTRO_Config.ini");
