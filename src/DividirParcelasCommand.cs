@@ -220,29 +220,31 @@ namespace ALNOTRO
         // Calcula el área de la franja y su centroide (de un polígono cerrado)
         public static StripInfo ComputeStripInfo(Polyline pline, double x0, double x1)
         {
-            // The strip polygon is made of the vertices inside [x0, x1] plus the crossings on both
-            // cut lines. Its points are then ordered by angle around their mean point, because
-            // they are not collected in boundary order.
+            // The strip polygon is the polyline's ring clipped to x0 <= x <= x1 (Sutherland-Hodgman
+            // against each cut line), so its points stay in boundary order even where the strip
+            // is not convex.
             var verts = new List<Point2d>();
             for (int i = 0; i < pline.NumberOfVertices; i++)
+                verts.Add(pline.GetPoint2dAt(i));
+            foreach (double lado in new[] { 1.0, -1.0 })
             {
-                Point2d pt = pline.GetPoint2dAt(i);
-                if (pt.X >= x0 && pt.X <= x1)
-                    verts.Add(pt);
-            }
-            foreach (double xline in new[] { x0, x1 })
-            {
-                foreach (var p in IntersectPolylineAtX(pline, xline))
+                double xline = lado > 0 ? x0 : x1;
+                var recortado = new List<Point2d>();
+                for (int i = 0; i < verts.Count; i++)
                 {
-                    verts.Add(new Point2d(p.X, p.Y));
+                    Point2d a = verts[i], b = verts[(i + 1) % verts.Count];
+                    bool aDentro = lado * (a.X - xline) >= 0, bDentro = lado * (b.X - xline) >= 0;
+                    if (aDentro) recortado.Add(a);
+                    if (aDentro != bDentro)
+                        recortado.Add(new Point2d(xline, a.Y + (xline - a.X) / (b.X - a.X) * (b.Y - a.Y)));
                 }
+                verts = recortado;
             }
 
             StripInfo info = new StripInfo { Area = 0, Centroid = Point2d.Origin };
             // Fewer than three points enclose no area, so the strip reports area 0 at the origin.
             if (verts.Count < 3) return info;
-            double cx0 = verts.Average(p => p.X), cy0 = verts.Average(p => p.Y);
-            var sorted = verts.OrderBy(p => Math.Atan2(p.Y - cy0, p.X - cx0)).ToList();
+            var sorted = verts;
             double A = 0, Cx = 0, Cy = 0;
             for (int i = 0; i < sorted.Count; i++)
             {

@@ -128,6 +128,17 @@ namespace ALNOTRO.Tests
             Assert.Single(Entidades());
         }
 
+        [Fact]
+        public void ParcelDivisionOfAnLShapedLotLabelsEachPartWithItsRealArea()
+        {
+            Nuevo();
+            var h = Pline("0,0 40,0 40,20 20,20 20,35 0,35 C");
+            var areas = Rotulos(Cad.Run($"DividirParcelas\n{h}\nLIST", Dividir(2, "rbAreasIguales")), "m²");
+            Assert.Equal(2, areas.Length);
+            Assert.Equal(1100, areas.Sum(), 1);
+            Assert.All(areas, a => Assert.InRange(a, 547.25, 552.75));
+        }
+
         /// <summary>Opens the arrows menu, clicks the button and types the command's answers.</summary>
         static string DesdeMenu(string boton, string respuestas, params Func<Form, bool>[] mas)
         {
