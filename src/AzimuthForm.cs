@@ -836,7 +836,9 @@ namespace ALNOTRO
 
         /// <summary>
         /// Sums one angle per vertex, measured clockwise from the back-azimuth of the incoming leg
-        /// to the azimuth of the outgoing leg. Returns 0 for fewer than 3 legs.
+        /// to the azimuth of the outgoing leg: the interior angle of a counter-clockwise traverse.
+        /// On a clockwise traverse these are the exterior angles, whose sum exceeds n × 180°, so
+        /// the interior sum is then n × 360° minus it. Returns 0 for fewer than 3 legs.
         /// </summary>
         private double CalcularSumaAngulosInteriores(List<TramoAzimut> tramosPoligonal)
         {
@@ -858,7 +860,7 @@ namespace ALNOTRO
                 totalSumaInteriores += anguloInterno;
             }
             
-            return totalSumaInteriores;
+            return totalSumaInteriores > nTramos * 180.0 ? nTramos * 360.0 - totalSumaInteriores : totalSumaInteriores;
         }
 
         /// <summary>
