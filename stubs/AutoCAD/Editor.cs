@@ -219,6 +219,17 @@ namespace Autodesk.AutoCAD.EditorInput
         public Point3d Target { get; set; }
     }
 
+    /// <summary>While one is open the prompts read input although a modal dialog is up. The dialog
+    /// stays on screen: hiding a modal WinForms window would end it.</summary>
+    public class EditorUserInteraction : IDisposable
+    {
+        internal static int Open;
+        bool ended;
+        internal EditorUserInteraction() { Open++; }
+        public void End() { if (!ended) { ended = true; Open--; } }
+        public void Dispose() => End();
+    }
+
     public class Editor
     {
         readonly ApplicationServices.Document doc;
@@ -227,6 +238,8 @@ namespace Autodesk.AutoCAD.EditorInput
         Database Db => doc.Database;
 
         public void WriteMessage(string message) => Host.Write(message);
+        /// <summary>Lets the drawing take input while a modal dialog is up.</summary>
+        public EditorUserInteraction StartUserInteraction(System.Windows.Forms.Control modalForm) => new EditorUserInteraction();
         public void WriteMessage(string format, params object[] args) => Host.Write(string.Format(format, args));
 
         public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
