@@ -183,15 +183,16 @@ namespace ALNOTRO
                 try
                 {
                     CrearYMostrarPaleta();
-                    // The one-shot flag is set and the handler detached only once the palette is
-                    // actually visible, so a create call that returned early on licence or mode
-                    // leaves the retry in place.
+                    // The one-shot flag is set only once the palette is actually visible; the
+                    // handler is detached after any attempt, because a create call that leaves the
+                    // palette hidden has already shown its own message and would show it again on
+                    // every idle tick.
                     if (_paleta != null && _paleta.Visible)
                     {
                         _paletaAutoMostradaEnSesion = true;
-                        Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= 
-                            AplicacionIdle_ManejarAutoShowPaleta;
                     }
+                    Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= 
+                        AplicacionIdle_ManejarAutoShowPaleta;
                 }
                 catch (System.Exception ex)
                 {
