@@ -151,12 +151,19 @@ namespace ALNOTRO
             }
             catch { return; }
 
-            // Forzamos el cierre total de AutoCAD/Civil 3D
-            try
+            // Forzamos el cierre total de AutoCAD/Civil 3D. Esta tarea corre en un hilo del pool:
+            // el cierre se pide en el siguiente Idle, que AutoCAD levanta en su hilo principal.
+            EventHandler cerrar = null;
+            cerrar = (s, e) =>
             {
-                Autodesk.AutoCAD.ApplicationServices.Core.Application.Quit();
-            }
-            catch { }
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= cerrar;
+                try
+                {
+                    Autodesk.AutoCAD.ApplicationServices.Core.Application.Quit();
+                }
+                catch { }
+            };
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += cerrar;
         }
     }
 }
