@@ -149,7 +149,11 @@ namespace ALNOTRO
                 info.UseShellExecute = true;
                 Process.Start(info);
             }
-            catch { return; }
+            catch
+            {
+                MessageBox.Show("Ocurrió un error al ejecutar el instalador de la actualización.", "Error en actualización", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
 
             // Forzamos el cierre total de AutoCAD/Civil 3D. Esta tarea corre en un hilo del pool:
             // el cierre se pide en el siguiente Idle, que AutoCAD levanta en su hilo principal.

@@ -196,17 +196,15 @@ namespace ALNOTRO.Tests
                 try
                 {
                     SettingsManager.BuscarActualizacionesAuto = true;
+                    // the check runs on another thread while the command line waits; it ends when the
+                    // update quits the host or, when the downloaded file can't be started here, once that is told
                     Cad.OnUi(() =>
                     {
                         AUTOMATICOUPDATE.ChequearYActualizarAlIniciar();
-                        // the check runs on another thread; the UI thread keeps answering it
-                        for (var fin = DateTime.Now.AddSeconds(30); DateTime.Now < fin && !(File.Exists(ruta) && new FileInfo(ruta).Length == contenido.Length);)
-                        {
-                            Application.DoEvents();
-                            System.Threading.Thread.Sleep(20);
-                        }
+                        Autodesk.AutoCAD.Host.Run();
                         return 0;
-                    }, Mensaje("Actualización disponible", textos, "Yes"));
+                    }, Mensaje("Actualización disponible", textos, "Yes"),
+                        f => Mensaje("Error en actualización", new List<string>())(f) && Autodesk.AutoCAD.Host.Input.TryAdd(null));
                     Assert.Equal(contenido, File.ReadAllText(ruta));
                 }
                 finally
