@@ -48,7 +48,15 @@ namespace ALNOTRO
         {
             this.SuspendLayout();
             // Clearing first is required because this method is called repeatedly; without it each
-            // resize would stack another full set of buttons.
+            // resize would stack another full set of buttons. The old controls, and the fonts made
+            // for the old buttons, are disposed so each rebuild frees their handles.
+            for (int i = this.Controls.Count - 1; i >= 0; i--)
+            {
+                Control viejo = this.Controls[i];
+                Font fuente = viejo is MaterialButton ? viejo.Font : null;
+                viejo.Dispose();
+                fuente?.Dispose();
+            }
             this.Controls.Clear();
 
             //  Ancho y alto  //

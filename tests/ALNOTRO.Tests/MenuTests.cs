@@ -229,7 +229,10 @@ namespace ALNOTRO.Tests
                         .Select(c => c is Button b ? $"{b.Text}|{b.Left},{b.Top},{b.Width}x{b.Height}|{b.Font.Size}|{b.Enabled}" : c.Text).ToArray();
                     paleta.AcomodarAncho(130);
                     var a = botones();
+                    var viejos = paleta.Controls.OfType<Control>().ToArray();
                     paleta.AcomodarAncho(260);
+                    // the rebuild frees the controls it replaces
+                    Assert.All(viejos, c => Assert.True(c.IsDisposed, c.Text));
                     return (a, botones());
                 }
             });
