@@ -136,9 +136,10 @@ namespace ALNOTRO
             {
                 RibbonMenu.Instance.CrearRibbon();
             }
-            catch
+            catch (System.Exception ex)
             {
-                // silencioso
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager
+                    .MdiActiveDocument?.Editor?.WriteMessage("\nError al crear el Ribbon: " + ex.Message);
             }
             finally
             {
@@ -277,11 +278,12 @@ namespace ALNOTRO
             int bordeW = 40;
             int anchoTotalPaleta = anchoReal + bordeW;
 
-            // An existing palette is reused: only its width is refreshed to follow the current
-            // narrow setting, keeping the height the user set, and it is shown and brought
-            // forward.
+            // An existing palette is reused: only its width (and minimum width) is refreshed to
+            // follow the current narrow setting, keeping the height the user set, and it is shown
+            // and brought forward.
             if (_paleta != null && !_paleta.IsDisposed)
             {
+                _paleta.MinimumSize = new System.Drawing.Size(anchoTotalPaleta, 450);
                 _paleta.Size = new System.Drawing.Size(anchoTotalPaleta, _paleta.Size.Height);
 
                 if (MiMainPaletteInstance != null)
