@@ -217,16 +217,15 @@ namespace ALNOTRO
                 AdvertirLicencia();
                 return;
             }
-            // Any exception from creating or showing the form is reported as "not implemented",
-            // whatever its real cause.
+            // Any exception from creating or showing the form is reported with its own message.
             try
             {
                 using (var form = new MenuPlanosBS())
                     form.ShowDialog();
             }
-            catch
+            catch (Exception ex)
             {
-                MessageBox.Show("Función de Planos no implementada.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("No se pudo abrir el menú de Planos:\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
         private void BtnFlechasFormas_Click(object sender, EventArgs e)
