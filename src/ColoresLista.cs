@@ -45,8 +45,8 @@ namespace ALNOTRO
 
                 // Dibujar rectángulo con color
                 Rectangle rect = new Rectangle(e.Bounds.Left + 2, e.Bounds.Top + 2, 30, e.Bounds.Height - 4);
-                // This brush is created on every repaint and never disposed.
-                e.Graphics.FillRectangle(new SolidBrush(colorAci), rect);
+                using (var brush = new SolidBrush(colorAci))
+                    e.Graphics.FillRectangle(brush, rect);
                 e.Graphics.DrawRectangle(Pens.Black, rect);
 
                 // Dibujar número ACI

@@ -113,6 +113,7 @@ namespace ALNOTRO
             // text.
             var tip = new ToolTip();
             tip.SetToolTip(btn, tooltip);
+            this.Disposed += (s, e) => tip.Dispose();
             return btn;
         }
 
