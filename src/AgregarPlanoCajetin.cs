@@ -35,8 +35,10 @@ namespace ALNOTRO
             double escalaDenominadorUsada;
             short colorMarcoActual, colorCajetinActual;
             double grosorMarcoActualCm, grosorCajetinActualCm;
+            // The flag is kept here because the reset below clears it before the texts are placed.
+            bool definidoPorPaleta = SettingsManager.DefinidoPorPaleta;
 
-            if (SettingsManager.DefinidoPorPaleta)
+            if (definidoPorPaleta)
             {
                 anchoPlano = SettingsManager.AnchoPlanoEscalado;
                 altoPlano = SettingsManager.AltoPlanoEscalado;
@@ -58,8 +60,8 @@ namespace ALNOTRO
                 anchoPapelCm = anchoPlano / escalaDenominadorUsada * 100.0;
                 altoPapelCm = altoPlano / escalaDenominadorUsada * 100.0;
                 // Settings are cleared right after being read, so the next run without the palette
-                // falls to the prompt branch. Text insertion further down checks DefinidoPorPaleta
-                // again after this reset, so it relies on what the reset leaves in that flag.
+                // falls to the prompt branch. Text insertion further down uses the flag as read
+                // above, before this reset.
                 SettingsManager.ResetPlanoSettings();
             }
             else
@@ -163,7 +165,7 @@ namespace ALNOTRO
                     tr.AddNewlyCreatedDBObject(br, true);
 
                     // ====== TEXTOS ======
-                    if (SettingsManager.DefinidoPorPaleta)
+                    if (definidoPorPaleta)
                     {
                         // MachoteActual can be null even when the palette flag is set. In that
                         // case only the frame is inserted.
@@ -220,7 +222,7 @@ namespace ALNOTRO
                     // Any exception aborts the whole set.
                     tr.Commit();
                     ed.WriteMessage($"\nBloque '{nombreBloqueAUsar}' insertado. Escala: 1:{escalaDenominadorUsada}. Cajetín (base): {ANCHO_BASE_CAJETIN_CM:F3}cm x {ALTO_BASE_CAJETIN_CM:F4}cm.");
-                    if (SettingsManager.DefinidoPorPaleta && SettingsManager.MachoteActual != null) ed.WriteMessage($"\nTextos del machote insertados.");
+                    if (definidoPorPaleta && SettingsManager.MachoteActual != null) ed.WriteMessage($"\nTextos del machote insertados.");
                 }
                 catch (System.Exception ex)
                 {

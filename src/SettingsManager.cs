@@ -493,6 +493,10 @@ namespace ALNOTRO
                     { "# --- Importar CSV ---", null },
                     { KEY_ImportarCsv_TextHeight, ImportarCsvTextHeight.ToString(CultureInfo.InvariantCulture) }
                 };
+                // Keys stored with SetSetting that the list above does not name keep the value
+                // they hold, so this rewrite of the file does not drop them.
+                foreach (var kvp in configValues)
+                    if (!content.Keys.Contains(kvp.Key, StringComparer.OrdinalIgnoreCase)) content[kvp.Key] = kvp.Value;
 
                 var linesToWrite = new List<string>
                 {

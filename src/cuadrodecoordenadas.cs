@@ -24,7 +24,7 @@ namespace ALNOTRO
             Editor ed = doc.Editor;
 
             // Paso 1: Diálogo para parámetros
-            CuadrosCoordenadasForm form = new CuadrosCoordenadasForm();
+            using CuadrosCoordenadasForm form = new CuadrosCoordenadasForm();
             // Cancelling or closing the dialog aborts before any entity is built.
             if (form.ShowDialog() != DialogResult.OK)
                 return;
@@ -135,7 +135,7 @@ namespace ALNOTRO
                 t.Height = alturaTexto;
                 t.Justify = AttachmentPoint.MiddleLeft;
                 t.AlignmentPoint = new Point3d(
-                    origenRelativo.X + numEste * intervalo + printSep - desplazamientoCoordText,
+                    origenRelativo.X + numEste * intervalo + printSep + desplazamientoCoordText,
                     py,
                     origenRelativo.Z);
                 t.Position = t.AlignmentPoint;

@@ -83,6 +83,9 @@ namespace ALNOTRO.Tests
         {
             Cad.Start();
             Cad.OnUi(() => Host.NewDrawing());
+            // title-block data set with the plan settings, and a title-block key the plan-settings save must keep
+            SettingsManager.MachoteActual = new SettingsManager.MachoteData { SituadoEn = "LA UNION" };
+            SettingsManager.Cajetin_Situado = "LA UNION";
             var salida = DesdeLaPaleta(() => new PlanosForm(), "100,200\nAGREGARPLANOCAJETIN\n1000\n500,200",
                 f =>
                 {
@@ -125,6 +128,12 @@ namespace ALNOTRO.Tests
             Assert.Equal(2.82, caja.MinPoint.Y, 6);
             Assert.Equal(2.82 + 214.77, caja.MaxPoint.X, 6);
             Assert.Equal(2.82 + 45.28, caja.MaxPoint.Y, 6);
+
+            // the palette's run writes the title-block texts, the typed one does not
+            Assert.Single(Entidades().OfType<DBText>(), t => t.TextString == "SITUADO EN: LA UNION");
+            SettingsManager.MachoteActual = null;
+            SettingsManager.LoadSettings();
+            Assert.Equal("LA UNION", SettingsManager.Cajetin_Situado);
         }
 
         [Fact]
@@ -277,7 +286,7 @@ namespace ALNOTRO.Tests
                 }
             var textos = Entidades().OfType<DBText>().Select(t => (t.TextString, t.AlignmentPoint)).ToList();
             var esperados = Enumerable.Range(0, 4).Select(c => ((480000.0 + 1000 * c).ToString("F2"), new Point3d(990 + 20 * c, 2020.5, 0)))
-                .Concat(Enumerable.Range(0, 3).Select(f => ((1100000.0 - 1000 * f).ToString("F2"), new Point3d(1060, 2010 - 20 * f, 0))));
+                .Concat(Enumerable.Range(0, 3).Select(f => ((1100000.0 - 1000 * f).ToString("F2"), new Point3d(1080, 2010 - 20 * f, 0))));
             Assert.Equal(esperados, textos);
         }
 
