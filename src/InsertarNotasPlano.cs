@@ -87,7 +87,9 @@ namespace ALNOTRO
                     if (entId.ObjectClass == RXObject.GetClass(typeof(BlockReference)))
                     {
                         BlockReference blockRef = tr.GetObject(per.ObjectId, OpenMode.ForRead) as BlockReference;
-                        BlockTableRecord br = (BlockTableRecord)tr.GetObject(blockRef.BlockTableRecord, OpenMode.ForRead);
+                        // A dynamic block's anonymous definition has a generated name, so the name
+                        // is read from the dynamic definition.
+                        BlockTableRecord br = (BlockTableRecord)tr.GetObject(blockRef.IsDynamicBlock ? blockRef.DynamicBlockTableRecord : blockRef.BlockTableRecord, OpenMode.ForRead);
                         // The scale defaults to 1000 when the block name has no "ESC_" part. For
                         // example, "CAJ_ESC_500_A" gives 500, and "ESC_2_5" gives "2", because the
                         // parsing stops at the next underscore.

@@ -334,6 +334,13 @@ namespace ALNOTRO
 
         private void ActualizarPanelPredefinidas()
         {
+            // The rows removed here are disposed with their fonts, which each row set itself.
+            foreach (Control ctrl in panelPredefinidas.Controls.Cast<Control>().ToList())
+            {
+                Font fuenteFila = ctrl.Font;
+                ctrl.Dispose();
+                fuenteFila.Dispose();
+            }
             panelPredefinidas.Controls.Clear();
             // The panel is emptied even when it collapses, so the preset rows are rebuilt at the
             // current width every time it opens.
@@ -535,8 +542,11 @@ namespace ALNOTRO
             // shows notes at visualFontSize, so a large drawing size never enlarges the list.
             Font fuente = new Font(fuenteConfig, tamanoConfig, estiloConfig);
             // The last argument repeats the size as a float alongside the Font. The Yes answer
-            // means placement above the title block; No means a picked point.
-            InsertarNotasPlano.Insertar(seleccionadas, fuente, colorAciConfig, insercion == DialogResult.Yes, tamanoConfig);
+            // means placement above the title block; No means a picked point. The prompts run while
+            // this dialog is still up, so the drawing is opened to user interaction around them.
+            var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+            using (doc?.Editor.StartUserInteraction(this))
+                InsertarNotasPlano.Insertar(seleccionadas, fuente, colorAciConfig, insercion == DialogResult.Yes, tamanoConfig);
             GuardarNotasDeUsuarioEnSettings();
             // The dialog closes after a successful insertion with result OK. Ticks are saved
             // first, so they are still there when the dialog is reopened.
@@ -635,6 +645,8 @@ namespace ALNOTRO
                     Width = 70,
                     Minimum = 0.1M,
                     Maximum = 1000,
+                    DecimalPlaces = 2,
+                    Increment = 0.1M,
                     Value = (decimal)tamanoConfig
                 };
 
@@ -658,11 +670,15 @@ namespace ALNOTRO
                 {
                     try
                     {
-                        fuenteConfig = cbFuente.Text;
+                        // Parsing throws if no style is selected, and so does the font if its
+                        // family lacks the style. The warning is shown, the dialog stays open and
+                        // the settings are kept. With no family selected the saved font is kept.
+                        string fuente = cbFuente.SelectedItem as string ?? fuenteConfig;
+                        FontStyle estilo = (FontStyle)Enum.Parse(typeof(FontStyle), cbEstilo.Text);
+                        new Font(fuente, visualFontSize, estilo).Dispose();
+                        fuenteConfig = fuente;
                         tamanoConfig = (float)nudTamano.Value;
-                        // Parsing throws if no style is selected. The warning is shown and the
-                        // dialog stays open.
-                        estiloConfig = (FontStyle)Enum.Parse(typeof(FontStyle), cbEstilo.Text);
+                        estiloConfig = estilo;
                     }
                     catch
                     {
