@@ -196,8 +196,9 @@ namespace ALNOTRO
 
         private short DrawingToAciColor(System.Drawing.Color drawingColor)
         {
-            // FromColor may produce a true colour whose ColorIndex is not a usable palette index.
-            try { return Autodesk.AutoCAD.Colors.Color.FromColor(drawingColor).ColorIndex; }
+            // The ColorIndex of a true colour is not a palette index, so the nearest palette
+            // index is looked up.
+            try { return Autodesk.AutoCAD.Colors.EntityColor.LookUpAci(drawingColor.R, drawingColor.G, drawingColor.B); }
             catch
             {
                 // Fallback when the AutoCAD colour API throws: only exact red maps to 1 and exact

@@ -89,6 +89,12 @@ namespace Autodesk.AutoCAD.Colors
         }
     }
 
+    public struct EntityColor
+    {
+        /// <summary>The ACI index nearest to the given colour.</summary>
+        public static short LookUpAci(byte red, byte green, byte blue) => Color.NearestIndex(System.Drawing.Color.FromArgb(red, green, blue));
+    }
+
     public struct Transparency
     {
         public Transparency(byte alpha) { Alpha = alpha; }
