@@ -15,7 +15,7 @@ namespace ALNOTRO
         [CommandMethod("InsertarDatosCajetin")]
         public void Ejecutar()
         {
-            var contenido = new FormularioCajetinManual();
+            using var contenido = new FormularioCajetinManual();
             // Anything but OK, including closing the form, cancels with no drawing change.
             if (contenido.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             {

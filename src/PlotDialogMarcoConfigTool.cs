@@ -322,7 +322,7 @@ namespace ALNOTRO
 
                         // Changes are made on a copy and written back to the layout only after all
                         // settings succeed, so an exception leaves the layout untouched.
-                        PlotSettings workingPlotSettings = new PlotSettings(isModelSpaceLayout);
+                        using PlotSettings workingPlotSettings = new PlotSettings(isModelSpaceLayout);
                         workingPlotSettings.CopyFrom(layout);
 
                         PlotSettingsValidator psv = PlotSettingsValidator.Current;
@@ -401,10 +401,12 @@ namespace ALNOTRO
                         // equals 1 unit. A non-positive scale falls back to 1:1.
                         double mmModel = escala / 1000.0;
                         if (escala <= 0) mmModel = 1.0;
+                        // Paper units are set first: the ratio is read in the paper units in force,
+                        // and a later change of units converts it.
+                        psv.SetPlotPaperUnits(workingPlotSettings, PlotPaperUnit.Millimeters); 
                         psv.SetUseStandardScale(workingPlotSettings, false);
                         psv.SetCustomPrintScale(workingPlotSettings, new Autodesk.AutoCAD.DatabaseServices.CustomScale(mmPaper, mmModel));
                         ed.WriteMessage($"\nDEBUG: Escala personalizada configurada: {mmPaper} mm en papel = {mmModel} unidades en modelo (Plot scale Auto)");
-                        psv.SetPlotPaperUnits(workingPlotSettings, PlotPaperUnit.Millimeters); 
 
                         // --- INICIO: Lógica de Orientación Ajustada ---
                         var currentPaperDimsTuple = workingPlotSettings.PlotPaperSize; // X=Width, Y=Height
