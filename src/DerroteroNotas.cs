@@ -142,7 +142,7 @@ namespace ALNOTRO
             {
                 if (bt.Has(nombre)) return bt[nombre];
 
-                bt.UpgradeOpen();                                          // escritura esperada
+                if (!bt.IsWriteEnabled) bt.UpgradeOpen();                  // ya abierta si se creó el otro bloque
 
                 var btrChk = new BlockTableRecord { Name = nombre };
                 var id = bt.Add(btrChk);
@@ -319,8 +319,9 @@ namespace ALNOTRO
                 pko.Keywords.Add("Si", "S", "Si", true, true);
                 pko.Keywords.Add("No", "N", "No", true, true);
 
-                rellenar = ed.GetKeywords(pko).StringResult == "Si";
-                preferenciaAutoRelleno = rellenar;
+                var resp = ed.GetKeywords(pko);
+                rellenar = resp.StringResult == "Si";
+                if (resp.Status == PromptStatus.OK) preferenciaAutoRelleno = rellenar;   // Esc no se recuerda
             }
             if (!rellenar) return;
 

@@ -54,7 +54,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => ObjectId.Handle;
         public bool IsErased { get; internal set; }
         public bool IsWriteEnabled { get; internal set; } = true;
-        public void UpgradeOpen() { IsWriteEnabled = true; }
+        public void UpgradeOpen() { if (IsWriteEnabled) throw new InvalidOperationException("eWasOpenForWrite"); IsWriteEnabled = true; }
         public void DowngradeOpen() { IsWriteEnabled = false; }
         public void Erase() => Erase(true);
         public void Erase(bool erasing)
