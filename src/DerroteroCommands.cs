@@ -273,11 +273,12 @@ namespace ALNOTRO
         public void GenerarDerroteroAzimut()
         {
             // The command only switches on azimut mode for this one run. Each assignment is also
-            // written to the ini file. If GenerarDerrotero throws, the reset is skipped and the
-            // file keeps true.
+            // written to the ini file; the finally puts the previous value back even if
+            // GenerarDerrotero throws.
+            bool enAzimut = DerroteroSettings.DerroteroEnAzimuth;
             DerroteroSettings.DerroteroEnAzimuth = true;
-            GenerarDerrotero();
-            DerroteroSettings.DerroteroEnAzimuth = false;
+            try { GenerarDerrotero(); }
+            finally { DerroteroSettings.DerroteroEnAzimuth = enAzimut; }
         }
     }
 }

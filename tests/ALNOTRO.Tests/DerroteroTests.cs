@@ -105,7 +105,7 @@ namespace ALNOTRO.Tests
         }
 
         [Fact]
-        public void GenerarDerroteroAzimutListsTheAzimuthsOfTheSidesAndThenSwitchesAzimuthOff()
+        public void GenerarDerroteroAzimutListsTheAzimuthsOfTheSidesAndThenPutsTheAzimuthSettingBack()
         {
             var h = NuevoPoligono();
             Cad.Run($"GenerarDerroteroAzimut\n{h}\n500100,1100100");
@@ -115,6 +115,14 @@ namespace ALNOTRO.Tests
                 "3|500040.00|1100030.00|306°52'12\"", "4|500020.00|1100045.00|233°07'48\"", "5|500000.00|1100030.00|180°00'00\""
             }, Filas().Skip(1).Take(6));
             Assert.False(DerroteroSettings.DerroteroEnAzimuth);
+
+            DerroteroSettings.DerroteroEnAzimuth = true;   // "Generar tabla con Azimut" ticked in SettingsForm
+            try
+            {
+                Cad.Run($"GenerarDerroteroAzimut\n{h}\n500300,1100100");
+                Assert.True(DerroteroSettings.DerroteroEnAzimuth);
+            }
+            finally { DerroteroSettings.DerroteroEnAzimuth = false; }
         }
 
         [Fact]
