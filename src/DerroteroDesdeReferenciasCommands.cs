@@ -60,12 +60,11 @@ namespace ALNOTRO
                 string nombreRef = res.StringResult;
                 // Actualizar base y contador
                 var m = System.Text.RegularExpressions.Regex.Match(nombreRef, @"^(.*?)(\d+)$");
-                if (m.Success)
+                // A digit run too long for an int is taken as part of the name, not as the counter.
+                if (m.Success && int.TryParse(m.Groups[2].Value, NumberStyles.None, CultureInfo.InvariantCulture, out contador))
                 {
                     nombreBase = m.Groups[1].Value;
-                    // A long digit run can overflow int, and int.Parse then throws; the pattern
-                    // itself accepts any length.
-                    contador = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) + 1;
+                    contador++;
                 }
                 else
                 {
@@ -136,7 +135,11 @@ namespace ALNOTRO
                 var statusRef = ed.Drag(jigRef);
                 // Cancelling the drag discards only this marker; the earlier ones stay in the
                 // drawing and in the list.
-                if (statusRef.Status != PromptStatus.OK) break;
+                if (statusRef.Status != PromptStatus.OK)
+                {
+                    foreach (var ent in entitiesRef) ent.Dispose();
+                    break;
+                }
 
                 // All preview entities are built around the origin, so the dragged insertion point
                 // is also the displacement to apply to each clone.
@@ -183,6 +186,8 @@ namespace ALNOTRO
                     }
                     tr.Commit();
                 }
+                // The preview entities were only drawn by the jig; their clones are in the drawing.
+                foreach (var ent in entitiesRef) ent.Dispose();
                 // The stored position is the marker centre in the current space, and it is what
                 // the table prints as East and North.
                 referencias.Add((nombreRef, jigRef.InsertedPoint));
@@ -354,7 +359,10 @@ namespace ALNOTRO
             var statusTabla = ed.Drag(jigTabla);
             // Cancelling here leaves the markers already committed and adds no table.
             if (statusTabla.Status != PromptStatus.OK)
+            {
+                foreach (var ent in entitiesTabla) ent.Dispose();
                 return;
+            }
             Vector3d displTabla = jigTabla.InsertedPoint - Point3d.Origin;
 
             using (var tr = db.TransactionManager.StartTransaction())
@@ -368,6 +376,7 @@ namespace ALNOTRO
                     newEnt.TransformBy(Matrix3d.Displacement(displTabla));
                     btr.AppendEntity(newEnt);
                     tr.AddNewlyCreatedDBObject(newEnt, true);
+                    ent.Dispose();
                 }
                 tr.Commit();
             }
