@@ -375,7 +375,7 @@ namespace ALNOTRO
                     // Because the prefix includes "=", a key such as "Color" cannot match
                     // "ColorX=".
                     if (linea.Trim().StartsWith(clave + "=", StringComparison.OrdinalIgnoreCase))
-                        return linea.Substring(clave.Length + 1).Trim();
+                        return linea.Trim().Substring(clave.Length + 1).Trim();
                 }
             }
             catch { }

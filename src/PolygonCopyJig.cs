@@ -35,11 +35,11 @@ namespace ALNOTRO
                 else if (ent is Polyline poly)
                 {
                     int n = poly.NumberOfVertices;
-                    for (int i = 0; i < n; i++)
+                    for (int i = 0; i < (poly.Closed ? n : n - 1); i++)
                     {
                         Point3d p1 = poly.GetPoint3dAt(i);
-                        // The modulo joins the last vertex back to the first, so every polyline is
-                        // drawn closed even when the source is open.
+                        // The modulo joins the last vertex back to the first; that closing segment
+                        // is drawn only when the source is closed.
                         Point3d p2 = poly.GetPoint3dAt((i + 1) % n);
                         Line line = new Line(p1, p2);
                         // A colour that is not an ACI index is replaced by index 1, so true
