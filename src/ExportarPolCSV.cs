@@ -301,6 +301,8 @@ namespace ALNOTRO
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 var ed = doc.Editor;
+                // The prompts run while this modal dialog is up, so the drawing must take input.
+                using var interaccion = ed.StartUserInteraction(this);
                 PromptSelectionOptions pso = new PromptSelectionOptions()
                 {
                     MessageForAdding = "\nSeleccione una o más polilíneas/polígonos:",
@@ -335,8 +337,8 @@ namespace ALNOTRO
                         if (ent == null) continue;
                         Polyline pl = ent as Polyline;
                         // Old-style 2D polylines are copied into an in-memory Polyline that is
-                        // never added to the drawing. Only their X/Y and bulge are copied, so
-                        // every point from this path has Z = 0.
+                        // never added to the drawing. Their X/Y, bulge and elevation are copied, so
+                        // every point from this path has Z = the polyline's elevation.
                         if (pl == null && ent is Polyline2d pl2d)
                         {
                             pl = ConvertirPolyline2dA_LWPolyline(pl2d, tr);
@@ -364,10 +366,9 @@ namespace ALNOTRO
                         );
 
                         // The loop starts at 1 because vertex 0 was already written as INICIO. The
-                        // last vertex of an open polyline is still written here as a VERTICE row
-                        // and then again as FINAL below. For an open polyline with 3 vertices and
-                        // midpoints on, the rows are INICIO, MEDIO1, VERTICE1, MEDIO2, VERTICE2,
-                        // FINAL.
+                        // last vertex of an open polyline is written only as FINAL below. For an
+                        // open polyline with 3 vertices and midpoints on, the rows are INICIO,
+                        // MEDIO1, VERTICE1, MEDIO2, FINAL.
                         for (int i = 1; i < nVert; i++)
                         {
                             Point3d pt = pl.GetPoint3dAt(i);
@@ -391,6 +392,8 @@ namespace ALNOTRO
                                     ""
                                 );
                             }
+                            if (!cerrada && i == nVert - 1)
+                                break;
                             dt.Rows.Add(
                                 $"Pol{polCount}-VERTICE{verticeIdx}",
                                 pt.Y.ToString("F4", CultureInfo.InvariantCulture),
@@ -434,6 +437,8 @@ namespace ALNOTRO
                                 ""
                             );
                         }
+                        // The in-memory copy of an old-style polyline is released once read.
+                        if (ent is Polyline2d) pl.Dispose();
                         polCount++;
                     }
                     // Nothing is changed in the drawing; the commit only ends the read
@@ -455,13 +460,10 @@ namespace ALNOTRO
         {
             try
             {
-                // Inicializa la tabla de datos antes de empezar
-                TablaAExportar = new DataTable();
-                foreach (var col in columnasDisponibles)
-                    TablaAExportar.Columns.Add(col);
-
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 var ed = doc.Editor;
+                // The prompts run while this modal dialog is up, so the drawing must take input.
+                using var interaccion = ed.StartUserInteraction(this);
 
                 PromptEntityOptions peo = new PromptEntityOptions("\nSeleccione la polilínea/polígono para trabajar manual:");
                 peo.SetRejectMessage("\nSolo se permiten polilíneas.");
@@ -470,6 +472,11 @@ namespace ALNOTRO
                 var per = ed.GetEntity(peo);
                 if (per.Status != PromptStatus.OK)
                     return;
+
+                // Inicializa la tabla de datos antes de empezar
+                TablaAExportar = new DataTable();
+                foreach (var col in columnasDisponibles)
+                    TablaAExportar.Columns.Add(col);
 
                 Polyline pl = null;
                 Polyline2d pl2d = null;
@@ -770,6 +777,7 @@ namespace ALNOTRO
                 nueva.AddVertexAt(idx++, new Point2d(vtx.Position.X, vtx.Position.Y), vtx.Bulge, 0, 0);
             }
             nueva.Closed = pl2d.Closed;
+            nueva.Elevation = pl2d.Elevation;
             return nueva;
         }
     }

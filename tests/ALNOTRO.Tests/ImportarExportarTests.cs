@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Autodesk.AutoCAD;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using NetTopologySuite.IO.Esri;
 using Xunit;
 
@@ -157,14 +158,31 @@ namespace ALNOTRO.Tests
             Cad.OnUi(() => Host.NewDrawing());
             var csv = Archivo("auto.csv");
             Action<ExportarPolCsvForm> puntoYComa = f => Cad.All(f).OfType<ComboBox>().First().SelectedItem = ";";
-            var salida = Correr(Polilineas + "ExportarPolCSV\nALL",
-                Con(puntoYComa, f => Pulsar(f, "Selección Automática"), f => Pulsar(f, "Exportar CSV")), Dialogo(csv));
+            var salida = Correr(Polilineas);
+            // An old-style 2D polyline at an elevation.
+            Cad.OnUi(() =>
+            {
+                var db = HostApplicationServices.WorkingDatabase;
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var p2d = new Polyline2d { Elevation = 7 };
+                    ((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(p2d);
+                    p2d.AppendVertex(new Vertex2d(new Point3d(50, 0, 0), 0, 0, 0, 0));
+                    p2d.AppendVertex(new Vertex2d(new Point3d(60, 2, 0), 0, 0, 0, 0));
+                    tr.Commit();
+                }
+                return 0;
+            });
+            // A manual selection cancelled at the polyline prompt keeps the automatic one.
+            Correr("ExportarPolCSV\nALL\nESC",
+                Con(puntoYComa, f => Pulsar(f, "Selección Automática"), f => Pulsar(f, "Selección Manual"), f => Pulsar(f, "Exportar CSV")), Dialogo(csv));
             Assert.Equal(new[]
             {
                 "Pol1-INICIO;0.0000;0.0000;5.0000", "Pol1-MEDIO1;0.0000;5.0000;5.0000", "Pol1-VERTICE1;0.0000;10.0000;5.0000",
                 "Pol1-MEDIO2;3.0000;10.0000;5.0000", "Pol1-VERTICE2;6.0000;10.0000;5.0000", "Pol1-MEDIO3;3.0000;5.0000;5.0000",
                 "Pol2-INICIO;0.0000;20.0000;0.0000", "Pol2-MEDIO1;2.0000;25.0000;0.0000", "Pol2-VERTICE1;4.0000;30.0000;0.0000",
-                "Pol2-MEDIO2;4.0000;35.0000;0.0000", "Pol2-VERTICE2;4.0000;40.0000;0.0000", "Pol2-FINAL;4.0000;40.0000;0.0000"
+                "Pol2-MEDIO2;4.0000;35.0000;0.0000", "Pol2-FINAL;4.0000;40.0000;0.0000",
+                "Pol3-INICIO;0.0000;50.0000;7.0000", "Pol3-MEDIO1;1.0000;55.0000;7.0000", "Pol3-FINAL;2.0000;60.0000;7.0000"
             }, File.ReadAllLines(csv));
 
             var manual = Archivo("manual.csv");
