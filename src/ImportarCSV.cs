@@ -166,11 +166,12 @@ namespace ALNOTRO
                     foreach (DataRow fila in tabla.Rows)
                     {
                         // Rows whose Norte or Este is missing or not numeric are counted as
-                        // omitted and produce no entities. Parsing uses the invariant culture with
-                        // NumberStyles.Any, so "1,234.5" reads as 1234.5. A comma used as a
-                        // decimal mark is read as a thousands separator.
-                        if (!double.TryParse(fila["Norte"]?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out double norte) ||
-                            !double.TryParse(fila["Este"]?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out double este))
+                        // omitted and produce no entities. The cells are written and parsed in the
+                        // invariant culture with NumberStyles.Any, so "1,234.5" reads as 1234.5
+                        // whatever the system's decimal mark. A comma used as a decimal mark is
+                        // read as a thousands separator.
+                        if (!double.TryParse(Convert.ToString(fila["Norte"], CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out double norte) ||
+                            !double.TryParse(Convert.ToString(fila["Este"], CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out double este))
                         {
                             puntosOmitidos++;
                             continue;
@@ -179,7 +180,7 @@ namespace ALNOTRO
                         double alt = 0;
                         // Without an Altitud column the elevation stays 0.
                         if (tabla.Columns.Contains("Altitud"))
-                            double.TryParse(fila["Altitud"]?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out alt);
+                            double.TryParse(Convert.ToString(fila["Altitud"], CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out alt);
 
                         // Punto
                         DBPoint punto = new DBPoint(new Point3d(este, norte, alt))
@@ -232,6 +233,8 @@ namespace ALNOTRO
                                     refBloque.AttributeCollection.AppendAttribute(attRef);
                                     trInsert.AddNewlyCreatedDBObject(attRef, true);
                                 }
+                                else
+                                    attRef.Dispose();
                             }
                         }
                     }

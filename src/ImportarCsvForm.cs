@@ -639,22 +639,28 @@ namespace ALNOTRO
                 }).ToList();
 
                 // The first column of a valid pair becomes X (longitude) and the second Y
-                // (latitude). Since any lat-range column also passes as longitude, the leftmost
-                // qualifying columns win even when lat comes first in the file.
+                // (latitude). Since any lat-range column also passes as longitude, a pair whose
+                // points fall inside CRTM05 wins, so lat may come first in the file; without one,
+                // the leftmost qualifying columns win.
+                int[] primerPar = null;
                 foreach (int lonCol in numericValidCols)
                 {
                     foreach (var latCol in numericValidCols.Where(c => c != lonCol))
                     {
-                        bool validoParejaCoordenadas = true;
+                        bool validoParejaCoordenadas = true, enCrtm05 = true;
                         foreach (var r in dataPreview.Rows.Cast<DataRow>().Take(filas))
                         {
                             TryParseNum(r[lonCol], out double lon);
                             TryParseNum(r[latCol], out double lat);
                             if (lon < -180 || lon > 180 || lat < -90 || lat > 90) { validoParejaCoordenadas = false; break; }
+                            GeoUtils.WGS84_a_CRTM05_Proyectado(lat, lon, 0, out double norte, out double este, out _);
+                            enCrtm05 &= este >= Crtm05MinEasting && este <= Crtm05MaxEasting && norte >= Crtm05MinNorthing && norte <= Crtm05MaxNorthing;
                         }
-                        if (validoParejaCoordenadas) { AsignarXY(lonCol, latCol); return; }
+                        if (validoParejaCoordenadas && enCrtm05) { AsignarXY(lonCol, latCol); return; }
+                        if (validoParejaCoordenadas && primerPar == null) primerPar = new[] { lonCol, latCol };
                     }
                 }
+                if (primerPar != null) { AsignarXY(primerPar[0], primerPar[1]); return; }
             }
 
             /* ---------- conteo general ---------- */
@@ -787,7 +793,7 @@ namespace ALNOTRO
 
                     // Numeric values are shown rounded to 3 decimals, e.g. 512345.67891 is shown
                     // as 512345.679.
-                    if (double.TryParse(val, NumberStyles.Any, CultureInfo.InvariantCulture, out var num))
+                    if (TryParseNum(val, out var num))
                         val = num.ToString("0.###", CultureInfo.InvariantCulture);
 
                     valores.Add(val);
@@ -897,8 +903,24 @@ namespace ALNOTRO
 
                 var nRow = TablaImportada.NewRow();
                 bool fuente = true;
-                // When converting, only Norte and Este are filled; other active fields stay DBNull
-                // in the output row.
+                foreach (var campo in activos)
+                {
+                    if (!campo.ColCsvSeleccionada.HasValue) continue;
+                    int idxCol = campo.ColCsvSeleccionada.Value;
+                    // A row shorter than a mapped column is discarded whole.
+                    if (idxCol >= fila.ItemArray.Length) { fuente = false; break; }
+                    if (campo.Nombre.Contains("(X)") || campo.Nombre.Contains("(Y)") || campo.Nombre.Contains("Altitud"))
+                    {
+                        // Numeric cells that fail to parse become DBNull instead of aborting
+                        // the import.
+                        if (TryParseNum(fila[idxCol], out double d)) nRow[campo.Nombre] = d;
+                        else nRow[campo.Nombre] = DBNull.Value;
+                    }
+                    else
+                        nRow[campo.Nombre] = fila[idxCol].ToString();
+                }
+                // When converting, Norte and Este are then replaced by the converted values; the
+                // other active fields keep what was read above.
                 if (_sistemaSeleccionado == TipoSistema.CRTM05 && chkCrtm05_Sirgas.Checked)
                 {
                     TransformarFila_CRTM05_a_SIRGAS(fila, campoY, out string nY);
@@ -912,25 +934,6 @@ namespace ALNOTRO
                     TransformarFila_WGS84(fila, campoX, out string nX);
                     nRow["Norte (Y)"] = double.Parse(nY, CultureInfo.InvariantCulture);
                     nRow["Este (X)"] = double.Parse(nX, CultureInfo.InvariantCulture);
-                }
-                else
-                {
-                    foreach (var campo in activos)
-                    {
-                        if (!campo.ColCsvSeleccionada.HasValue) continue;
-                        int idxCol = campo.ColCsvSeleccionada.Value;
-                        // A row shorter than a mapped column is discarded whole.
-                        if (idxCol >= fila.ItemArray.Length) { fuente = false; break; }
-                        if (campo.Nombre.Contains("(X)") || campo.Nombre.Contains("(Y)") || campo.Nombre.Contains("Altitud"))
-                        {
-                            // Numeric cells that fail to parse become DBNull instead of aborting
-                            // the import.
-                            if (TryParseNum(fila[idxCol], out double d)) nRow[campo.Nombre] = d;
-                            else nRow[campo.Nombre] = DBNull.Value;
-                        }
-                        else
-                            nRow[campo.Nombre] = fila[idxCol].ToString();
-                    }
                 }
                 if (fuente) TablaImportada.Rows.Add(nRow);
             }
@@ -993,9 +996,9 @@ namespace ALNOTRO
         {
             string txt = (val?.ToString() ?? "").Trim();
             // Invariant culture is tried first, then es-ES, so both "1234.5" and "1234,5" parse.
-            // With NumberStyles.Any the invariant pass reads "1,5" as 15 (comma as thousands), so
-            // decimal commas only reach the es-ES pass when invariant parsing fails.
-            return double.TryParse(txt, NumberStyles.Any, CultureInfo.InvariantCulture, out num) ||
+            // The invariant pass takes no thousands separator, so a decimal comma such as "1,5"
+            // reaches the es-ES pass and reads as 1.5, not 15.
+            return double.TryParse(txt, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out num) ||
                    double.TryParse(txt, NumberStyles.Any, new CultureInfo("es-ES"), out num);
         }
 

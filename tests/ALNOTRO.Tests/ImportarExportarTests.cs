@@ -90,8 +90,12 @@ namespace ALNOTRO.Tests
             Cad.Start();
             Cad.OnUi(() => Host.NewDrawing());
             var csv = Archivo("lote.csv", string.Format(Puntos, ","));
-            string estado = null;
-            var salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv));
+            string estado = null, salida;
+            // On a system whose decimal mark is a comma (es-CR) the points land in the same place.
+            var cultura = Cad.OnUi(() => CultureInfo.CurrentCulture);
+            Cad.OnUi(() => CultureInfo.CurrentCulture = new CultureInfo("es-CR"));
+            try { salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv)); }
+            finally { Cad.OnUi(() => CultureInfo.CurrentCulture = cultura); }
 
             Assert.Equal("Coma (,) CRTM05 | Etiqueta=0:True Este (X)=1:True Norte (Y)=2:True Altitud=3:True Descripción=4:True | P1 491234.567 1101234.89 1150.25 LINDERO", estado);
             Assert.Equal(4, Regex.Matches(salida, @"POINT capa=PUNTOS_lote ").Count);
@@ -107,7 +111,8 @@ namespace ALNOTRO.Tests
         {
             Cad.Start();
             Cad.OnUi(() => Host.NewDrawing());
-            var csv = Archivo("finca.txt", "Punto;Este;Norte;Altitud;Descripcion\n" + string.Format(Puntos, ";"));
+            // Decimal commas, as semicolon-separated files carry them.
+            var csv = Archivo("finca.txt", "Punto;Este;Norte;Altitud;Descripcion\n" + string.Format(Puntos, ";").Replace('.', ','));
             string estado = null;
             Action<Form> mapear = f =>
             {
@@ -135,18 +140,26 @@ namespace ALNOTRO.Tests
         public void ImportarCsvConvertsWgs84ToCrtm05()
         {
             Cad.Start();
-            Cad.OnUi(() => Host.NewDrawing());
-            var csv = Archivo("gps.csv", "A,-84.08,9.93,1150,X\nB,-84.081,9.931,1151,Y\nC,-84.082,9.932,1152,Z\nD,-84.083,9.933,1153,W\n");
-            string estado = null;
-            var salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => Marcar(f, "WGS84 → CRTM05"), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv));
+            const string lonLat = "A,-84.08,9.93,1150,X\nB,-84.081,9.931,1151,Y\nC,-84.082,9.932,1152,Z\nD,-84.083,9.933,1153,W\n";
+            // Longitude first, then latitude first: both lie within ±90, and the longitude is X either way.
+            foreach (var (texto, mapeo) in new[] { (lonLat, "Este (X)=1:True Norte (Y)=2:True"),
+                (Regex.Replace(lonLat, @"^(\w),([-\d.]+),([-\d.]+)", "$1,$3,$2", RegexOptions.Multiline), "Este (X)=2:True Norte (Y)=1:True") })
+            {
+                Cad.OnUi(() => Host.NewDrawing());
+                var csv = Archivo("gps.csv", texto);
+                string estado = null;
+                var salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => Marcar(f, "WGS84 → CRTM05"), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv));
 
-            GeoUtils.WGS84_a_CRTM05_Proyectado(9.932, -84.082, 1152, out double norte, out double este, out _);
-            Assert.StartsWith("Coma (,) WGS84 WGS84 → CRTM05 | Etiqueta=0:True Este (X)=1:True Norte (Y)=2:True", estado);
-            var punto = Regex.Match(salida, @"POINT capa=PUNTOS_gps color=BYLAYER en X=([\d.]+) Y=([\d.]+)").NextMatch().NextMatch();
-            Assert.Equal(este, double.Parse(punto.Groups[1].Value, CultureInfo.InvariantCulture), 3);
-            Assert.Equal(norte, double.Parse(punto.Groups[2].Value, CultureInfo.InvariantCulture), 3);
-            Assert.InRange(este, 480000, 500000);
-            Assert.Equal(4, Regex.Matches(salida, "INSERT capa=PUNTOS_gps ").Count);
+                GeoUtils.WGS84_a_CRTM05_Proyectado(9.932, -84.082, 1152, out double norte, out double este, out _);
+                Assert.StartsWith("Coma (,) WGS84 WGS84 → CRTM05 | Etiqueta=0:True " + mapeo, estado);
+                var punto = Regex.Match(salida, @"POINT capa=PUNTOS_gps color=BYLAYER en X=([\d.]+) Y=([\d.]+)").NextMatch().NextMatch();
+                Assert.Equal(este, double.Parse(punto.Groups[1].Value, CultureInfo.InvariantCulture), 3);
+                Assert.Equal(norte, double.Parse(punto.Groups[2].Value, CultureInfo.InvariantCulture), 3);
+                Assert.InRange(este, 480000, 500000);
+                Assert.Equal(4, Regex.Matches(salida, "INSERT capa=PUNTOS_gps ").Count);
+                // The label, description and altitude columns come through the conversion.
+                Assert.Contains("\n    atributo ETIQ=\"C\"\n    atributo DESC=\"Z\"\n    atributo ALT=\"1152\"", salida);
+            }
         }
 
         const string Polilineas = "PLINE\n0,0,5\n10,0\n10,6\nC\nPLINE\n20,0\n30,4\n40,4\n\n";
