@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Autodesk.AutoCAD;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using NetTopologySuite.IO.Esri;
 using Xunit;
 
@@ -89,8 +90,12 @@ namespace ALNOTRO.Tests
             Cad.Start();
             Cad.OnUi(() => Host.NewDrawing());
             var csv = Archivo("lote.csv", string.Format(Puntos, ","));
-            string estado = null;
-            var salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv));
+            string estado = null, salida;
+            // On a system whose decimal mark is a comma (es-CR) the points land in the same place.
+            var cultura = Cad.OnUi(() => CultureInfo.CurrentCulture);
+            Cad.OnUi(() => CultureInfo.CurrentCulture = new CultureInfo("es-CR"));
+            try { salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv)); }
+            finally { Cad.OnUi(() => CultureInfo.CurrentCulture = cultura); }
 
             Assert.Equal("Coma (,) CRTM05 | Etiqueta=0:True Este (X)=1:True Norte (Y)=2:True Altitud=3:True Descripción=4:True | P1 491234.567 1101234.89 1150.25 LINDERO", estado);
             Assert.Equal(4, Regex.Matches(salida, @"POINT capa=PUNTOS_lote ").Count);
@@ -106,7 +111,8 @@ namespace ALNOTRO.Tests
         {
             Cad.Start();
             Cad.OnUi(() => Host.NewDrawing());
-            var csv = Archivo("finca.txt", "Punto;Este;Norte;Altitud;Descripcion\n" + string.Format(Puntos, ";"));
+            // Decimal commas, as semicolon-separated files carry them.
+            var csv = Archivo("finca.txt", "Punto;Este;Norte;Altitud;Descripcion\n" + string.Format(Puntos, ";").Replace('.', ','));
             string estado = null;
             Action<Form> mapear = f =>
             {
@@ -134,18 +140,26 @@ namespace ALNOTRO.Tests
         public void ImportarCsvConvertsWgs84ToCrtm05()
         {
             Cad.Start();
-            Cad.OnUi(() => Host.NewDrawing());
-            var csv = Archivo("gps.csv", "A,-84.08,9.93,1150,X\nB,-84.081,9.931,1151,Y\nC,-84.082,9.932,1152,Z\nD,-84.083,9.933,1153,W\n");
-            string estado = null;
-            var salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => Marcar(f, "WGS84 → CRTM05"), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv));
+            const string lonLat = "A,-84.08,9.93,1150,X\nB,-84.081,9.931,1151,Y\nC,-84.082,9.932,1152,Z\nD,-84.083,9.933,1153,W\n";
+            // Longitude first, then latitude first: both lie within ±90, and the longitude is X either way.
+            foreach (var (texto, mapeo) in new[] { (lonLat, "Este (X)=1:True Norte (Y)=2:True"),
+                (Regex.Replace(lonLat, @"^(\w),([-\d.]+),([-\d.]+)", "$1,$3,$2", RegexOptions.Multiline), "Este (X)=2:True Norte (Y)=1:True") })
+            {
+                Cad.OnUi(() => Host.NewDrawing());
+                var csv = Archivo("gps.csv", texto);
+                string estado = null;
+                var salida = Correr("ImportarCSV\nLIST", Con<ImportarCsvForm>(f => Pulsar(f, "Seleccionar archivo..."), f => Marcar(f, "WGS84 → CRTM05"), f => estado = Estado(f), f => Pulsar(f, "Aceptar")), Dialogo(csv));
 
-            GeoUtils.WGS84_a_CRTM05_Proyectado(9.932, -84.082, 1152, out double norte, out double este, out _);
-            Assert.StartsWith("Coma (,) WGS84 WGS84 → CRTM05 | Etiqueta=0:True Este (X)=1:True Norte (Y)=2:True", estado);
-            var punto = Regex.Match(salida, @"POINT capa=PUNTOS_gps color=BYLAYER en X=([\d.]+) Y=([\d.]+)").NextMatch().NextMatch();
-            Assert.Equal(este, double.Parse(punto.Groups[1].Value, CultureInfo.InvariantCulture), 3);
-            Assert.Equal(norte, double.Parse(punto.Groups[2].Value, CultureInfo.InvariantCulture), 3);
-            Assert.InRange(este, 480000, 500000);
-            Assert.Equal(4, Regex.Matches(salida, "INSERT capa=PUNTOS_gps ").Count);
+                GeoUtils.WGS84_a_CRTM05_Proyectado(9.932, -84.082, 1152, out double norte, out double este, out _);
+                Assert.StartsWith("Coma (,) WGS84 WGS84 → CRTM05 | Etiqueta=0:True " + mapeo, estado);
+                var punto = Regex.Match(salida, @"POINT capa=PUNTOS_gps color=BYLAYER en X=([\d.]+) Y=([\d.]+)").NextMatch().NextMatch();
+                Assert.Equal(este, double.Parse(punto.Groups[1].Value, CultureInfo.InvariantCulture), 3);
+                Assert.Equal(norte, double.Parse(punto.Groups[2].Value, CultureInfo.InvariantCulture), 3);
+                Assert.InRange(este, 480000, 500000);
+                Assert.Equal(4, Regex.Matches(salida, "INSERT capa=PUNTOS_gps ").Count);
+                // The label, description and altitude columns come through the conversion.
+                Assert.Contains("\n    atributo ETIQ=\"C\"\n    atributo DESC=\"Z\"\n    atributo ALT=\"1152\"", salida);
+            }
         }
 
         const string Polilineas = "PLINE\n0,0,5\n10,0\n10,6\nC\nPLINE\n20,0\n30,4\n40,4\n\n";
@@ -157,14 +171,31 @@ namespace ALNOTRO.Tests
             Cad.OnUi(() => Host.NewDrawing());
             var csv = Archivo("auto.csv");
             Action<ExportarPolCsvForm> puntoYComa = f => Cad.All(f).OfType<ComboBox>().First().SelectedItem = ";";
-            var salida = Correr(Polilineas + "ExportarPolCSV\nALL",
-                Con(puntoYComa, f => Pulsar(f, "Selección Automática"), f => Pulsar(f, "Exportar CSV")), Dialogo(csv));
+            var salida = Correr(Polilineas);
+            // An old-style 2D polyline at an elevation.
+            Cad.OnUi(() =>
+            {
+                var db = HostApplicationServices.WorkingDatabase;
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var p2d = new Polyline2d { Elevation = 7 };
+                    ((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(p2d);
+                    p2d.AppendVertex(new Vertex2d(new Point3d(50, 0, 0), 0, 0, 0, 0));
+                    p2d.AppendVertex(new Vertex2d(new Point3d(60, 2, 0), 0, 0, 0, 0));
+                    tr.Commit();
+                }
+                return 0;
+            });
+            // A manual selection cancelled at the polyline prompt keeps the automatic one.
+            Correr("ExportarPolCSV\nALL\nESC",
+                Con(puntoYComa, f => Pulsar(f, "Selección Automática"), f => Pulsar(f, "Selección Manual"), f => Pulsar(f, "Exportar CSV")), Dialogo(csv));
             Assert.Equal(new[]
             {
                 "Pol1-INICIO;0.0000;0.0000;5.0000", "Pol1-MEDIO1;0.0000;5.0000;5.0000", "Pol1-VERTICE1;0.0000;10.0000;5.0000",
                 "Pol1-MEDIO2;3.0000;10.0000;5.0000", "Pol1-VERTICE2;6.0000;10.0000;5.0000", "Pol1-MEDIO3;3.0000;5.0000;5.0000",
                 "Pol2-INICIO;0.0000;20.0000;0.0000", "Pol2-MEDIO1;2.0000;25.0000;0.0000", "Pol2-VERTICE1;4.0000;30.0000;0.0000",
-                "Pol2-MEDIO2;4.0000;35.0000;0.0000", "Pol2-VERTICE2;4.0000;40.0000;0.0000", "Pol2-FINAL;4.0000;40.0000;0.0000"
+                "Pol2-MEDIO2;4.0000;35.0000;0.0000", "Pol2-FINAL;4.0000;40.0000;0.0000",
+                "Pol3-INICIO;0.0000;50.0000;7.0000", "Pol3-MEDIO1;1.0000;55.0000;7.0000", "Pol3-FINAL;2.0000;60.0000;7.0000"
             }, File.ReadAllLines(csv));
 
             var manual = Archivo("manual.csv");
