@@ -212,7 +212,9 @@ namespace ALNOTRO
             // BtnGenerate_Click then keeps the previous layer.
             btnLayerProfile.Click += (s, e) =>
             {
-                txtLayerProfile.Text = LayerSelector.PromptForLayerName();
+                Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+                using (ed.StartUserInteraction(this))
+                    txtLayerProfile.Text = LayerSelector.PromptForLayerName();
             };
 
             lblColorProfile = new Label { Text = "Color curva:", Left = 10, Top = 50, Width = 80 };
@@ -279,8 +281,9 @@ namespace ALNOTRO
         }
 
         /// <summary>
-        /// Prompts on the command line while the modal dialog is shown; AddAllowedClass with exact
-        /// match true accepts lightweight Polyline only, not 2D or 3D polylines.
+        /// Prompts on the command line while the modal dialog is shown, inside a user interaction
+        /// so the drawing takes the pick; AddAllowedClass with exact match true accepts lightweight
+        /// Polyline only, not 2D or 3D polylines.
         /// </summary>
         private void BtnSelectPolyline_Click(object sender, EventArgs e)
         {
@@ -288,7 +291,9 @@ namespace ALNOTRO
             PromptEntityOptions peo = new PromptEntityOptions("Seleccione la polilínea eje:");
             peo.SetRejectMessage("Debe ser polilínea.");
             peo.AddAllowedClass(typeof(Polyline), true);
-            var res = ed.GetEntity(peo);
+            PromptEntityResult res;
+            using (ed.StartUserInteraction(this))
+                res = ed.GetEntity(peo);
             if (res.Status == PromptStatus.OK)
             {
                 selectedPolylineId = res.ObjectId;
@@ -344,7 +349,8 @@ namespace ALNOTRO
         [CommandMethod("ConfigurarPerfilLongitudinal")]
         public static void ShowForm()
         {
-            Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(new PerfilOptionsForm());
+            using (var form = new PerfilOptionsForm())
+                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(form);
         }
     }
 }

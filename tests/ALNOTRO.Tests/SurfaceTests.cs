@@ -311,12 +311,16 @@ namespace ALNOTRO.Tests
         public void ProfileOptionsOpenAgainAfterASamplesRunWithoutStationLabels()
         {
             TinDelPlano();
-            Cad.Run("ConfigurarPerfilLongitudinal\n" + Eje(), Perfil(p =>
+            string capa = null;
+            Cad.Run("ConfigurarPerfilLongitudinal\n" + Eje() + "\nPerfilLongitudinal", Perfil(p =>
             {
+                Cad.All(p).OfType<Button>().Last(b => b.Text == "Seleccionar...").PerformClick();
+                capa = Cad.All(p).OfType<TextBox>().Single(t => t.Parent.Text == "Apariencia").Text;
                 Cad.All(p).OfType<RadioButton>().First(r => r.Text == "Número de puntos").Checked = true;
                 Cad.All(p).OfType<NumericUpDown>().First(n => n.Minimum == 2).Value = 8;
                 Cad.All(p).OfType<CheckBox>().First(c => c.Text == "Etiquetar PK principales").Checked = false;
             }), Responder("Exportar", "No"));
+            Assert.Equal("PerfilLongitudinal", capa);
             Assert.Equal(8, Capa("PerfilLongitudinal").Cast<Polyline>().Single().NumberOfVertices);
 
             decimal[] valores = null;
