@@ -54,7 +54,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => ObjectId.Handle;
         public bool IsErased { get; internal set; }
         public bool IsWriteEnabled { get; internal set; } = true;
-        public void UpgradeOpen() { IsWriteEnabled = true; }
+        public void UpgradeOpen() { if (OnLockedLayer) throw new InvalidOperationException("eOnLockedLayer"); IsWriteEnabled = true; }
+        /// <summary>An entity on a locked layer can't be opened for write.</summary>
+        internal virtual bool OnLockedLayer => false;
         public void DowngradeOpen() { IsWriteEnabled = false; }
         public void Erase() => Erase(true);
         public void Erase(bool erasing)
@@ -205,6 +207,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var o = id.Target ?? throw new InvalidOperationException("eNullObjectId");
             if (o.IsErased && !openErased) throw new InvalidOperationException("eWasErased");
+            if (mode == OpenMode.ForWrite && !forceOpenOnLockedLayer && o.OnLockedLayer) throw new InvalidOperationException("eOnLockedLayer");
             o.IsWriteEnabled = mode == OpenMode.ForWrite;
             return o;
         }
@@ -282,6 +285,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public Colors.Transparency Transparency { get; set; }
+        public bool IsLocked { get; set; }
     }
 
     public class TextStyleTableRecord : SymbolTableRecord

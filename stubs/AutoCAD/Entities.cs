@@ -72,6 +72,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transparency Transparency { get; set; }
         public bool Visible { get; set; } = true;
         public ObjectId BlockId { get; internal set; }
+        internal override bool OnLockedLayer => LayerId.Target is LayerTableRecord l && l.IsLocked;
 
         public void SetDatabaseDefaults() => SetDatabaseDefaults(null);
         public void SetDatabaseDefaults(Database db)
