@@ -1021,6 +1021,7 @@ namespace ALNOTRO
                     btr.AppendEntity(ent);
                     tr.AddNewlyCreatedDBObject(ent, true);
                 }
+                tin.BoundaryId = entidades.Last().ObjectId;
                 tr.Commit();
             }
             doc.Editor.WriteMessage($"\nTIN '{tin.Name}' activa: {tin.Vertices.Count} vértices, {tin.Triangles.Count} triángulos.");

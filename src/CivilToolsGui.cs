@@ -238,18 +238,29 @@ namespace ALNOTRO
                     {
                         var db = doc.Database;
                         // The surface's own layer shares its name with the surface. The boundary
-                        // layer name is fixed, so deleting any surface also clears "TIN_Boundary".
+                        // layer name is fixed and shared by every surface, so on "TIN_Boundary"
+                        // only this surface's outline is erased, and the layer only when no other
+                        // outline or anything else is left on it.
                         var layersToDelete = new[] { tin.Name, "TIN_Boundary" };
+                        bool otrosContornos = false;
 
                         // Borrar entidades en esas capas
                         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                         // Only the current space is scanned. Entities on these layers in other
-                        // layouts or blocks are not erased here.
+                        // layouts or blocks are not erased here. Each entity is read first and
+                        // opened for write only when it is erased, so entities on locked layers
+                        // elsewhere in the drawing are left alone.
                         foreach (ObjectId id in space)
                         {
-                            var ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
-                            if (ent != null && layersToDelete.Contains(ent.Layer))
-                                ent.Erase();
+                            var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
+                            if (ent == null || !layersToDelete.Contains(ent.Layer)) continue;
+                            if (ent.Layer == "TIN_Boundary" && ent.ObjectId != tin.BoundaryId)
+                            {
+                                otrosContornos = true;
+                                continue;
+                            }
+                            ent.UpgradeOpen();
+                            ent.Erase();
                         }
 
                         // Borrar capas completas
@@ -257,7 +268,7 @@ namespace ALNOTRO
                         lt.UpgradeOpen();
                         foreach (string layerName in layersToDelete)
                         {
-                            if (lt.Has(layerName))
+                            if (lt.Has(layerName) && !(layerName == "TIN_Boundary" && otrosContornos))
                             {
                                 var ltr = (LayerTableRecord)tr.GetObject(lt[layerName], OpenMode.ForWrite);
                                 // A forced erase, applied to each layer in the list that exists;

@@ -13,6 +13,11 @@ namespace ALNOTRO
         public string Name { get; set; }
         public List<TinVertex> Vertices { get; }
         public List<TinTriangle> Triangles { get; }
+        /// <summary>
+        /// El contorno que DibujarTIN dibuja en la capa "TIN_Boundary", que comparten todas las
+        /// superficies; "Eliminar TIN" borra solo este.
+        /// </summary>
+        public ObjectId BoundaryId { get; set; }
 
         public Extents3d Extents
         {

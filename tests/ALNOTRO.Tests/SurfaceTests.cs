@@ -339,11 +339,21 @@ namespace ALNOTRO.Tests
         public void PaletteDeletesTheSelectedTinWithTheEntitiesOfItsLayers()
         {
             TinDelPlano();
+            // A second TIN (of all the points), and the points' layer locked.
+            var otra = CrearTin(Puntos(new double[] { 0, 10 }, new double[] { 30, 40 }, x => 0));
+            var capas = (LayerTable)AcApp.DocumentManager.MdiActiveDocument.Database.LayerTableId.GetObject(OpenMode.ForRead);
+            ((LayerTableRecord)capas["0"].GetObject(OpenMode.ForWrite)).IsLocked = true;
+            Palette("Eliminar TIN Seleccionada", "TIN_SURFACE", "", Responder("Confirmar eliminación", "Yes"));
+            Assert.Empty(Capa("TIN_SURFACE"));
+            Assert.Equal(otra.Triangles.Count, Capa("TIN_SURFACE_2").Count);
+            Assert.Single(Capa("TIN_Boundary"));
+            Assert.True(capas.Has("TIN_Boundary"));
+
             Palette("Eliminar TIN Seleccionada", "", Responder("Confirmar eliminación", "Yes"));
             Assert.Empty(CurrentSurfaceManager.AllSurfaces);
             Assert.Empty(Capa("TIN_SURFACE"));
             Assert.Empty(Capa("TIN_Boundary"));
-            Assert.Equal(24, Capa("0").Count);
+            Assert.Equal(28, Capa("0").Count);
             Assert.Contains(Cad.All(PaletteWindow()).OfType<Label>(), l => l.Text == "TIN Activo: Ninguno");
         }
 
