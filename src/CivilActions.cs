@@ -300,8 +300,9 @@ namespace ALNOTRO
                     var a = pts[i];
                     var b = pts[(i + 1) % 3];
                     // The test is strictly above on one side and at-or-below on the other. A
-                    // vertex lying exactly at elev therefore counts as below, so a plane through a
-                    // vertex is not counted twice and a triangle yields 0 or 2 hits.
+                    // vertex lying exactly at elev therefore counts as below, so a triangle yields
+                    // 0 or 2 hits; when the other two vertices are both above, both hits are that
+                    // vertex.
                     if ((a.Z > elev && b.Z <= elev) || (b.Z > elev && a.Z <= elev))
                     {
                         // Linear interpolation along the edge. Example: a.Z = 10, b.Z = 14 and
@@ -313,8 +314,9 @@ namespace ALNOTRO
                         intersecciones.Add(pInterp);
                     }
                 }
-                // Only a crossing with exactly two hits forms a segment.
-                if (intersecciones.Count == 2)
+                // Only a crossing with exactly two distinct hits forms a segment; two hits on one
+                // vertex would be a zero-length segment.
+                if (intersecciones.Count == 2 && !Iguales(intersecciones[0], intersecciones[1]))
                 {
                     AddContourSegment(intersecciones[0], intersecciones[1], segments, segHash);
                 }
@@ -644,7 +646,7 @@ namespace ALNOTRO
                                 spline.SetDatabaseDefaults(db);
                                 spline.Layer = contourLayerName;
                                 spline.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci,
-                                    Math.Abs(elev % mainInterval) < epsilon ? SettingsManager.ColorCurvaNivel : (short)7);
+                                    Math.Abs(Math.IEEERemainder(elev, mainInterval)) < epsilon ? SettingsManager.ColorCurvaNivel : (short)7);
                                 btr.AppendEntity(spline);
                                 tr.AddNewlyCreatedDBObject(spline, true);
                             }
@@ -658,7 +660,7 @@ namespace ALNOTRO
                                 pline.SetDatabaseDefaults(db);
                                 pline.Layer = contourLayerName;
                                 pline.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci,
-                                    Math.Abs(elev % mainInterval) < epsilon ? SettingsManager.ColorCurvaNivel : (short)7);
+                                    Math.Abs(Math.IEEERemainder(elev, mainInterval)) < epsilon ? SettingsManager.ColorCurvaNivel : (short)7);
                                 // A lightweight polyline is flat, so the contour height is stored
                                 // as its Elevation and the vertices are 2D.
                                 pline.Elevation = elev;
@@ -678,8 +680,9 @@ namespace ALNOTRO
                         }
 
                         // Labels are placed on the raw chain vertices, not on the densified
-                        // points.
-                        if (Math.Abs(elev % mainInterval) < epsilon)
+                        // points. The remainder is taken to the nearest multiple, so a level that
+                        // drifted just below one (104.99999…) is still an index contour.
+                        if (Math.Abs(Math.IEEERemainder(elev, mainInterval)) < epsilon)
                             PlaceContourLabel(db, tr, btr, vertices, elev, interval, textHeight, labelColor);
                         generatedCount++;
                     }
@@ -864,7 +867,7 @@ namespace ALNOTRO
                                 for (int i = 0; i < pline.NumberOfVertices; i++)
                                     verts.Add(pline.GetPoint3dAt(i));
                                 // Colorea la curva y coloca la etiqueta
-                                if (yaProcesado && Math.Abs(elevation % mainInterval) < epsilon)
+                                if (yaProcesado && Math.Abs(Math.IEEERemainder(elevation, mainInterval)) < epsilon)
                                 {
                                     ent.ColorIndex = (int)curveColor;
                                     PlaceContourLabel(db, tr, btr, verts, elevation, mainInterval, textHeight, labelColor);
@@ -887,7 +890,7 @@ namespace ALNOTRO
                                     yaProcesado = true;
                                 }
                                 // Colorea la curva y coloca la etiqueta
-                                if (yaProcesado && Math.Abs(elevation % mainInterval) < epsilon)
+                                if (yaProcesado && Math.Abs(Math.IEEERemainder(elevation, mainInterval)) < epsilon)
                                 {
                                     ent.ColorIndex = (int)curveColor;
                                     PlaceContourLabel(db, tr, btr, verts, elevation, mainInterval, textHeight, labelColor);

@@ -146,6 +146,17 @@ namespace ALNOTRO.Tests
             var etiqueta = Assert.Single(Capa("C3D_Contour_Labels").Cast<MText>());
             Assert.Equal("105.00", etiqueta.Contents);
             Assert.Equal(50, etiqueta.Location.X, 6);
+
+            // Every 0.1 m: the levels are sums (104.999…) and some pass through the vertices at x = 12, 19, …
+            TinDelPlano();
+            Cad.Run("ALNOTRO_GenerarCurvas\n0.1");
+            curvas = Capa("C3D_Contours").Cast<Polyline>().ToList();
+            Assert.Equal(48, curvas.Count);
+            foreach (var c in curvas)
+                for (int i = 1; i < c.NumberOfVertices; i++)
+                    Assert.True(c.GetPoint2dAt(i - 1).GetDistanceTo(c.GetPoint2dAt(i)) > 1e-6);
+            Assert.Equal(30, curvas.Single(c => Math.Round(c.Elevation, 6) == 105).ColorIndex);
+            Assert.Equal("105.00", Assert.Single(Capa("C3D_Contour_Labels").Cast<MText>()).Contents);
         }
 
         [Fact]
