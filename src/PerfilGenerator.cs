@@ -71,46 +71,46 @@ namespace ALNOTRO
             }
 
             Polyline poly;
-            using (var tr0 = doc.Database.TransactionManager.StartTransaction())
-            {
-                // The polyline is read in a transaction that is then closed, so later property
-                // reads use an object whose transaction has ended.
-                poly = tr0.GetObject(ejeId, OpenMode.ForRead) as Polyline;
-                tr0.Commit();
-            }
-
-            if (poly == null) { MessageBox.Show("Entidad no válida.", "Error"); return; }
-            if (poly.Length <= 0) { MessageBox.Show("Entidad no válida.", "Error"); return; }
-
-            // With 12.3 m and 5 m spacing, stations 0, 5 and 10 are sampled; the endpoint at 12.3
-            // is only added in the fixed-count mode.
-            double longitudTotal = poly.GetDistanceAtParameter(poly.EndParam);
-
+            double longitudTotal;
             List<double> xs = new List<double>();
             List<double> ys = new List<double>();
+            using (var tr0 = doc.Database.TransactionManager.StartTransaction())
+            {
+                // The polyline is read and sampled while its transaction is open; the transaction
+                // ends before the profile is drawn.
+                poly = tr0.GetObject(ejeId, OpenMode.ForRead) as Polyline;
 
-            // Número de muestras fijo
-            if (DefaultSamplesCount > 1)
-            {
-                for (int i = 0; i < DefaultSamplesCount; i++)
+                if (poly == null) { MessageBox.Show("Entidad no válida.", "Error"); return; }
+                if (poly.Length <= 0) { MessageBox.Show("Entidad no válida.", "Error"); return; }
+
+                // With 12.3 m and 5 m spacing, stations 0, 5 and 10 are sampled; the endpoint at
+                // 12.3 is only added in the fixed-count mode.
+                longitudTotal = poly.GetDistanceAtParameter(poly.EndParam);
+
+                // Número de muestras fijo
+                if (DefaultSamplesCount > 1)
                 {
-                    double dist = longitudTotal * i / (DefaultSamplesCount - 1);
-                    Point3d pt = poly.GetPointAtDist(dist);
-                    xs.Add(dist);
-                    ys.Add(InterpolarZTin(tinActiva, pt.X, pt.Y));
+                    for (int i = 0; i < DefaultSamplesCount; i++)
+                    {
+                        double dist = longitudTotal * i / (DefaultSamplesCount - 1);
+                        Point3d pt = poly.GetPointAtDist(dist);
+                        xs.Add(dist);
+                        ys.Add(InterpolarZTin(tinActiva, pt.X, pt.Y));
+                    }
                 }
-            }
-            else
-            {
-                // Muestrear cada DefaultIntervaloLong metros
-                for (double dist = 0.0; dist <= longitudTotal + 1e-6; dist += DefaultIntervaloLong)
+                else
                 {
-                    Point3d pt = poly.GetPointAtDist(dist);
-                    xs.Add(dist);
-                    ys.Add(InterpolarZTin(tinActiva, pt.X, pt.Y));
+                    // Muestrear cada DefaultIntervaloLong metros
+                    for (double dist = 0.0; dist <= longitudTotal + 1e-6; dist += DefaultIntervaloLong)
+                    {
+                        Point3d pt = poly.GetPointAtDist(dist);
+                        xs.Add(dist);
+                        ys.Add(InterpolarZTin(tinActiva, pt.X, pt.Y));
+                    }
                 }
+                tr0.Commit();
             }
-            DibujarPerfilConEstilo(xs, ys, longitudTotal);
+            if (!DibujarPerfilConEstilo(xs, ys, longitudTotal)) return;
 
             if (MessageBox.Show("¿Exportar perfil a CSV?", "Exportar", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
@@ -123,7 +123,8 @@ namespace ALNOTRO
         MessageBox.Show("Perfil generado.", "Perfil TIN");
         }
 
-        private static void DibujarPerfilConEstilo(List<double> xs, List<double> ys, double maxX)
+        /// <summary>False when no station falls inside the TIN and nothing is drawn.</summary>
+        private static bool DibujarPerfilConEstilo(List<double> xs, List<double> ys, double maxX)
         {
             // NaN marks stations outside the TIN or on a degenerate triangle; they are skipped in
             // the range, drawing, labels and CSV.
@@ -131,7 +132,7 @@ namespace ALNOTRO
             if (!validas.Any())
             {
                 MessageBox.Show("Ningún punto cae dentro del TIN.", "Error");
-                return;
+                return false;
             }
 
             // The elevation range is snapped outward to whole grid steps; 101.3 to 117.8 with 5 m
@@ -244,6 +245,7 @@ namespace ALNOTRO
                 tr.Commit();
 
             }
+            return true;
         }
 
         private static void AsegurarCapa(Database db, string name, short colorAci)
