@@ -209,10 +209,11 @@ namespace ALNOTRO
                 {
                     if (double.IsNaN(ys[i])) continue;
                     double dist = xs[i];
-                    // Labels fall on stations that are exact multiples of the label spacing within
-                    // 1e-6, so they appear only when the sampling interval divides it; the first
-                    // and last drawn stations may be skipped if they are NaN.
-                    if (i == 0 || i == xs.Count - 1 || Math.Abs(dist % DefaultEtiquetaIntervalo) < 1e-6)
+                    // Labels fall on stations within 1e-6 of a multiple of the label spacing, on
+                    // either side (summed stations such as 9.99999… count), so they appear only
+                    // when the sampling interval divides it; the first and last drawn stations may
+                    // be skipped if they are NaN.
+                    if (i == 0 || i == xs.Count - 1 || Math.Abs(Math.IEEERemainder(dist, DefaultEtiquetaIntervalo)) < 1e-6)
                     {
                         // AlignmentPoint is set because TextCenter positions the text by that
                         // point instead of Position.

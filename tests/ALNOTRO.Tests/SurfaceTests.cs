@@ -301,8 +301,8 @@ namespace ALNOTRO.Tests
         public void ProfileFollowsThePlaneAtEachStationWithGridAxesLabelsAndCsv()
         {
             TinDelPlano();
-            string csv = Temp(".csv");
-            Cad.Run("GenerarPerfilesDesdeTIN\n" + Eje(), Perfil(p => { }), Responder("Exportar", "Yes"), Archivo(csv));
+            string csv = Temp(".csv"), eje = Eje();
+            Cad.Run("GenerarPerfilesDesdeTIN\n" + eje, Perfil(p => { }), Responder("Exportar", "Yes"), Archivo(csv));
             Assert.Contains("Perfil TIN", Cad.Seen);
             var perfil = Capa("PerfilLongitudinal").Cast<Polyline>().Single();
             Assert.Equal(10, perfil.NumberOfVertices);
@@ -316,6 +316,15 @@ namespace ALNOTRO.Tests
             Assert.Contains(Capa("EtiquetasPerfil").OfType<DBText>(), t => t.TextString == "0+045.00");
             Assert.Equal(Enumerable.Range(0, 10).Select(i => FormattableString.Invariant($"{5.0 * i:F2};{100.5 + 0.5 * i:F3}")),
                 File.ReadAllLines(csv).Skip(1));
+
+            // Every 0.1 m, labelled every 10 m: the stations are sums (9.99999…).
+            Cad.Run("GenerarPerfilesDesdeTIN\n" + eje, Perfil(p =>
+            {
+                Cad.All(p).OfType<NumericUpDown>().First(n => n.Minimum == 0.01M).Value = 0.1M;
+                Cad.All(p).OfType<NumericUpDown>().First(n => n.Parent.Text == "Etiquetas de PK").Value = 10;
+            }), Responder("Exportar", "No"));
+            var etiquetas = Capa("EtiquetasPerfil").OfType<DBText>().Select(t => t.TextString).ToList();
+            Assert.All(new[] { "0+010.00", "0+020.00", "0+030.00", "0+040.00" }, e => Assert.Contains(e, etiquetas));
         }
 
         [Fact]
