@@ -95,7 +95,8 @@ namespace ALNOTRO
             while (iteration < maxIterations)
             {
                 iteration++;
-                int kActual = kMin;
+                // With fewer points than kMin the search starts at all the others.
+                int kActual = Math.Min(kMin, pts.Count - 1);
                 Point2d mejorPunto = Point2d.Origin;
                 bool puntoValidoEncontrado = false;
 
@@ -155,6 +156,9 @@ namespace ALNOTRO
                 // Añadir el mejor punto encontrado al polígono
                 polígono.Add(mejorPunto);
                 usados.Add(mejorPunto);
+                // From the third point on, the start is a candidate again, so the ring can close.
+                if (polígono.Count == 3)
+                    usados.Remove(inicio);
 
                 // Actualizar la referencia para la siguiente iteración
                 referenciaAnterior = current;
@@ -169,9 +173,12 @@ namespace ALNOTRO
         }
 
         // Función auxiliar para verificar si un segmento corta el polígono existente
+        // A is the polygon's last point, so the last edge, which ends at A, is not tested: it
+        // always touches the new segment there. Nor is the first edge when B is the start point
+        // that closes the ring.
         private static bool CortaPoligono(Point2d A, Point2d B, List<Point2d> pol)
         {
-            for (int i = 0; i < pol.Count - 1; i++)
+            for (int i = B.Equals(pol[0]) ? 1 : 0; i < pol.Count - 2; i++)
             {
                 if (SegmentIntersect(A, B, pol[i], pol[i + 1], out Point2d intersection))
                     return true;
