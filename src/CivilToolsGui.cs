@@ -397,6 +397,7 @@ namespace ALNOTRO
                 btnColorTexto.Click += (s, e) =>
                 {
                     using (Form selector = new Form())
+                    using (ToolTip tooltip = new ToolTip())
                     {
                         selector.Text = "Seleccione Color ACI para Etiqueta";
                         selector.Size = new System.Drawing.Size(500, 400);
@@ -424,7 +425,6 @@ namespace ALNOTRO
                                 FlatStyle = FlatStyle.Flat
                             };
                             btnColor.FlatAppearance.BorderSize = 1;
-                            var tooltip = new ToolTip();
                             tooltip.SetToolTip(btnColor, $"ACI: {ci}");
                             btnColor.Click += (b, evArgs) =>
                             {
@@ -497,6 +497,7 @@ namespace ALNOTRO
                 btnColorLinea.Click += (s, e) =>
                 {
                     using (Form selectorLinea = new Form())
+                    using (ToolTip tooltip = new ToolTip())
                     {
                         selectorLinea.Text = "Seleccione Color ACI para Línea de Curva";
                         selectorLinea.Size = new System.Drawing.Size(500, 400);
@@ -522,7 +523,6 @@ namespace ALNOTRO
                                 FlatStyle = FlatStyle.Flat
                             };
                             btnColor.FlatAppearance.BorderSize = 1;
-                            var tooltip = new ToolTip();
                             tooltip.SetToolTip(btnColor, $"ACI: {ci}");
                             btnColor.Click += (b, evArgs) =>
                             {

@@ -255,12 +255,13 @@ namespace ALNOTRO
 
         /// <summary>
         /// The AutoCAD command ConfigurarPerfilViewStyle opens the form modally through the host's
-        /// own ShowModalDialog, which parents it to the CAD window.
+        /// own ShowModalDialog, which parents it to the CAD window, and disposes it once closed.
         /// </summary>
         [CommandMethod("ConfigurarPerfilViewStyle")]
         public static void ShowForm()
         {
-            Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(new PerfilViewStyleForm());
+            using (var form = new PerfilViewStyleForm())
+                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(form);
         }
     }
 }

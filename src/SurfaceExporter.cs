@@ -22,7 +22,7 @@ namespace ALNOTRO
 
         public static void ExportSurface(TinSurface tin, ExportFormat format)
         {
-            var sfd = new SaveFileDialog();
+            using var sfd = new SaveFileDialog();
             // The first switch sets the file filter and the second picks the writer; both need a
             // case for every ExportFormat value.
             switch (format)
