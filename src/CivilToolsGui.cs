@@ -238,18 +238,29 @@ namespace ALNOTRO
                     {
                         var db = doc.Database;
                         // The surface's own layer shares its name with the surface. The boundary
-                        // layer name is fixed, so deleting any surface also clears "TIN_Boundary".
+                        // layer name is fixed and shared by every surface, so on "TIN_Boundary"
+                        // only this surface's outline is erased, and the layer only when no other
+                        // outline or anything else is left on it.
                         var layersToDelete = new[] { tin.Name, "TIN_Boundary" };
+                        bool otrosContornos = false;
 
                         // Borrar entidades en esas capas
                         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                         // Only the current space is scanned. Entities on these layers in other
-                        // layouts or blocks are not erased here.
+                        // layouts or blocks are not erased here. Each entity is read first and
+                        // opened for write only when it is erased, so entities on locked layers
+                        // elsewhere in the drawing are left alone.
                         foreach (ObjectId id in space)
                         {
-                            var ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
-                            if (ent != null && layersToDelete.Contains(ent.Layer))
-                                ent.Erase();
+                            var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
+                            if (ent == null || !layersToDelete.Contains(ent.Layer)) continue;
+                            if (ent.Layer == "TIN_Boundary" && ent.ObjectId != tin.BoundaryId)
+                            {
+                                otrosContornos = true;
+                                continue;
+                            }
+                            ent.UpgradeOpen();
+                            ent.Erase();
                         }
 
                         // Borrar capas completas
@@ -257,7 +268,7 @@ namespace ALNOTRO
                         lt.UpgradeOpen();
                         foreach (string layerName in layersToDelete)
                         {
-                            if (lt.Has(layerName))
+                            if (lt.Has(layerName) && !(layerName == "TIN_Boundary" && otrosContornos))
                             {
                                 var ltr = (LayerTableRecord)tr.GetObject(lt[layerName], OpenMode.ForWrite);
                                 // A forced erase, applied to each layer in the list that exists;
@@ -386,6 +397,7 @@ namespace ALNOTRO
                 btnColorTexto.Click += (s, e) =>
                 {
                     using (Form selector = new Form())
+                    using (ToolTip tooltip = new ToolTip())
                     {
                         selector.Text = "Seleccione Color ACI para Etiqueta";
                         selector.Size = new System.Drawing.Size(500, 400);
@@ -413,7 +425,6 @@ namespace ALNOTRO
                                 FlatStyle = FlatStyle.Flat
                             };
                             btnColor.FlatAppearance.BorderSize = 1;
-                            var tooltip = new ToolTip();
                             tooltip.SetToolTip(btnColor, $"ACI: {ci}");
                             btnColor.Click += (b, evArgs) =>
                             {
@@ -486,6 +497,7 @@ namespace ALNOTRO
                 btnColorLinea.Click += (s, e) =>
                 {
                     using (Form selectorLinea = new Form())
+                    using (ToolTip tooltip = new ToolTip())
                     {
                         selectorLinea.Text = "Seleccione Color ACI para Línea de Curva";
                         selectorLinea.Size = new System.Drawing.Size(500, 400);
@@ -511,7 +523,6 @@ namespace ALNOTRO
                                 FlatStyle = FlatStyle.Flat
                             };
                             btnColor.FlatAppearance.BorderSize = 1;
-                            var tooltip = new ToolTip();
                             tooltip.SetToolTip(btnColor, $"ACI: {ci}");
                             btnColor.Click += (b, evArgs) =>
                             {

@@ -146,6 +146,17 @@ namespace ALNOTRO.Tests
             var etiqueta = Assert.Single(Capa("C3D_Contour_Labels").Cast<MText>());
             Assert.Equal("105.00", etiqueta.Contents);
             Assert.Equal(50, etiqueta.Location.X, 6);
+
+            // Every 0.1 m: the levels are sums (104.999…) and some pass through the vertices at x = 12, 19, …
+            TinDelPlano();
+            Cad.Run("ALNOTRO_GenerarCurvas\n0.1");
+            curvas = Capa("C3D_Contours").Cast<Polyline>().ToList();
+            Assert.Equal(48, curvas.Count);
+            foreach (var c in curvas)
+                for (int i = 1; i < c.NumberOfVertices; i++)
+                    Assert.True(c.GetPoint2dAt(i - 1).GetDistanceTo(c.GetPoint2dAt(i)) > 1e-6);
+            Assert.Equal(30, curvas.Single(c => Math.Round(c.Elevation, 6) == 105).ColorIndex);
+            Assert.Equal("105.00", Assert.Single(Capa("C3D_Contour_Labels").Cast<MText>()).Contents);
         }
 
         [Fact]
@@ -290,8 +301,8 @@ namespace ALNOTRO.Tests
         public void ProfileFollowsThePlaneAtEachStationWithGridAxesLabelsAndCsv()
         {
             TinDelPlano();
-            string csv = Temp(".csv");
-            Cad.Run("GenerarPerfilesDesdeTIN\n" + Eje(), Perfil(p => { }), Responder("Exportar", "Yes"), Archivo(csv));
+            string csv = Temp(".csv"), eje = Eje();
+            Cad.Run("GenerarPerfilesDesdeTIN\n" + eje, Perfil(p => { }), Responder("Exportar", "Yes"), Archivo(csv));
             Assert.Contains("Perfil TIN", Cad.Seen);
             var perfil = Capa("PerfilLongitudinal").Cast<Polyline>().Single();
             Assert.Equal(10, perfil.NumberOfVertices);
@@ -305,18 +316,31 @@ namespace ALNOTRO.Tests
             Assert.Contains(Capa("EtiquetasPerfil").OfType<DBText>(), t => t.TextString == "0+045.00");
             Assert.Equal(Enumerable.Range(0, 10).Select(i => FormattableString.Invariant($"{5.0 * i:F2};{100.5 + 0.5 * i:F3}")),
                 File.ReadAllLines(csv).Skip(1));
+
+            // Every 0.1 m, labelled every 10 m: the stations are sums (9.99999…).
+            Cad.Run("GenerarPerfilesDesdeTIN\n" + eje, Perfil(p =>
+            {
+                Cad.All(p).OfType<NumericUpDown>().First(n => n.Minimum == 0.01M).Value = 0.1M;
+                Cad.All(p).OfType<NumericUpDown>().First(n => n.Parent.Text == "Etiquetas de PK").Value = 10;
+            }), Responder("Exportar", "No"));
+            var etiquetas = Capa("EtiquetasPerfil").OfType<DBText>().Select(t => t.TextString).ToList();
+            Assert.All(new[] { "0+010.00", "0+020.00", "0+030.00", "0+040.00" }, e => Assert.Contains(e, etiquetas));
         }
 
         [Fact]
         public void ProfileOptionsOpenAgainAfterASamplesRunWithoutStationLabels()
         {
             TinDelPlano();
-            Cad.Run("ConfigurarPerfilLongitudinal\n" + Eje(), Perfil(p =>
+            string capa = null;
+            Cad.Run("ConfigurarPerfilLongitudinal\n" + Eje() + "\nPerfilLongitudinal", Perfil(p =>
             {
+                Cad.All(p).OfType<Button>().Last(b => b.Text == "Seleccionar...").PerformClick();
+                capa = Cad.All(p).OfType<TextBox>().Single(t => t.Parent.Text == "Apariencia").Text;
                 Cad.All(p).OfType<RadioButton>().First(r => r.Text == "Número de puntos").Checked = true;
                 Cad.All(p).OfType<NumericUpDown>().First(n => n.Minimum == 2).Value = 8;
                 Cad.All(p).OfType<CheckBox>().First(c => c.Text == "Etiquetar PK principales").Checked = false;
             }), Responder("Exportar", "No"));
+            Assert.Equal("PerfilLongitudinal", capa);
             Assert.Equal(8, Capa("PerfilLongitudinal").Cast<Polyline>().Single().NumberOfVertices);
 
             decimal[] valores = null;
@@ -335,11 +359,21 @@ namespace ALNOTRO.Tests
         public void PaletteDeletesTheSelectedTinWithTheEntitiesOfItsLayers()
         {
             TinDelPlano();
+            // A second TIN (of all the points), and the points' layer locked.
+            var otra = CrearTin(Puntos(new double[] { 0, 10 }, new double[] { 30, 40 }, x => 0));
+            var capas = (LayerTable)AcApp.DocumentManager.MdiActiveDocument.Database.LayerTableId.GetObject(OpenMode.ForRead);
+            ((LayerTableRecord)capas["0"].GetObject(OpenMode.ForWrite)).IsLocked = true;
+            Palette("Eliminar TIN Seleccionada", "TIN_SURFACE", "", Responder("Confirmar eliminación", "Yes"));
+            Assert.Empty(Capa("TIN_SURFACE"));
+            Assert.Equal(otra.Triangles.Count, Capa("TIN_SURFACE_2").Count);
+            Assert.Single(Capa("TIN_Boundary"));
+            Assert.True(capas.Has("TIN_Boundary"));
+
             Palette("Eliminar TIN Seleccionada", "", Responder("Confirmar eliminación", "Yes"));
             Assert.Empty(CurrentSurfaceManager.AllSurfaces);
             Assert.Empty(Capa("TIN_SURFACE"));
             Assert.Empty(Capa("TIN_Boundary"));
-            Assert.Equal(24, Capa("0").Count);
+            Assert.Equal(28, Capa("0").Count);
             Assert.Contains(Cad.All(PaletteWindow()).OfType<Label>(), l => l.Text == "TIN Activo: Ninguno");
         }
 
