@@ -30,7 +30,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database => Db;
         public RXClass ObjectClass => Db != null && Db.Objects.TryGetValue(H, out var o) ? o.GetRXClass() : null;
         internal DBObject Target => Db != null && Db.Objects.TryGetValue(H, out var o) ? o : null;
-        public DBObject GetObject(OpenMode mode) => Target;
+        public DBObject GetObject(OpenMode mode) => Db?.TransactionManager.GetObject(this, mode);
         public static bool operator ==(ObjectId a, ObjectId b) => a.Db == b.Db && a.H == b.H;
         public static bool operator !=(ObjectId a, ObjectId b) => !(a == b);
         public override bool Equals(object o) => o is ObjectId i && i == this;
