@@ -21,10 +21,19 @@ namespace ALNOTRO
 
         public int GetHashCode(Point3d p)
         {
-            // Points equal within the tolerance must hash alike. Rounding the coordinates can't
-            // give that (1.0000004999 and 1.0000005001 round apart), and a chain of such points
-            // reaches any coordinate, so every point has the same hash and Equals decides.
-            return 0;
+            // Coordinates are scaled by 1e6 to match the tolerance unit, so 1.0000004 rounds to
+            // 1000000.
+            long x = (long)Math.Round(p.X * 1000000);
+            long y = (long)Math.Round(p.Y * 1000000);
+            long z = (long)Math.Round(p.Z * 1000000);
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + x.GetHashCode();
+                hash = hash * 31 + y.GetHashCode();
+                hash = hash * 31 + z.GetHashCode();
+                return hash;
+            }
         }
     }
 
