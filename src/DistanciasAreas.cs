@@ -392,7 +392,7 @@ namespace ALNOTRO
                         double   dist  = pt1.DistanceTo(pt2);
 
                         // Tamaño de texto según la longitud del segmento
-                        double alturaTexto   = 0.1 + 0.53 * Math.Log10(Math.Max(dist, 0.001));
+                        double alturaTexto   = 0.1 + 0.53 * Math.Log10(Math.Max(dist, 1.0));
                         double offsetInicial = alturaTexto * 0.9;
 
                         // Punto medio del segmento
@@ -464,7 +464,7 @@ namespace ALNOTRO
                             double   dist  = pt1.DistanceTo(pt2);
 
                             // Tamaño de texto según la longitud del segmento
-                            double alturaTexto  = 0.1 + 0.53 * Math.Log10(Math.Max(dist, 0.001));
+                            double alturaTexto  = 0.1 + 0.53 * Math.Log10(Math.Max(dist, 1.0));
                             double offsetInicial = alturaTexto * 0.9;
 
                             // Punto medio del segmento (en 3D)

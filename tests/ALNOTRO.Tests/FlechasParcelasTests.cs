@@ -14,9 +14,9 @@ namespace ALNOTRO.Tests
     {
         static void Nuevo() => Cad.OnUi(() => Host.NewDrawing());
 
-        /// <summary>Draws a polyline at the prompt and returns its handle.</summary>
-        static string Pline(string puntos) =>
-            Regex.Match(Cad.Run("PLINE\n" + puntos.Replace(" ", "\n") + "\n"), @"Creado (\w+)").Groups[1].Value;
+        /// <summary>Draws a polyline (or with 3DPOLY a 3D one) at the prompt and returns its handle.</summary>
+        static string Pline(string puntos, string orden = "PLINE") =>
+            Regex.Match(Cad.Run(orden + "\n" + puntos.Replace(" ", "\n") + "\n"), @"Creado (\w+)").Groups[1].Value;
 
         static Entity[] Entidades()
         {
@@ -84,6 +84,13 @@ namespace ALNOTRO.Tests
             var h = Pline("0,0 30,0 30,40 0,40");
             var salida = Cad.Run($"DistanciasLineaAbierta\n{h}\nLIST");
             Assert.Equal(new[] { 30.0, 40, 30 }, Rotulos(salida, "m"));
+
+            // a segment shorter than one unit still gets a label with a positive height, in 2D and in 3D
+            Nuevo();
+            Cad.Run($"DistanciasLineaAbierta\n{Pline("0,0 10,0 10.5,0")}");
+            Cad.Run($"DistanciasLineaAbierta\n{Pline("0,5,0 10,5,0 10.3,5,0.4", "3DPOLY")}");
+            Assert.Equal(4, Entidades().OfType<MText>().Count());
+            Assert.All(Entidades().OfType<MText>(), t => Assert.True(t.TextHeight > 0, t.Contents));
         }
 
         /// <summary>Answers the parcel dialog: parcels, then the mode's radio button, then Aceptar.</summary>
