@@ -62,7 +62,7 @@ namespace ALNOTRO
                     Matrix3d rotForward = Matrix3d.Rotation(-dividerRotation * Math.PI / 180.0, Vector3d.ZAxis, Point3d.Origin);
                     Matrix3d rotBack = rotForward.Inverse();
                     // Rotar la polilínea inversamente (alineada al corte)
-                    Polyline plineRot = (Polyline)pline.GetTransformedCopy(rotForward);
+                    using Polyline plineRot = (Polyline)pline.GetTransformedCopy(rotForward);
 
                     // Obtener el espacio de modelo como BlockTableRecord
                     BlockTableRecord currentSpace = (BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite);
@@ -326,8 +326,9 @@ namespace ALNOTRO
             {
                 // Calcula área del resto actual
                 double restArea = ComputeStripInfo(pline, x0, maxX).Area;
-                // Si ya no queda suficiente área, termina
-                if (objetivo < 1e-9 || restArea < objetivo) break;
+                // Si ya no queda suficiente área, termina. A rest within the bisection's 0.5% of the
+                // target is the last parcel itself, not room for one more cut and a sliver.
+                if (objetivo < 1e-9 || restArea < objetivo * 1.005) break;
 
                 // Busca el siguiente divisor para área fija
                 double nextX = FindXForTargetArea(pline, x0, maxX, objetivo);

@@ -131,6 +131,13 @@ namespace ALNOTRO.Tests
 
             Nuevo();
             h = Pline("0,0 40,0 40,30 0,30 C");
+            salida = Cad.Run($"DividirParcelas\n{h}\nLIST", Dividir(3, "rbAreaFija", 400));
+            // the last rest lies within the bisection's 0.5% of 400: it is the third parcel, not a fourth sliver
+            Assert.Contains("Se han creado 3 parcelas.", salida);
+            Assert.Equal(3, Rotulos(salida, "m²").Length);
+
+            Nuevo();
+            h = Pline("0,0 40,0 40,30 0,30 C");
             Cad.Run($"DividirParcelas\n{h}", f => { if (!(f is DividirParcelasForm)) return false; Cad.Click(f, "Cancelar"); return true; });
             Assert.Single(Entidades());
         }
