@@ -474,15 +474,15 @@ namespace ALNOTRO
 
                 double altitud;
                 // A blank or unparseable Altura leaves altitud at 0 rather than aborting the edit.
-                double.TryParse(row.Cells[colAlturaIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out altitud);
+                double.TryParse(row.Cells[colAlturaIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out altitud);
 
                 if (e.ColumnIndex == colNorteIdx || e.ColumnIndex == colEsteIdx) // Editado campo CRTM05
                 {
                     double norte, este;
                     // Unparseable Norte or Este cells become 0 and are still converted; no warning
                     // is shown.
-                    double.TryParse(row.Cells[colNorteIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out norte);
-                    double.TryParse(row.Cells[colEsteIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out este);
+                    double.TryParse(row.Cells[colNorteIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out norte);
+                    double.TryParse(row.Cells[colEsteIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out este);
                     double latG, lonG;
                     CRTM05toWGS84(norte, este, out latG, out lonG);
 
@@ -497,8 +497,8 @@ namespace ALNOTRO
                 else if (e.ColumnIndex == colLatIdx || e.ColumnIndex == colLonIdx) // Editado campo Lat/Lon
                 {
                     double latLeida, lonLeida;
-                    double.TryParse(row.Cells[colLatIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out latLeida);
-                    double.TryParse(row.Cells[colLonIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out lonLeida);
+                    double.TryParse(row.Cells[colLatIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out latLeida);
+                    double.TryParse(row.Cells[colLonIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out lonLeida);
 
                     // e_val avoids clashing with the event-args parameter e.
                     double n, e_val;
@@ -533,7 +533,7 @@ namespace ALNOTRO
                 double nuevaDistancia = 0;
                 if (e.ColumnIndex == colAzDecIdx)
                 { 
-                    if (double.TryParse(row.Cells[colAzDecIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out nuevoAzimutDec))
+                    if (double.TryParse(row.Cells[colAzDecIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out nuevoAzimutDec))
                     { 
                         // C# % keeps the sign of the dividend, so the extra +360 folds negatives
                         // into [0, 360). For example, -30 gives -30 + 360 = 330, then 330 % 360 =
@@ -565,7 +565,7 @@ namespace ALNOTRO
                 { 
                     // A distance must parse and be strictly positive; zero or negative values
                     // restore the stored one.
-                    if (double.TryParse(row.Cells[colDistIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out nuevaDistancia) && nuevaDistancia > 0)
+                    if (double.TryParse(row.Cells[colDistIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out nuevaDistancia) && nuevaDistancia > 0)
                     { 
                         tramo.Distancia = nuevaDistancia;
                         row.Cells[colDistIdx].Value = nuevaDistancia.ToString("0.###", CultureInfo.InvariantCulture);
@@ -588,7 +588,7 @@ namespace ALNOTRO
                 if (e.ColumnIndex == colDistIdx)
                 { 
                     double nuevaDistancia;
-                    if (double.TryParse(row.Cells[colDistIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out nuevaDistancia) && nuevaDistancia > 0)
+                    if (double.TryParse(row.Cells[colDistIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out nuevaDistancia) && nuevaDistancia > 0)
                     { 
                         tramo.Distancia = nuevaDistancia;
                         row.Cells[colDistIdx].Value = nuevaDistancia.ToString("0.###", CultureInfo.InvariantCulture);
@@ -651,12 +651,12 @@ namespace ALNOTRO
                 // Four or more parts, such as a hemisphere letter, make the string invalid.
                 if (parts.Length < 1 || parts.Length > 3) return false;
                 double degrees;
-                if (!double.TryParse(parts[0], NumberStyles.Any, CultureInfo.InvariantCulture, out degrees))
+                if (!double.TryParse(parts[0].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out degrees))
                     return false;
                 double minutes = 0, seconds = 0;
-                if (parts.Length > 1 && !double.TryParse(parts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out minutes)) return false;
+                if (parts.Length > 1 && !double.TryParse(parts[1].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out minutes)) return false;
                 if (minutes < 0 || minutes >= 60) return false;
-                // Only the seconds part accepts a comma decimal separator.
+                // Each part accepts a comma decimal separator.
                 if (parts.Length > 2 && !double.TryParse(parts[2].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out seconds)) return false;
                 if (seconds < 0 || seconds >= 60) return false;
 
@@ -1050,11 +1050,11 @@ namespace ALNOTRO
                                 // coordinate mode with type CRTM05.
                                 if (this.chkConvertirACRTM05 != null && this.chkConvertirACRTM05.Checked && this.chkConvertirACRTM05.Visible)
                                 {
-                                    // PASO 1: Las coordenadas leídas se interpretan como CRTM05 y se convierten a geográficas (SIRGAS).
-                                    CRTM05toSIRGAS(norteNum, esteNum, out latFinal, out lonFinal);
+                                    // PASO 1: Las coordenadas leídas (CRTM05) se convierten a CR-SIRGAS 2014.59, como al marcar la casilla.
+                                    GeoUtils.CRTM05_Proyectado_a_SIRGAS2014_59(norteNum, esteNum, alturaNum, out norteFinalParaMostrar, out esteFinalParaMostrar, out _);
 
-                                    // PASO 2: Las geográficas se vuelven a proyectar a CRTM05 para las columnas Norte/Este de la tabla.
-                                    SIRGAStoCRTM05(latFinal, lonFinal, out norteFinalParaMostrar, out esteFinalParaMostrar);
+                                    // PASO 2: Latitud/Longitud de la tabla se calculan de las coordenadas convertidas.
+                                    GeoUtils.CRTM05_Proyectadas_a_Geograficas(norteFinalParaMostrar, esteFinalParaMostrar, 6378137.0, 0.003352810681182319, out latFinal, out lonFinal);
                                 }
                                 else
                                 {
@@ -1261,8 +1261,8 @@ namespace ALNOTRO
                 if (rbGMS.Checked)
                 {
                     // Degrees must lie in [0, 360) and minutes in [0, 60). Minutes are required,
-                    // and the degree and minute boxes accept only '.' as decimal point.
-                    if (!double.TryParse(txtGrados.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double g) || g < 0 || g >= 360 || !double.TryParse(txtMinutos.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double m) || m < 0 || m >= 60)
+                    // and a decimal comma is read as a decimal point, as in the seconds box.
+                    if (!double.TryParse(txtGrados.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double g) || g < 0 || g >= 360 || !double.TryParse(txtMinutos.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double m) || m < 0 || m >= 60)
                     { MessageBox.Show("Valores de Grados (0-359) o Minutos (0-59) inválidos.", "Error GMS", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                     double s = 0;
                     // Blank seconds count as 0.
@@ -1281,7 +1281,7 @@ namespace ALNOTRO
                     string cI = cmbCuadranteInicio.SelectedItem?.ToString(), cF = cmbCuadranteFin.SelectedItem?.ToString();
                     if (string.IsNullOrWhiteSpace(cI) || string.IsNullOrWhiteSpace(cF)) { MessageBox.Show("Seleccione cuadrantes.", "Error Rumbo", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                     // Bearing degrees must be below 90 and minutes below 60.
-                    if (!double.TryParse(txtGradosRumbo.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double gd) || gd < 0 || gd >= 90 || !double.TryParse(txtMinutosRumbo.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double mn) || mn < 0 || mn >= 60)
+                    if (!double.TryParse(txtGradosRumbo.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double gd) || gd < 0 || gd >= 90 || !double.TryParse(txtMinutosRumbo.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double mn) || mn < 0 || mn >= 60)
                     { MessageBox.Show("Valores de Grados (0-89) o Minutos (0-59) de Rumbo inválidos.", "Error Rumbo", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                     double sg = 0;
                     if (!string.IsNullOrWhiteSpace(txtSegundosRumbo.Text) && (!double.TryParse(txtSegundosRumbo.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out sg) || sg < 0 || sg >= 60))
@@ -1522,11 +1522,11 @@ namespace ALNOTRO
                 if (this.chkConvertirACRTM05.Checked)
                 {
                     // Tomar Norte/Este de la tabla y convertir a CR-SIRGAS 2014.59
-                    if (double.TryParse(row.Cells[colNorteIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out double norteTabla) &&
-                        double.TryParse(row.Cells[colEsteIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out double esteTabla))
+                    if (double.TryParse(row.Cells[colNorteIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double norteTabla) &&
+                        double.TryParse(row.Cells[colEsteIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double esteTabla))
                     {
                         double altTabla;
-                        double.TryParse(row.Cells[colAlturaIdx].Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out altTabla);
+                        double.TryParse(row.Cells[colAlturaIdx].Value?.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out altTabla);
                         double nCRTM05;
                         double eCRTM05;
                         double h;
