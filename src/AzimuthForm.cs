@@ -662,7 +662,7 @@ namespace ALNOTRO
 
                 // A negative degree value applies the same sign to the minutes and seconds. For
                 // example, "-10 30" gives -10.5, not -9.5.
-                if (degrees < 0) decimalDegree = degrees - (minutes / 60.0) - (seconds / 3600.0);
+                if (degrees < 0 || parts[0].StartsWith("-")) decimalDegree = degrees - (minutes / 60.0) - (seconds / 3600.0);
                 else decimalDegree = degrees + (minutes / 60.0) + (seconds / 3600.0);
                 return true;
             }
@@ -1422,16 +1422,16 @@ namespace ALNOTRO
             azimutDecimal = 0.0;
             if (string.IsNullOrWhiteSpace(rumboStr)) return false;
             string[] parts = rumboStr.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length != 3 && parts.Length != 2) return false;
+            if (parts.Length == 2) return false;
             string cuadI = parts[0].ToUpperInvariant();
             string cuadF = parts[parts.Length - 1].ToUpperInvariant();
             // The middle tokens are rejoined so a GMS value given with spaces still reaches
             // TryParseGMS.
             string valGMS = string.Join(" ", parts.Skip(1).Take(parts.Length - 2));
 
-            // With two tokens, if the first token after its leading letter parses as a number,
+            // With one token, if the text between its first and last letters parses as a number,
             // that token supplies both quadrant letters and the value.
-            if (parts.Length == 2 && double.TryParse(parts[0].Substring(1), NumberStyles.Any, CultureInfo.InvariantCulture, out _))
+            if (parts.Length == 1 && parts[0].Length > 2 && double.TryParse(parts[0].Substring(1, parts[0].Length - 2), NumberStyles.Any, CultureInfo.InvariantCulture, out _))
             { cuadI = parts[0][0].ToString().ToUpperInvariant(); cuadF = parts[0][parts[0].Length - 1].ToString().ToUpperInvariant(); valGMS = parts[0].Substring(1, parts[0].Length - 2); }
 
             if ((cuadI != "N" && cuadI != "S") || (cuadF != "E" && cuadF != "O" && cuadF != "W")) return false;

@@ -253,7 +253,7 @@ namespace ALNOTRO
             double segundos = double.Parse(seg[0], CultureInfo.InvariantCulture);
 
             // Si hay signo negativo
-            if (grados < 0)
+            if (partes[0].StartsWith("-"))
             {
                 minutos = -Math.Abs(minutos);
                 segundos = -Math.Abs(segundos);
@@ -269,11 +269,15 @@ namespace ALNOTRO
             int grados = (int)dec;
             double resto = Math.Abs(dec - grados);
             int minutos = (int)(resto * 60);
-            // Seconds can round up to 60 in the output format while minutes are not carried.
-            double segundos = (resto * 60 - minutos) * 60;
+            // Seconds are rounded to the printed precision first, so 60 carries into the minutes
+            // and 60 minutes into the degrees.
+            double segundos = Math.Round((resto * 60 - minutos) * 60, 3);
+            if (segundos >= 60) { segundos = 0; minutos++; }
+            if (minutos >= 60) { minutos = 0; grados += dec < 0 ? -1 : 1; }
 
-            // Formato bonito con signo en grados
-            return $"{grados}°{Math.Abs(minutos)}'{Math.Abs(segundos):0.###}\"";
+            // Formato bonito con signo en grados; between -1° and 0° the degrees are 0, so the
+            // sign is written before them.
+            return $"{(dec < 0 && grados == 0 ? "-" : "")}{grados}°{Math.Abs(minutos)}'{Math.Abs(segundos):0.###}\"";
         }
     }
 }
