@@ -131,8 +131,13 @@ namespace ALNOTRO
                     if (pts.Count > 0)
                     {
                         var zoomAux = InsertarSimboloYTextoEnPuntos(pts, "PuntosAzimut", "EtiquetasAzimut");
+                        // The zoom window covers the traverse as well as the points.
                         if (zoomAux != null)
-                            ZoomAExtents(ed, zoomAux.Item1, zoomAux.Item2);
+                        {
+                            puntosGraficos.Add(zoomAux.Item1);
+                            puntosGraficos.Add(zoomAux.Item2);
+                            ZoomAExtents(ed, CalcularMinimo(puntosGraficos), CalcularMaximo(puntosGraficos));
+                        }
                         ed.WriteMessage($"\nInsertados {pts.Count} puntos.");
                     }
                     else
