@@ -83,8 +83,9 @@ namespace ALNOTRO.Tests
                 finally { done.Set(); }
             });
             var handled = new HashSet<Form>();
+            var shown = new Dictionary<Form, DateTime>();
             var deadline = DateTime.Now.AddMinutes(2);
-            while (!done.Wait(100))
+            while (!done.Wait(20))
             {
                 if (DateTime.Now > deadline) throw new TimeoutException("The command did not finish; windows seen: " + string.Join(", ", Seen));
                 Form[] forms;
@@ -92,6 +93,9 @@ namespace ALNOTRO.Tests
                 foreach (var form in forms)
                 {
                     if (handled.Contains(form) || !form.Visible || !form.IsHandleCreated || form.Name == "PaletteSet") continue;
+                    // a window is answered once it has been up for a moment, when its showing and loading are over
+                    if (!shown.TryGetValue(form, out var since)) { shown[form] = DateTime.Now; continue; }
+                    if (DateTime.Now - since < TimeSpan.FromMilliseconds(200)) continue;
                     handled.Add(form);
                     lock (Seen) Seen.Add(form.Text);
                     var h = pending.FirstOrDefault(p => (bool)form.Invoke(new Func<bool>(() => p(form))));
