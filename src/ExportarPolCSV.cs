@@ -142,8 +142,9 @@ namespace ALNOTRO
             // Skin
             var skinManager = MaterialSkinManager.Instance;
             // MaterialSkinManager is a shared instance, so setting the theme and colours here
-            // affects every form it manages, not just this one.
+            // affects every form it manages, not just this one. The form leaves it when disposed.
             skinManager.AddFormToManage(this);
+            this.Disposed += (s, e) => skinManager.RemoveFormToManage(this);
             skinManager.Theme = MaterialSkinManager.Themes.LIGHT;
             skinManager.ColorScheme = new ColorScheme(
                 MaterialSkin.Primary.BlueGrey800, MaterialSkin.Primary.BlueGrey900,
@@ -520,7 +521,8 @@ namespace ALNOTRO
                     if (ppr.Status != PromptStatus.OK)
                         break;
 
-                    Point3d punto = ppr.Value;
+                    // The picked point is in the current UCS; markers and rows take world coordinates.
+                    Point3d punto = ppr.Value.TransformBy(ed.CurrentUserCoordinateSystem);
                     ObjectId circuloId = ObjectId.Null;
 
                     using (Transaction tr2 = doc.Database.TransactionManager.StartTransaction())

@@ -238,6 +238,8 @@ namespace Autodesk.AutoCAD.EditorInput
         Database Db => doc.Database;
 
         public void WriteMessage(string message) => Host.Write(message);
+        /// <summary>The current UCS; the world system (identity) unless set.</summary>
+        public Matrix3d CurrentUserCoordinateSystem { get; set; }
         /// <summary>Lets the drawing take input while a modal dialog is up.</summary>
         public EditorUserInteraction StartUserInteraction(System.Windows.Forms.Control modalForm) => new EditorUserInteraction();
         public void WriteMessage(string format, params object[] args) => Host.Write(string.Format(format, args));

@@ -58,6 +58,8 @@ namespace MaterialSkin
             Apply(form);
         }
 
+        public void RemoveFormToManage(Form form) => forms.Remove(form);
+
         void Update() { foreach (var f in forms.ToArray()) Apply(f); }
 
         void Apply(Control c)
