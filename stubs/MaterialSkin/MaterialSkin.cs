@@ -54,7 +54,7 @@ namespace MaterialSkin
         public void AddFormToManage(Form form)
         {
             if (!forms.Contains(form)) forms.Add(form);
-            form.Disposed += (s, e) => forms.Remove(form);
+            form.Disposed += (s, e) => RemoveFormToManage(form);
             Apply(form);
         }
 
