@@ -57,7 +57,7 @@ namespace ALNOTRO
 
             BorrarTemporales(db);          // barrido inicial
 
-            List<Entity> encabTxt;  // declaradas ANTES del using
+            List<Entity> numericos;  // declaradas ANTES del using
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 var ms = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
@@ -66,7 +66,7 @@ namespace ALNOTRO
                     | System.Globalization.NumberStyles.AllowTrailingWhite
                     | System.Globalization.NumberStyles.AllowThousands;
 
-                encabTxt = ms.Cast<ObjectId>()
+                numericos = ms.Cast<ObjectId>()
                                 .Select(id => tr.GetObject(id, OpenMode.ForRead) as Entity)
                                 .Where(e =>
                                     e != null &&
@@ -81,23 +81,23 @@ namespace ALNOTRO
                 tr.Commit();                        // ← cierra la tx
             }
 
-            if (encabTxt.Count == 0)
+            if (numericos.Count == 0)
             {
                 ed.WriteMessage("\nNo se encontraron Derrotero (CREA UN DERROTERO ANTES DE USAR ESTA OPCION).");
                 BorrarTemporales(db);               // limpieza final
                 return;
             }
 
-            ObjectId idBoton;
+            ObjectId idChkOff;
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                (idBoton, _) = AsegurarBloquesCheckbox(db, tr);
+                (idChkOff, _) = AsegurarBloquesCheckbox(db, tr);
                 tr.Commit();
             }
 
             // la primera vez coloca solo los check-box
             if (chkEstado.Count == 0)
-                InsertarControles(db, encabTxt, idBoton);
+                InsertarControles(db, numericos, idChkOff);
 
             // bucle de selección ON/OFF
             while (true)
