@@ -400,7 +400,7 @@ namespace ALNOTRO
             var dist = new Dictionary<int, double>();   // N˚ → Dist.
 
             double total = 0;
-            int i, n;
+            int primero, ultimo;
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 // N˚ del texto más cercano al checkbox
@@ -462,10 +462,10 @@ namespace ALNOTRO
 
                 // rango
                 var ordenado = chkSel.Select(LeerNumeroDe).OrderBy(k => k).ToArray();
-                i = ordenado.First();
-                n = ordenado.Last();
+                primero = ordenado.First();
+                ultimo = ordenado.Last();
 
-                for (int s = i; s < n; s++)
+                for (int s = primero; s < ultimo; s++)
                 {
                     if (punto.TryGetValue(s, out var p1) &&
                         punto.TryGetValue(s + 1, out var p2))
@@ -513,7 +513,7 @@ namespace ALNOTRO
                         ? "Servidumbre de Paso" : "Servidumbre Agrícola";
             }
             string automatico =
-                $"Distancia Frente a {tipo} del Vértice N˚{i} al N˚{n} = {distStr}";
+                $"Distancia Frente a {tipo} del Vértice N˚{primero} al N˚{ultimo} = {distStr}";
             var ps = new PromptStringOptions("\nEdite la nota (ENTER para aceptar): ")
             {
                 DefaultValue = automatico,
