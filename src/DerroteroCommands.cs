@@ -186,9 +186,9 @@ namespace ALNOTRO
                                         Point3d c,
                                         double radio)
         {
-            double dx = Math.Max(r.MinPoint.X, Math.Min(c.X, r.MaxPoint.X));
-            double dy = Math.Max(r.MinPoint.Y, Math.Min(c.Y, r.MaxPoint.Y));
-            return c.DistanceTo(new Point3d(dx, dy, 0)) < radio;
+            double xCercano = Math.Max(r.MinPoint.X, Math.Min(c.X, r.MaxPoint.X));
+            double yCercano = Math.Max(r.MinPoint.Y, Math.Min(c.Y, r.MaxPoint.Y));
+            return c.DistanceTo(new Point3d(xCercano, yCercano, 0)) < radio;
         }
 
         /// <summary>
@@ -246,12 +246,11 @@ namespace ALNOTRO
 
         /// <summary>
         /// Even-odd ray cast toward +X. Horizontal edges are skipped, and the half-open Y test
-        /// stops a ray through a shared vertex from being counted twice. Despite the name wn, this
-        /// is a parity count, not a winding number.
+        /// stops a ray through a shared vertex from being counted twice.
         /// </summary>
         private static bool IsPointInsidePolygon(Polyline poly, Point2d pt)
         {
-            int wn = 0;
+            int cruces = 0;
             for (int i = 0; i < poly.NumberOfVertices; i++)
             {
                 Point2d p1 = poly.GetPoint2dAt(i);
@@ -259,9 +258,9 @@ namespace ALNOTRO
                 if (p1.Y == p2.Y) continue;
                 if (pt.Y < Math.Min(p1.Y, p2.Y) || pt.Y >= Math.Max(p1.Y, p2.Y)) continue;
                 double x = (pt.Y - p1.Y) * (p2.X - p1.X) / (p2.Y - p1.Y) + p1.X;
-                if (x > pt.X) wn++;
+                if (x > pt.X) cruces++;
             }
-            return (wn % 2) == 1;
+            return (cruces % 2) == 1;
         }
 
 
