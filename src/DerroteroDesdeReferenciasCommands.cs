@@ -35,7 +35,7 @@ namespace ALNOTRO
             double escala = DerroteroSettings.EscalaDerrotero / 1000.0;
             double anchoTotal = DerroteroSettings.AnchoTabla * escala;
 
-            // === BLOQUE 1: CAPTURA DE REFERENCIAS CON JIG ===
+            // === CAPTURA DE REFERENCIAS CON JIG ===
             bool continuar = true;
             string nombreBase = null;
             int contador = 1;
@@ -209,7 +209,7 @@ namespace ALNOTRO
                 return;
             }
 
-            // === BLOQUE 3: CONSTRUIR TABLA DEL DEROTERO ===
+            // === CONSTRUIR TABLA DEL DERROTERO ===
             // Parámetros de fila
             double altoTitulo = DerroteroSettings.AltoFilaTitulo * escala;
             double altoEncabezado = DerroteroSettings.AltoFilaEncabezado * escala;
@@ -243,7 +243,7 @@ namespace ALNOTRO
             for (int i = 1; i <= n; i++)
                 yFilas.Add(-altoTitulo - altoEncabezado - i*altoDatos);
 
-            // === BLOQUE 4: GENERAR LÍNEAS (LÍNEAS SUELTAS) ===
+            // === GENERAR LÍNEAS (LÍNEAS SUELTAS) ===
             var entitiesTabla = new List<Entity>();
             // Líneas horizontales
             short colorLine = DerroteroSettings.ColorLineasTabla;
@@ -271,7 +271,7 @@ namespace ALNOTRO
                 entitiesTabla.Add(lv);
             }
 
-            // === BLOQUE 5: GENERAR TEXTOS ===
+            // === GENERAR TEXTOS ===
             short colorText = DerroteroSettings.ColorTextoTabla;
             // Título (fusionado)
             var textTitulo = new MText
@@ -354,7 +354,7 @@ namespace ALNOTRO
                 entitiesTabla.Add(textNorte);
             }
 
-            // === BLOQUE 6: JIG DE LA TABLA Y TRANSACCIÓN FINAL ===
+            // === JIG DE LA TABLA Y TRANSACCIÓN FINAL ===
             var jigTabla = new EntitiesJig(entitiesTabla, Point3d.Origin);
             var statusTabla = ed.Drag(jigTabla);
             // Cancelling here leaves the markers already committed and adds no table.
