@@ -122,7 +122,7 @@ namespace ALNOTRO
                 var textRef = new MText
                 {
                     Contents = nombreRef,
-                    TextHeight = 2.0 * escala,
+                    TextHeight = ALTURA_TEXTO_FACTOR * escala,
                     Attachment = AttachmentPoint.BottomLeft,
                     Location = new Point3d(offset, offset, 0)
                 };
