@@ -114,7 +114,7 @@ namespace ALNOTRO
                     if (short.TryParse(LeerIni("ColorRellenoVertice"), out val))
                         _colorRellenoVertice = val;
                     else
-                        _colorRellenoVertice = (short)251; // Valor por defecto
+                        _colorRellenoVertice = 251; // Valor por defecto
                 }
                 return _colorRellenoVertice.Value;
             }
@@ -139,7 +139,7 @@ namespace ALNOTRO
                     if (short.TryParse(LeerIni("ColorLineasTabla"), out val))
                         _colorLineasTabla = val;
                     else
-                        _colorLineasTabla = (short)6; // Valor por defecto
+                        _colorLineasTabla = 6; // Valor por defecto
                 }
                 return _colorLineasTabla.Value;
             }
@@ -164,7 +164,7 @@ namespace ALNOTRO
                     if (short.TryParse(LeerIni("ColorTextoTabla"), out val))
                         _colorTextoTabla = val;
                     else
-                        _colorTextoTabla = (short)3; // Valor por defecto
+                        _colorTextoTabla = 3; // Valor por defecto
                 }
                 return _colorTextoTabla.Value;
             }
@@ -189,7 +189,7 @@ namespace ALNOTRO
                     if (short.TryParse(LeerIni("ColorTextoArea"), out val))
                         _colorTextoArea = val;
                     else
-                        _colorTextoArea = (short)1; // Valor por defecto
+                        _colorTextoArea = 1; // Valor por defecto
                 }
                 return _colorTextoArea.Value;
             }
@@ -214,7 +214,7 @@ namespace ALNOTRO
                     if (short.TryParse(LeerIni("ColorWipeoutVertice"), out val))
                         _colorWipeoutVertice = val;
                     else
-                        _colorWipeoutVertice = (short)4; // Valor por defecto (cyan)
+                        _colorWipeoutVertice = 4; // Valor por defecto (cyan)
                 }
                 return _colorWipeoutVertice.Value;
             }
@@ -239,7 +239,7 @@ namespace ALNOTRO
                     if (short.TryParse(LeerIni("ColorPoligono"), out val))
                         _colorPoligono = val;
                     else
-                        _colorPoligono = (short)10; // Valor por defecto
+                        _colorPoligono = 10; // Valor por defecto
                 }
                 return _colorPoligono.Value;
             }
@@ -264,7 +264,7 @@ namespace ALNOTRO
                     if (short.TryParse(LeerIni("ColorTextoVertice"), out val))
                         _colorTextoVertice = val;
                     else
-                        _colorTextoVertice = (short)7; // Valor por defecto
+                        _colorTextoVertice = 7; // Valor por defecto
                 }
                 return _colorTextoVertice.Value;
             }
