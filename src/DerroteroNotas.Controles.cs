@@ -76,7 +76,7 @@ namespace ALNOTRO
                     relleno.SetDatabaseDefaults();
                     relleno.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                     relleno.Color = Color.FromColorIndex(ColorMethod.ByAci, 8);
-                    relleno.Transparency = new Transparency((byte)230);
+                    relleno.Transparency = new Transparency(230);
                     Agregar(relleno);
                     relleno.AppendLoop(HatchLoopTypes.Default, new ObjectIdCollection { marco.ObjectId });
                     relleno.EvaluateHatch(true);

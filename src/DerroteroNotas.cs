@@ -172,7 +172,7 @@ namespace ALNOTRO
                                 new ObjectIdCollection { rect.ObjectId });
                 hat.EvaluateHatch(true);
                 hat.Color = Color.FromColorIndex(ColorMethod.ByAci, 8);   // gris
-                hat.Transparency = new Transparency((byte)230); // 10 % transparente
+                hat.Transparency = new Transparency(230); // 10 % transparente
                 btr.AppendEntity(hat); tr.AddNewlyCreatedDBObject(hat, true);
             });
 
@@ -196,7 +196,7 @@ namespace ALNOTRO
                                 new ObjectIdCollection { r.ObjectId });
                 hat.EvaluateHatch(true);
                 hat.Color = Color.FromColorIndex(ColorMethod.ByAci, 8);   // gris
-                hat.Transparency = new Transparency((byte)230); // 10 % transparente
+                hat.Transparency = new Transparency(230); // 10 % transparente
                 btr.AppendEntity(hat); tr.AddNewlyCreatedDBObject(hat, true);
 
                 // palomita verde
