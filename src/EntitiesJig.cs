@@ -53,16 +53,13 @@ namespace ALNOTRO
                 // Null items are skipped so a sparse list does not stop the preview.
                 if (ent == null) continue;
 
-                if (ent is Entity entidad)
+                // Each frame draws a displaced clone and then disposes it, so the source
+                // entities are never moved.
+                if (ent.Clone() is Entity clone)
                 {
-                    // Each frame draws a displaced clone and then disposes it, so the source
-                    // entities are never moved.
-                    if (entidad.Clone() is Entity clone)
-                    {
-                        clone.TransformBy(Matrix3d.Displacement(move));
-                        draw.Geometry.Draw(clone);
-                        clone.Dispose();
-                    }
+                    clone.TransformBy(Matrix3d.Displacement(move));
+                    draw.Geometry.Draw(clone);
+                    clone.Dispose();
                 }
             }
             return true;
