@@ -337,7 +337,7 @@ namespace ALNOTRO
             }
 
             foreach (var id in intermedios)
-                CambiarEstadoCheck(db, id);   // reutiliza tu función
+                CambiarEstadoCheck(db, id);
         }
         #endregion
         #endregion
