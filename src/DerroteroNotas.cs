@@ -57,7 +57,7 @@ namespace ALNOTRO
 
             BorrarTemporales(db);          // barrido inicial
 
-            List<Entity> encabTxt;  // declaradas ANTES del using
+            List<Entity> numericos;  // declaradas ANTES del using
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 var ms = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
@@ -66,7 +66,7 @@ namespace ALNOTRO
                     | System.Globalization.NumberStyles.AllowTrailingWhite
                     | System.Globalization.NumberStyles.AllowThousands;
 
-                encabTxt = ms.Cast<ObjectId>()
+                numericos = ms.Cast<ObjectId>()
                                 .Select(id => tr.GetObject(id, OpenMode.ForRead) as Entity)
                                 .Where(e =>
                                     e != null &&
@@ -81,23 +81,23 @@ namespace ALNOTRO
                 tr.Commit();                        // ← cierra la tx
             }
 
-            if (encabTxt.Count == 0)
+            if (numericos.Count == 0)
             {
                 ed.WriteMessage("\nNo se encontraron Derrotero (CREA UN DERROTERO ANTES DE USAR ESTA OPCION).");
                 BorrarTemporales(db);               // limpieza final
                 return;
             }
 
-            ObjectId idBoton;
+            ObjectId idChkOff;
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                (idBoton, _) = AsegurarBloquesCheckbox(db, tr);
+                (idChkOff, _) = AsegurarBloquesCheckbox(db, tr);
                 tr.Commit();
             }
 
             // la primera vez coloca solo los check-box
             if (chkEstado.Count == 0)
-                InsertarControles(db, encabTxt, idBoton);
+                InsertarControles(db, numericos, idChkOff);
 
             // bucle de selección ON/OFF
             while (true)
@@ -172,7 +172,7 @@ namespace ALNOTRO
                                 new ObjectIdCollection { rect.ObjectId });
                 hat.EvaluateHatch(true);
                 hat.Color = Color.FromColorIndex(ColorMethod.ByAci, 8);   // gris
-                hat.Transparency = new Transparency((byte)230); // 10 % transparente
+                hat.Transparency = new Transparency(230); // 10 % transparente
                 btr.AppendEntity(hat); tr.AddNewlyCreatedDBObject(hat, true);
             });
 
@@ -196,7 +196,7 @@ namespace ALNOTRO
                                 new ObjectIdCollection { r.ObjectId });
                 hat.EvaluateHatch(true);
                 hat.Color = Color.FromColorIndex(ColorMethod.ByAci, 8);   // gris
-                hat.Transparency = new Transparency((byte)230); // 10 % transparente
+                hat.Transparency = new Transparency(230); // 10 % transparente
                 btr.AppendEntity(hat); tr.AddNewlyCreatedDBObject(hat, true);
 
                 // palomita verde
@@ -337,7 +337,7 @@ namespace ALNOTRO
             }
 
             foreach (var id in intermedios)
-                CambiarEstadoCheck(db, id);   // reutiliza tu función
+                CambiarEstadoCheck(db, id);
         }
         #endregion
         #endregion
@@ -400,7 +400,7 @@ namespace ALNOTRO
             var dist = new Dictionary<int, double>();   // N˚ → Dist.
 
             double total = 0;
-            int i, n;
+            int primero, ultimo;
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 // N˚ del texto más cercano al checkbox
@@ -462,10 +462,10 @@ namespace ALNOTRO
 
                 // rango
                 var ordenado = chkSel.Select(LeerNumeroDe).OrderBy(k => k).ToArray();
-                i = ordenado.First();
-                n = ordenado.Last();
+                primero = ordenado.First();
+                ultimo = ordenado.Last();
 
-                for (int s = i; s < n; s++)
+                for (int s = primero; s < ultimo; s++)
                 {
                     if (punto.TryGetValue(s, out var p1) &&
                         punto.TryGetValue(s + 1, out var p2))
@@ -513,7 +513,7 @@ namespace ALNOTRO
                         ? "Servidumbre de Paso" : "Servidumbre Agrícola";
             }
             string automatico =
-                $"Distancia Frente a {tipo} del Vértice N˚{i} al N˚{n} = {distStr}";
+                $"Distancia Frente a {tipo} del Vértice N˚{primero} al N˚{ultimo} = {distStr}";
             var ps = new PromptStringOptions("\nEdite la nota (ENTER para aceptar): ")
             {
                 DefaultValue = automatico,
