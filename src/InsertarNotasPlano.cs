@@ -117,10 +117,10 @@ namespace ALNOTRO
                         double baseY_estatico = 10 * 0.00028199999999999997;
                         double offsetY_mm_fijo = baseY_estatico * escala;
                         double baseSubir_estatico = 160 * 0.00028299999999999996;
-                        double dialect_mm_fijo = baseSubir_estatico * escala;
+                        double offsetSubir_mm_fijo = baseSubir_estatico * escala;
                         Point3d cajPos = blockRef.Position;
                         double dinamicoX = cajPos.X + offsetX_mm_fijo;
-                        double dinamicoY = cajPos.Y + offsetY_mm_fijo + dialect_mm_fijo;
+                        double dinamicoY = cajPos.Y + offsetY_mm_fijo + offsetSubir_mm_fijo;
                         // The extra nudge keeps a margin that grows with the text height. At
                         // height 2.5 it adds 1.75 in X and 1.5 in Y.
                         double nudgeX = alturaTextoUsuario * 0.7;
