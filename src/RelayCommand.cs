@@ -1,4 +1,3 @@
-// RELAY_COMMAND.cs
 using System;
 using System.Windows.Input;
 
