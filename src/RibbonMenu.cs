@@ -204,13 +204,13 @@ namespace ALNOTRO
             ribbonTab.Panels.Add(new RibbonPanel { Source = flechasPanelSource });
 
             // ===================== IMPORTAR / EXPORTAR =====================
-            var ionPanelSource = new RibbonPanelSource { Title = "Importar / Exportar" };
-            ionPanelSource.Items.Add(CrearBoton("🌐", "Exportar SHP", "EXPORTAR_SHP", o => EjecutarComandoLicenciado("ExportarSHP")));
-            ionPanelSource.Items.Add(CrearBoton("📥", "Importar CSV", "IMPORTAR_CSV", o => EjecutarComandoLicenciado("ImportarCSV")));
+            var importarExportarPanelSource = new RibbonPanelSource { Title = "Importar / Exportar" };
+            importarExportarPanelSource.Items.Add(CrearBoton("🌐", "Exportar SHP", "EXPORTAR_SHP", o => EjecutarComandoLicenciado("ExportarSHP")));
+            importarExportarPanelSource.Items.Add(CrearBoton("📥", "Importar CSV", "IMPORTAR_CSV", o => EjecutarComandoLicenciado("ImportarCSV")));
             // ABRIRPLOTDIALOGMARCO is the command run for PDF export.
-            ionPanelSource.Items.Add(CrearBoton("🖨️", "Exportar Planos PDF", "EXPORTAR_PLANOS_PDF", o => EjecutarComandoLicenciado("ABRIRPLOTDIALOGMARCO")));
-            ionPanelSource.Items.Add(CrearBoton("📤", "Exportar Polilínea a CSV", "EXPORTAR_POLCSV", o => EjecutarComandoLicenciado("ExportarPolCSV")));
-            ribbonTab.Panels.Add(new RibbonPanel { Source = ionPanelSource });
+            importarExportarPanelSource.Items.Add(CrearBoton("🖨️", "Exportar Planos PDF", "EXPORTAR_PLANOS_PDF", o => EjecutarComandoLicenciado("ABRIRPLOTDIALOGMARCO")));
+            importarExportarPanelSource.Items.Add(CrearBoton("📤", "Exportar Polilínea a CSV", "EXPORTAR_POLCSV", o => EjecutarComandoLicenciado("ExportarPolCSV")));
+            ribbonTab.Panels.Add(new RibbonPanel { Source = importarExportarPanelSource });
 
             // ===================== CURVAS Y SUPERFICIES =====================
             var curvasPanelSource = new RibbonPanelSource { Title = "Curvas y Superficies" };
