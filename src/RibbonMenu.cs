@@ -218,9 +218,9 @@ namespace ALNOTRO
             ribbonTab.Panels.Add(new RibbonPanel { Source = curvasPanelSource });
 
             // ===================== AZIMUTH Y COORDENADAS =====================
-            var generalPanelSource = new RibbonPanelSource { Title = "Azimuth / Coordenadas" };
-            generalPanelSource.Items.Add(CrearBoton("🧭", "Azimuth y Coordenadas", "AZIMUTH", o => EjecutarComandoLicenciado("AzimuthPut")));
-            ribbonTab.Panels.Add(new RibbonPanel { Source = generalPanelSource });
+            var azimuthPanelSource = new RibbonPanelSource { Title = "Azimuth / Coordenadas" };
+            azimuthPanelSource.Items.Add(CrearBoton("🧭", "Azimuth y Coordenadas", "AZIMUTH", o => EjecutarComandoLicenciado("AzimuthPut")));
+            ribbonTab.Panels.Add(new RibbonPanel { Source = azimuthPanelSource });
 
             // ===================== CALCULADORA =====================
             var calcPanelSource = new RibbonPanelSource { Title = "Calculadora" };
