@@ -32,8 +32,7 @@ namespace ALNOTRO
                 {
                     try
                     {
-                        AUTOMATICOUPDATE act = new AUTOMATICOUPDATE();
-                        act.VerificarYActualizar();
+                        new AUTOMATICOUPDATE().VerificarYActualizar();
                     }
                     catch { /* Silenciamos cualquier error para proteger AutoCAD */ }
                 });
