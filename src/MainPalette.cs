@@ -343,8 +343,7 @@ namespace ALNOTRO
                         var fieldInfo = typeof(App).GetField("_paleta", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
                         if (fieldInfo != null)
                         {
-                            var paletaObj = fieldInfo.GetValue(null);
-                            var paleta = paletaObj as Autodesk.AutoCAD.Windows.PaletteSet;
+                            var paleta = fieldInfo.GetValue(null) as Autodesk.AutoCAD.Windows.PaletteSet;
                             if (paleta != null)
                             {
                                 paleta.Visible = false;
