@@ -38,20 +38,20 @@ namespace ALNOTRO
 
         private void InitializeComponent()
         {
-            int btnWidth = 28;
-            int btnHeight = 210;
+            int btnLeft = 28;
+            int btnWidth = 210;
             int btnMenuHeight = 44;
             int btnTop = 26;
             int spacing = 18;
 
             // Botón: Insertar Plano/Cajetín
-            btnInsertarPlanoCajetin = CrearBotonMenu("Insertar Plano/Cajetín", btnHeight, btnMenuHeight, btnWidth, btnTop);
+            btnInsertarPlanoCajetin = CrearBotonMenu("Insertar Plano/Cajetín", btnWidth, btnMenuHeight, btnLeft, btnTop);
             this.Controls.Add(btnInsertarPlanoCajetin);
             btnInsertarPlanoCajetin.Click += BtnInsertarPlanoCajetin_Click;
 
             // Derrotero + engrane
             btnTop = btnInsertarPlanoCajetin.Bottom + spacing;
-            btnInsertarDerrotero = CrearBotonMenu("Insertar Derrotero", btnHeight - 50, btnMenuHeight, btnWidth, btnTop);
+            btnInsertarDerrotero = CrearBotonMenu("Insertar Derrotero", btnWidth - 50, btnMenuHeight, btnLeft, btnTop);
             this.Controls.Add(btnInsertarDerrotero);
             btnInsertarDerrotero.Click += BtnInsertarDerrotero_Click;
 
@@ -74,31 +74,31 @@ namespace ALNOTRO
 
             // Botón: Datos Cajetín (NUEVO)
             btnTop = btnInsertarDerrotero.Bottom + spacing;
-            btnInsertarDatosCajetin = CrearBotonMenu("Insertar Datos Cajetín", btnHeight, btnMenuHeight, btnWidth, btnTop);
+            btnInsertarDatosCajetin = CrearBotonMenu("Insertar Datos Cajetín", btnWidth, btnMenuHeight, btnLeft, btnTop);
             this.Controls.Add(btnInsertarDatosCajetin);
             btnInsertarDatosCajetin.Click += BtnInsertarDatosCajetin_Click;
 
             // Botón: Insertar Notas (NUEVO)
             btnTop = btnInsertarDatosCajetin.Bottom + spacing;
-            btnInsertarNotas = CrearBotonMenu("Insertar Notas", btnHeight, btnMenuHeight, btnWidth, btnTop);
+            btnInsertarNotas = CrearBotonMenu("Insertar Notas", btnWidth, btnMenuHeight, btnLeft, btnTop);
             this.Controls.Add(btnInsertarNotas);
             btnInsertarNotas.Click += BtnInsertarNotas_Click;
 
             // Botón: Ubicación Geográfica
             btnTop = btnInsertarNotas.Bottom + spacing;
-            btnUbicacionGeografica = CrearBotonMenu("Ubicación Geográfica", btnHeight, btnMenuHeight, btnWidth, btnTop);
+            btnUbicacionGeografica = CrearBotonMenu("Ubicación Geográfica", btnWidth, btnMenuHeight, btnLeft, btnTop);
             this.Controls.Add(btnUbicacionGeografica);
             btnUbicacionGeografica.Click += BtnUbicacionGeografica_Click;
 
             btnTop = btnUbicacionGeografica.Bottom + spacing;
             // Botón: Añadir Puntos de Referencia
-            btnAnadirPuntosReferencia = CrearBotonMenu("Añadir Puntos de Referencia", btnHeight, btnMenuHeight, btnWidth, btnTop);
+            btnAnadirPuntosReferencia = CrearBotonMenu("Añadir Puntos de Referencia", btnWidth, btnMenuHeight, btnLeft, btnTop);
             this.Controls.Add(btnAnadirPuntosReferencia);
             btnAnadirPuntosReferencia.Click += BtnAnadirPuntosReferencia_Click;
 
             btnTop = btnAnadirPuntosReferencia.Bottom + spacing;
             // Botón: Distancia Frente Calle
-            btnDistanciaFrenteCalle = CrearBotonMenu("Distancia Frente Calle", btnHeight, btnMenuHeight, btnWidth, btnTop);
+            btnDistanciaFrenteCalle = CrearBotonMenu("Distancia Frente Calle", btnWidth, btnMenuHeight, btnLeft, btnTop);
             this.Controls.Add(btnDistanciaFrenteCalle);
             btnDistanciaFrenteCalle.Click += BtnDistanciaFrenteCalle_Click;
         }
