@@ -18,7 +18,7 @@ namespace ALNOTRO
     {
         // Controles para capturar datos
         private TextBox txtSituado, txtDistrito, txtCanton, txtProvincia;
-        private TextBox txtEscala, txtResponsable, txtResponsableNombre, txtInfoAdicional;
+        private TextBox txtEscala, txtNombreTopografo, txtResponsableNombre, txtInfoAdicional;
         private TextBox txtFecha, txtTomo, txtFolio, txtParaRectificar, txtProtocolo;
         private TextBox txtInfoRegistro; // Nuevo campo "Información de Registro"
 
@@ -137,7 +137,7 @@ namespace ALNOTRO
             GroupBox grpTopografo = new GroupBox { Text = "Profesional Responsable", Dock = DockStyle.Top, AutoSize = true, ForeColor = System.Drawing.Color.White };
             TableLayoutPanel topografoLayout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
             txtResponsableNombre = AgregarFila(topografoLayout, "Profesional Responsable:", "PROFESIONAL RESPONSABLE");
-            txtResponsable = AgregarFila(topografoLayout, "Nombre del Topógrafo:", "Nombre del Topógrafo");
+            txtNombreTopografo = AgregarFila(topografoLayout, "Nombre del Topógrafo:", "Nombre del Topógrafo");
             txtInfoAdicional = AgregarFila(topografoLayout, "Info. Adicional:", "");
             txtInfoAdicional.Multiline = true;
             txtInfoAdicional.ScrollBars = ScrollBars.Vertical;
@@ -255,7 +255,7 @@ namespace ALNOTRO
             // ── Persistence event handlers ──
             // Save directly to SettingsManager.Cajetin_*
             txtResponsableNombre.TextChanged += (s, e) => SettingsManager.Cajetin_ResponsableNombre = txtResponsableNombre.Text;
-            txtResponsable.TextChanged += (s, e) => SettingsManager.Cajetin_NombreTopografo = txtResponsable.Text;
+            txtNombreTopografo.TextChanged += (s, e) => SettingsManager.Cajetin_NombreTopografo = txtNombreTopografo.Text;
             txtInfoAdicional.TextChanged += (s, e) => SettingsManager.Cajetin_InfoAdicional = txtInfoAdicional.Text;
             txtInfoRegistro.TextChanged += (s, e) => SettingsManager.Cajetin_InfoRegistro = txtInfoRegistro.Text;
         }
@@ -273,7 +273,7 @@ namespace ALNOTRO
             if (string.IsNullOrEmpty(responsable))
                 responsable = "PROFESIONAL RESPONSABLE";
             txtResponsableNombre.Text = responsable;
-            txtResponsable.Text = SettingsManager.Cajetin_NombreTopografo;
+            txtNombreTopografo.Text = SettingsManager.Cajetin_NombreTopografo;
             txtInfoAdicional.Text = SettingsManager.Cajetin_InfoAdicional;
             txtInfoRegistro.Text = SettingsManager.Cajetin_InfoRegistro;
             // Only a positive ACI index is kept; zero or a negative stored value falls back to
@@ -316,7 +316,7 @@ namespace ALNOTRO
                 Cedula = txtCedula.Text,
                 Escala = txtEscala.Text,
                 Responsable = txtResponsableNombre.Text,
-                NombreTopografo = txtResponsable.Text,
+                NombreTopografo = txtNombreTopografo.Text,
                 InfoAdicional = txtInfoAdicional.Text,
                 Fecha = txtFecha.Text,
                 Tomo = txtTomo.Text,
