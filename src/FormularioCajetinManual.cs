@@ -383,7 +383,7 @@ namespace ALNOTRO
         {
             Autodesk.AutoCAD.Windows.ColorDialog dlg = new Autodesk.AutoCAD.Windows.ColorDialog();
             // The picker is seeded by ACI index so the dialog starts on the current colour.
-            dlg.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, (short)currentColorIndex);
+            dlg.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, currentColorIndex);
             if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // Only an OK from the dialog changes the colour; cancelling returns the index
@@ -398,7 +398,7 @@ namespace ALNOTRO
         /// </summary>
         private void UpdateColorButton(Button btn, short colorIndex)
         {
-            var cad = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, (short)colorIndex);
+            var cad = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, colorIndex);
             var c = cad.ColorValue;
             btn.BackColor = c;
             btn.Text = $"{cad.ColorNameForDisplay} (ACI {colorIndex})";
