@@ -372,7 +372,7 @@ namespace ALNOTRO
             }
             else
             {
-                marcoCajetinId = (ObjectId)bt[nombreBloqueAUsar];
+                marcoCajetinId = bt[nombreBloqueAUsar];
             }
             return marcoCajetinId;
         }
