@@ -13,7 +13,7 @@ namespace ALNOTRO
     public class AgregarPlanoCajetin
     {
         private const string NombreBaseBloqueMarcoCajetin = "MARCO_CAJETIN_ESTANDAR_V1";
-        private const double MARGEN_CAJETIN_CM_DEFAULT = 0.282;
+        internal const double MARGEN_CAJETIN_CM_DEFAULT = 0.282;
 
         private const double anchoCajetinOriginalProporcionesCm = 21.554;
         private const double altoCajetinOriginalProporcionesCm = 4.6;

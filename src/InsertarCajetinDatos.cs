@@ -79,10 +79,10 @@ namespace ALNOTRO
                 if (escala <= 0) escala = 1;
 
                 // El marco V1 tiene "O" alejado del punto de inserción del bloque.
-                double magOffsetX_cm = 0.0028199999999999996 * escala;
-                double magOffsetY_cm = 0.0028199999999999996 * escala;
+                double margenIzquierdoCajetin = AgregarPlanoCajetin.MARGEN_CAJETIN_CM_DEFAULT / 100.0 * escala;
+                double margenInferiorCajetin = AgregarPlanoCajetin.MARGEN_CAJETIN_CM_DEFAULT / 100.0 * escala;
 
-                Point3d origenCajetin = new Point3d(br.Position.X + magOffsetX_cm, br.Position.Y + magOffsetY_cm, br.Position.Z);
+                Point3d origenCajetin = new Point3d(br.Position.X + margenIzquierdoCajetin, br.Position.Y + margenInferiorCajetin, br.Position.Z);
 
                 // 2. Asegurar la tabla de Layers
                 string layerCajetin = "CAJETIN_DATOS";
