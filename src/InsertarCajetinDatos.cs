@@ -333,21 +333,21 @@ namespace ALNOTRO
                 InsertarTextoEnCajetin(datos.Responsable, 11.798, responsable_y, 17.582, responsable_y, 0.0020 * escala, TextHorizontalMode.TextMid, TextVerticalMode.TextTop, 
                     ref datos, tr, ref escala, ref origenCajetin, ref customTextStyleId, ref layerCajetin, ref espacioActual);
 
-                double hFloat = 0.0020 * escala;
+                double alturaTopografo = 0.0020 * escala;
                 double desplazamiento_cm = 0.245;
 
                 // The cell is built symmetrically around 0.8 - 0.245 = 0.555 cm with half-height
                 // h*100/(2*escala). That is 0.1 cm either side regardless of scale, so the centre
                 // is 0.555 cm.
-                double inferiorControl_y0 = 0.8 - (hFloat * 100.0) / (2.0 * escala) - desplazamiento_cm;
-                double inferiorControl_y1 = 0.8 + (hFloat * 100.0) / (2.0 * escala) - desplazamiento_cm;
+                double inferiorControl_y0 = 0.8 - (alturaTopografo * 100.0) / (2.0 * escala) - desplazamiento_cm;
+                double inferiorControl_y1 = 0.8 + (alturaTopografo * 100.0) / (2.0 * escala) - desplazamiento_cm;
                     
                 // NOMBRE TOPÓGRAFO
                 InsertarTextoEnCajetin(
                     datos.NombreTopografo, 
                     11.798, inferiorControl_y0, 
                     17.582, inferiorControl_y1, 
-                    hFloat,
+                    alturaTopografo,
                     TextHorizontalMode.TextMid, 
                     TextVerticalMode.TextVerticalMid, 
                     ref datos, tr, ref escala, ref origenCajetin, ref customTextStyleId, ref layerCajetin, ref espacioActual
@@ -355,16 +355,16 @@ namespace ALNOTRO
 
                 // INFO ADICIONAL
                 double adicionalY = inferiorControl_y0 - 0.21;
-                double tvh = 0.002 * escala;
+                double alturaInfoAdicional = 0.002 * escala;
                 // Info adicional is centred 0.21 cm below the surveyor's lower edge: 0.455 - 0.21
                 // = 0.245 cm, with a 0.2 cm tall cell.
-                double adicionalY_final = adicionalY - (tvh * 100.0) / (2.0 * escala);
-                double adicionalY_max = adicionalY_final + ((tvh * 100.0) / escala);
+                double adicionalY_final = adicionalY - (alturaInfoAdicional * 100.0) / (2.0 * escala);
+                double adicionalY_max = adicionalY_final + ((alturaInfoAdicional * 100.0) / escala);
 
                 InsertarTextoEnCajetin(datos.InfoAdicional, 
                     11.798, adicionalY_final,
                     17.582, adicionalY_max,             
-                    tvh, TextHorizontalMode.TextMid, TextVerticalMode.TextVerticalMid, 
+                    alturaInfoAdicional, TextHorizontalMode.TextMid, TextVerticalMode.TextVerticalMid, 
                     ref datos, tr, ref escala, ref origenCajetin, ref customTextStyleId, ref layerCajetin, ref espacioActual);
 
                 // COLUMNA DERECHA (Fecha, Escala)
