@@ -494,7 +494,7 @@ namespace ALNOTRO
             {
                 // Cell coordinates are in centimetres on the sheet, so width in drawing units is
                 // cm / 100 * escala. A 5.766 cm cell at ESC_1000 gives 57.66 units.
-                double cajaAnchoCm = (caja_x1_cm - caja_x0_cm) / 100.0 * escala;
+                double cajaAnchoUnidades = (caja_x1_cm - caja_x0_cm) / 100.0 * escala;
                 double hOriginal = dbText.Height;
                 double widthUnits = 0;
                 // Width is only estimated per character (wide letters 1.0, narrow 0.45, others
@@ -512,9 +512,9 @@ namespace ALNOTRO
 
                 // Text only shrinks, never grows, and height never drops below 70% of the
                 // requested value, so very long strings can still spill past the cell edge.
-                if (widthUnits > cajaAnchoCm)
+                if (widthUnits > cajaAnchoUnidades)
                 {
-                    double ratio = cajaAnchoCm / widthUnits;
+                    double ratio = cajaAnchoUnidades / widthUnits;
                     // The ratio is always below 1 here because of the check above. Between 0.70
                     // and 1 the text scales to fit exactly, and at 0.70 or below it is clamped to
                     // 0.70.
