@@ -15,14 +15,14 @@ namespace ALNOTRO
         [CommandMethod("InsertarDatosCajetin")]
         public void Ejecutar()
         {
-            using var contenido = new FormularioCajetinManual();
+            using var formulario = new FormularioCajetinManual();
             // Anything but OK, including closing the form, cancels with no drawing change.
-            if (contenido.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+            if (formulario.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             {
                 return;
             }
 
-            InsertarDesdeFormulario(contenido.DatosCapturados);
+            InsertarDesdeFormulario(formulario.DatosCapturados);
         }
 
         public static void InsertarDesdeFormulario(CajetinManualInfo datos)
