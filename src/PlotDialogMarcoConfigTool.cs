@@ -88,11 +88,11 @@ namespace ALNOTRO
                     // The paper size can only be read after this media is applied to the settings.
                     // This is why the media on the settings changes on every pass of the loop.
                     psv.SetCanonicalMediaName(workingPlotSettings, canonicalMediaName);
-                    Point2d papperSizeFromSetName = workingPlotSettings.PlotPaperSize;
+                    Point2d paperSizeFromSetName = workingPlotSettings.PlotPaperSize;
                     PlotPaperUnit paperUnitFromSetName = workingPlotSettings.PlotPaperUnits;
 
-                    currentPaperWidthMM = papperSizeFromSetName.X;
-                    currentPaperHeightMM = papperSizeFromSetName.Y;
+                    currentPaperWidthMM = paperSizeFromSetName.X;
+                    currentPaperHeightMM = paperSizeFromSetName.Y;
 
                     // Normalización de unidades basada en la convención de nombre si es fiable
                     if (canonicalMediaName.EndsWith("MM)", StringComparison.OrdinalIgnoreCase))
@@ -100,7 +100,7 @@ namespace ALNOTRO
                         if (paperUnitFromSetName == PlotPaperUnit.Inches) 
                         {
                             ed.WriteMessage($"\nDEBUG:   Papel '{canonicalMediaName}' (MM en nombre), API reportó 'Inches'. " +
-                                          $"Valores ({papperSizeFromSetName.X:F2}, {papperSizeFromSetName.Y:F2}). Asumiendo que YA SON MM.");
+                                          $"Valores ({paperSizeFromSetName.X:F2}, {paperSizeFromSetName.Y:F2}). Asumiendo que YA SON MM.");
                         }
                             // currentPaperWidthMM, currentPaperHeightMM ya están en MM según el nombre.
                     }
@@ -113,7 +113,7 @@ namespace ALNOTRO
                         if (paperUnitFromSetName == PlotPaperUnit.Millimeters)
                         {
                             ed.WriteMessage($"\nDEBUG:   Papel '{canonicalMediaName}' (Inches en nombre), API reportó 'MM'. " +
-                                          $"Valores ({papperSizeFromSetName.X:F2}, {papperSizeFromSetName.Y:F2}). Convirtiendo a MM como si fueran pulgadas.");
+                                          $"Valores ({paperSizeFromSetName.X:F2}, {paperSizeFromSetName.Y:F2}). Convirtiendo a MM como si fueran pulgadas.");
                         }
                     }
                     else // Sin convención clara en el nombre, nos basamos en PlotPaperUnits
@@ -409,11 +409,11 @@ namespace ALNOTRO
                         ed.WriteMessage($"\nDEBUG: Escala personalizada configurada: {mmPaper} mm en papel = {mmModel} unidades en modelo (Plot scale Auto)");
 
                         // --- INICIO: Lógica de Orientación Ajustada ---
-                        var currentPaperDimsTuple = workingPlotSettings.PlotPaperSize; // X=Width, Y=Height
+                        var currentPaperSize = workingPlotSettings.PlotPaperSize; // X=Width, Y=Height
                         // The paper size is read again from the final media, which may be the
                         // default or the first-in-list paper.
-                        double currentPaperWidth = currentPaperDimsTuple.X;
-                        double currentPaperHeight = currentPaperDimsTuple.Y;
+                        double currentPaperWidth = currentPaperSize.X;
+                        double currentPaperHeight = currentPaperSize.Y;
                         PlotPaperUnit unitsAfterSetMedia = workingPlotSettings.PlotPaperUnits; // Obtener la unidad AHORA
                         string setMediaName = workingPlotSettings.CanonicalMediaName;
 
