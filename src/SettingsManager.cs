@@ -58,16 +58,16 @@ namespace ALNOTRO
         public static int ConcaveHullKMin { get; set; } = 10; // Default K value
 
         // --- Propiedades de Planos (Default y Selección Temporal) ---
-        public static double EscalaPredeterminadaPlano { get; set; } = 1000.0;
-        public static string LastUsedPaperSize { get; set; } = "32cm x 44cm";
-        public static string LastUsedOrientation { get; set; } = "Vertical";
-        public static short ColorMarcoPredeterminado { get; set; } = 1; // Red
-        public static short ColorCajetinPredeterminado { get; set; } = 5; // Blue
-        public static double GrosorMarcoPredeterminadoCm { get; set; } = 0.1;
-        public static double GrosorCajetinPredeterminadoCm { get; set; } = 0.06;
-        public static double TamanoTextoEtiqueta { get; set; } = 1.0;
-        public static short ColorTextoEtiqueta { get; set; } = 3; // Green
-        public static double IntervaloEtiquetaColor { get; set; } = 5.0;
+        public static double EscalaPredeterminadaPlano { get; set; } = ESCALA_DEFAULT_INICIAL;
+        public static string LastUsedPaperSize { get; set; } = PAPEL_DEFAULT_INICIAL;
+        public static string LastUsedOrientation { get; set; } = ORIENTACION_DEFAULT_INICIAL;
+        public static short ColorMarcoPredeterminado { get; set; } = COLOR_MARCO_DEFAULT_INICIAL; // Red
+        public static short ColorCajetinPredeterminado { get; set; } = COLOR_CAJETIN_DEFAULT_INICIAL; // Blue
+        public static double GrosorMarcoPredeterminadoCm { get; set; } = GROSOR_MARCO_CM_DEFAULT_INICIAL;
+        public static double GrosorCajetinPredeterminadoCm { get; set; } = GROSOR_CAJETIN_CM_DEFAULT_INICIAL;
+        public static double TamanoTextoEtiqueta { get; set; } = TAMANO_TEXTO_ETIQUETA_DEFAULT_INICIAL;
+        public static short ColorTextoEtiqueta { get; set; } = COLOR_TEXTO_ETIQUETA_DEFAULT_INICIAL; // Green
+        public static double IntervaloEtiquetaColor { get; set; } = INTERVALO_ETIQUETA_COLOR_DEFAULT_INICIAL;
         // --- Propiedad para indicar si el plano fue definido por PaletaPlanos ---
         public static bool DefinidoPorPaleta { get; set; } = false;
 
@@ -237,14 +237,14 @@ namespace ALNOTRO
         // Propiedad para activar el refinado de superficie en la triangulación (Booleano)
         public static bool EnableRefineSurface
         {
-            get { return GetBool(KEY_EnableRefineSurface, false); }
+            get { return GetBool(KEY_EnableRefineSurface, REFINE_SURFACE_DEFAULT); }
             set { SetBool(KEY_EnableRefineSurface, value); }
         }
 
         // Propiedad para el espaciado de la malla de refinado (double)
         public static double RefineBorderSpacing
         {
-            get { return GetDouble(KEY_RefineBorderSpacing, 1.0); }
+            get { return GetDouble(KEY_RefineBorderSpacing, REFINE_SPACING_DEFAULT); }
             set { SetDouble(KEY_RefineBorderSpacing, value); }
         }
 
