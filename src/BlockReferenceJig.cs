@@ -10,10 +10,10 @@ namespace ALNOTRO
     /// </summary>
     public class BlockReferenceJig : DrawJig
     {
-        /// <summary>
-        /// The transaction is stored but never used in the shown code.
-        /// </summary>
         private readonly BlockReference _blockRef;
+        /// <summary>
+        /// The transaction is stored but never used.
+        /// </summary>
         private readonly Transaction _tr;
         private Point3d _insertPoint;          // Cursor actual
 
