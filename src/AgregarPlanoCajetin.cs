@@ -386,13 +386,13 @@ namespace ALNOTRO
                                        double escalaDenominador, Transaction transaction, BlockTableRecord currentSpace,
                                        Color colorTexto)
         {
-            DBText textoSituado = new DBText();
-            textoSituado.Position = new Point3d(x_pos, y_pos, 0);
-            textoSituado.Height = (alturaEnCmParaPapel / 100.0) * escalaDenominador;
-            textoSituado.TextString = contenido;
-            textoSituado.Color = colorTexto;
-            currentSpace.AppendEntity(textoSituado);
-            transaction.AddNewlyCreatedDBObject(textoSituado, true);
+            DBText texto = new DBText();
+            texto.Position = new Point3d(x_pos, y_pos, 0);
+            texto.Height = (alturaEnCmParaPapel / 100.0) * escalaDenominador;
+            texto.TextString = contenido;
+            texto.Color = colorTexto;
+            currentSpace.AppendEntity(texto);
+            transaction.AddNewlyCreatedDBObject(texto, true);
         }
     }
 }
