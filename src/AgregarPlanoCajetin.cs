@@ -13,7 +13,7 @@ namespace ALNOTRO
     public class AgregarPlanoCajetin
     {
         private const string NombreBaseBloqueMarcoCajetin = "MARCO_CAJETIN_ESTANDAR_V1";
-        private const double MARGEN_CAJETIN_CM_DEFAULT = 0.282;
+        internal const double MARGEN_CAJETIN_CM_DEFAULT = 0.282;
 
         private const double anchoCajetinOriginalProporcionesCm = 21.554;
         private const double altoCajetinOriginalProporcionesCm = 4.6;
@@ -372,7 +372,7 @@ namespace ALNOTRO
             }
             else
             {
-                marcoCajetinId = (ObjectId)bt[nombreBloqueAUsar];
+                marcoCajetinId = bt[nombreBloqueAUsar];
             }
             return marcoCajetinId;
         }
@@ -386,13 +386,13 @@ namespace ALNOTRO
                                        double escalaDenominador, Transaction transaction, BlockTableRecord currentSpace,
                                        Color colorTexto)
         {
-            DBText textoSituado = new DBText();
-            textoSituado.Position = new Point3d(x_pos, y_pos, 0);
-            textoSituado.Height = (alturaEnCmParaPapel / 100.0) * escalaDenominador;
-            textoSituado.TextString = contenido;
-            textoSituado.Color = colorTexto;
-            currentSpace.AppendEntity(textoSituado);
-            transaction.AddNewlyCreatedDBObject(textoSituado, true);
+            DBText texto = new DBText();
+            texto.Position = new Point3d(x_pos, y_pos, 0);
+            texto.Height = (alturaEnCmParaPapel / 100.0) * escalaDenominador;
+            texto.TextString = contenido;
+            texto.Color = colorTexto;
+            currentSpace.AppendEntity(texto);
+            transaction.AddNewlyCreatedDBObject(texto, true);
         }
     }
 }

@@ -15,14 +15,14 @@ namespace ALNOTRO
         [CommandMethod("InsertarDatosCajetin")]
         public void Ejecutar()
         {
-            using var contenido = new FormularioCajetinManual();
+            using var formulario = new FormularioCajetinManual();
             // Anything but OK, including closing the form, cancels with no drawing change.
-            if (contenido.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+            if (formulario.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             {
                 return;
             }
 
-            InsertarDesdeFormulario(contenido.DatosCapturados);
+            InsertarDesdeFormulario(formulario.DatosCapturados);
         }
 
         public static void InsertarDesdeFormulario(CajetinManualInfo datos)
@@ -79,10 +79,10 @@ namespace ALNOTRO
                 if (escala <= 0) escala = 1;
 
                 // El marco V1 tiene "O" alejado del punto de inserción del bloque.
-                double magOffsetX_cm = 0.0028199999999999996 * escala;
-                double magOffsetY_cm = 0.0028199999999999996 * escala;
+                double margenIzquierdoCajetin = AgregarPlanoCajetin.MARGEN_CAJETIN_CM_DEFAULT / 100.0 * escala;
+                double margenInferiorCajetin = AgregarPlanoCajetin.MARGEN_CAJETIN_CM_DEFAULT / 100.0 * escala;
 
-                Point3d origenCajetin = new Point3d(br.Position.X + magOffsetX_cm, br.Position.Y + magOffsetY_cm, br.Position.Z);
+                Point3d origenCajetin = new Point3d(br.Position.X + margenIzquierdoCajetin, br.Position.Y + margenInferiorCajetin, br.Position.Z);
 
                 // 2. Asegurar la tabla de Layers
                 string layerCajetin = "CAJETIN_DATOS";
@@ -333,21 +333,21 @@ namespace ALNOTRO
                 InsertarTextoEnCajetin(datos.Responsable, 11.798, responsable_y, 17.582, responsable_y, 0.0020 * escala, TextHorizontalMode.TextMid, TextVerticalMode.TextTop, 
                     ref datos, tr, ref escala, ref origenCajetin, ref customTextStyleId, ref layerCajetin, ref espacioActual);
 
-                double hFloat = 0.0020 * escala;
+                double alturaTopografo = 0.0020 * escala;
                 double desplazamiento_cm = 0.245;
 
                 // The cell is built symmetrically around 0.8 - 0.245 = 0.555 cm with half-height
                 // h*100/(2*escala). That is 0.1 cm either side regardless of scale, so the centre
                 // is 0.555 cm.
-                double inferiorControl_y0 = 0.8 - (hFloat * 100.0) / (2.0 * escala) - desplazamiento_cm;
-                double inferiorControl_y1 = 0.8 + (hFloat * 100.0) / (2.0 * escala) - desplazamiento_cm;
+                double inferiorControl_y0 = 0.8 - (alturaTopografo * 100.0) / (2.0 * escala) - desplazamiento_cm;
+                double inferiorControl_y1 = 0.8 + (alturaTopografo * 100.0) / (2.0 * escala) - desplazamiento_cm;
                     
                 // NOMBRE TOPÓGRAFO
                 InsertarTextoEnCajetin(
                     datos.NombreTopografo, 
                     11.798, inferiorControl_y0, 
                     17.582, inferiorControl_y1, 
-                    hFloat,
+                    alturaTopografo,
                     TextHorizontalMode.TextMid, 
                     TextVerticalMode.TextVerticalMid, 
                     ref datos, tr, ref escala, ref origenCajetin, ref customTextStyleId, ref layerCajetin, ref espacioActual
@@ -355,16 +355,16 @@ namespace ALNOTRO
 
                 // INFO ADICIONAL
                 double adicionalY = inferiorControl_y0 - 0.21;
-                double tvh = 0.002 * escala;
+                double alturaInfoAdicional = 0.002 * escala;
                 // Info adicional is centred 0.21 cm below the surveyor's lower edge: 0.455 - 0.21
                 // = 0.245 cm, with a 0.2 cm tall cell.
-                double adicionalY_final = adicionalY - (tvh * 100.0) / (2.0 * escala);
-                double adicionalY_max = adicionalY_final + ((tvh * 100.0) / escala);
+                double adicionalY_final = adicionalY - (alturaInfoAdicional * 100.0) / (2.0 * escala);
+                double adicionalY_max = adicionalY_final + ((alturaInfoAdicional * 100.0) / escala);
 
                 InsertarTextoEnCajetin(datos.InfoAdicional, 
                     11.798, adicionalY_final,
                     17.582, adicionalY_max,             
-                    tvh, TextHorizontalMode.TextMid, TextVerticalMode.TextVerticalMid, 
+                    alturaInfoAdicional, TextHorizontalMode.TextMid, TextVerticalMode.TextVerticalMid, 
                     ref datos, tr, ref escala, ref origenCajetin, ref customTextStyleId, ref layerCajetin, ref espacioActual);
 
                 // COLUMNA DERECHA (Fecha, Escala)
@@ -494,7 +494,7 @@ namespace ALNOTRO
             {
                 // Cell coordinates are in centimetres on the sheet, so width in drawing units is
                 // cm / 100 * escala. A 5.766 cm cell at ESC_1000 gives 57.66 units.
-                double cajaAnchoCm = (caja_x1_cm - caja_x0_cm) / 100.0 * escala;
+                double cajaAnchoUnidades = (caja_x1_cm - caja_x0_cm) / 100.0 * escala;
                 double hOriginal = dbText.Height;
                 double widthUnits = 0;
                 // Width is only estimated per character (wide letters 1.0, narrow 0.45, others
@@ -512,9 +512,9 @@ namespace ALNOTRO
 
                 // Text only shrinks, never grows, and height never drops below 70% of the
                 // requested value, so very long strings can still spill past the cell edge.
-                if (widthUnits > cajaAnchoCm)
+                if (widthUnits > cajaAnchoUnidades)
                 {
-                    double ratio = cajaAnchoCm / widthUnits;
+                    double ratio = cajaAnchoUnidades / widthUnits;
                     // The ratio is always below 1 here because of the check above. Between 0.70
                     // and 1 the text scales to fit exactly, and at 0.70 or below it is clamped to
                     // 0.70.
