@@ -586,8 +586,7 @@ namespace ALNOTRO
                             seg.IsVisited = true;
                             chain.Add(current);
                             // The walk continues from the end of the segment it did not arrive at.
-                            var nextPt = seg.P1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1;
-                            current = nextPt;
+                            current = seg.P1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1;
                             var neighbors = adj.ContainsKey(current) ? adj[current].Where(s => !s.IsVisited).ToList() : new List<ContourSegment>();
                             if (neighbors.Count == 0)
                             {
@@ -596,8 +595,7 @@ namespace ALNOTRO
                             else if (neighbors.Count == 1)
                             {
                                 seg = neighbors[0];
-                                var seg_p1 = seg.P1;
-                                dir = ((seg_p1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1) - current).GetNormal();
+                                dir = ((seg.P1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1) - current).GetNormal();
                             }
                             else
                             {
@@ -607,8 +605,7 @@ namespace ALNOTRO
                                     .Select(s => new { seg = s, angle = dir.GetAngleTo(((s.P1.IsEqualTo(current, defaultTolerance) ? s.P2 : s.P1) - current).GetNormal()) })
                                     .OrderBy(x => Math.Abs(x.angle))
                                     .First().seg;
-                                var seg_p1 = seg.P1;
-                                dir = ((seg_p1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1) - current).GetNormal();
+                                dir = ((seg.P1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1) - current).GetNormal();
                             }
                         }
                         // The final endpoint is added because the loop adds only the point it is
