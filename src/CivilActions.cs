@@ -289,11 +289,7 @@ namespace ALNOTRO
             var segments = new List<ContourSegment>();
             foreach (var tri in tin.Triangles)
             {
-                AcadPoint3d P1 = tri.V1.Coordinates;
-                AcadPoint3d P2 = tri.V2.Coordinates;
-                AcadPoint3d P3 = tri.V3.Coordinates;
-
-                var pts = new AcadPoint3d[] { P1, P2, P3 };
+                var pts = new AcadPoint3d[] { tri.V1.Coordinates, tri.V2.Coordinates, tri.V3.Coordinates };
                 var intersecciones = new List<AcadPoint3d>(2);
                 for (int i = 0; i < 3; i++)
                 {
@@ -536,7 +532,7 @@ namespace ALNOTRO
                     double tolBorde = 0.01;
 
                     // Filtra solo los segmentos que están dentro (no sobre) la frontera
-                    List<ContourSegment> segmentosFiltrados = segments.Where(s =>
+                    segments = segments.Where(s =>
                     {
                         // Si por alguna razón no hay hull disponible, acepta todo sin filtrar
                         if (frontera2D == null || frontera2D.Count < 3)
@@ -556,7 +552,6 @@ namespace ALNOTRO
                             return false;
                         return true;
                     }).ToList();
-                    segments = segmentosFiltrados;
 
                     if (!segments.Any()) continue;
 
@@ -650,8 +645,7 @@ namespace ALNOTRO
                         }
                         else
                         {
-                            var plinePts = vertices;
-                            if (plinePts.Count < 2) continue;
+                            if (vertices.Count < 2) continue;
                             using (var pline = new Autodesk.AutoCAD.DatabaseServices.Polyline())
                             {
                                 pline.SetDatabaseDefaults(db);
@@ -661,10 +655,10 @@ namespace ALNOTRO
                                 // A lightweight polyline is flat, so the contour height is stored
                                 // as its Elevation and the vertices are 2D.
                                 pline.Elevation = elev;
-                                pline.Closed = plinePts.First().IsEqualTo(plinePts.Last(), defaultTolerance);
-                                for (int k = 0; k < plinePts.Count; k++)
+                                pline.Closed = vertices.First().IsEqualTo(vertices.Last(), defaultTolerance);
+                                for (int k = 0; k < vertices.Count; k++)
                                 {
-                                    var pt = new Autodesk.AutoCAD.Geometry.Point2d(plinePts[k].X, plinePts[k].Y);
+                                    var pt = new Autodesk.AutoCAD.Geometry.Point2d(vertices[k].X, vertices[k].Y);
                                     pline.AddVertexAt(k, pt, 0.0, 0.0, 0.0);
                                 }
                                 // A chain that ends where it began repeats its first point. The
