@@ -860,7 +860,7 @@ namespace ALNOTRO
                                 // Colorea la curva y coloca la etiqueta
                                 if (yaProcesado && Math.Abs(Math.IEEERemainder(elevation, mainInterval)) < epsilon)
                                 {
-                                    ent.ColorIndex = (int)curveColor;
+                                    ent.ColorIndex = curveColor;
                                     PlaceContourLabel(db, tr, btr, verts, elevation, mainInterval, textHeight, labelColor);
                                     count++;
                                 }
@@ -883,7 +883,7 @@ namespace ALNOTRO
                                 // Colorea la curva y coloca la etiqueta
                                 if (yaProcesado && Math.Abs(Math.IEEERemainder(elevation, mainInterval)) < epsilon)
                                 {
-                                    ent.ColorIndex = (int)curveColor;
+                                    ent.ColorIndex = curveColor;
                                     PlaceContourLabel(db, tr, btr, verts, elevation, mainInterval, textHeight, labelColor);
                                     count++;
                                 }
