@@ -80,12 +80,10 @@ namespace ALNOTRO
 
                 // EXTENTS
                 var extents = tin.Extents;
-                string elevMin = "unknown";
-                string elevMax = "unknown";
                 // The elevation range comes from the Z of the surface extents, written with a
                 // culture-independent decimal point.
-                elevMin = extents.MinPoint.Z.ToString(CultureInfo.InvariantCulture);
-                elevMax = extents.MaxPoint.Z.ToString(CultureInfo.InvariantCulture);
+                string elevMin = extents.MinPoint.Z.ToString(CultureInfo.InvariantCulture);
+                string elevMax = extents.MaxPoint.Z.ToString(CultureInfo.InvariantCulture);
 
                 sb.AppendLine($"      <Definition surfType=\"TIN\" elevMin=\"{elevMin}\" elevMax=\"{elevMax}\">");
 
