@@ -1,10 +1,7 @@
 using Autodesk.AutoCAD.Geometry;
 using System;
-    using ALNOTRO;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.ConstrainedExecution;
-using System.Windows;
 
 namespace ALNOTRO
 {
