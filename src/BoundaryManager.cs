@@ -23,7 +23,7 @@ namespace ALNOTRO
             return Boundaries.Where(b => b.TinName == tinName).ToList();
         }
 
-        // Calcula el casco convexo (versión corregida) de una lista de Point2d
+        // Calcula el casco convexo de una lista de Point2d
         public static List<Point2d> CalcularCascoConvexo(List<Point2d> puntos)
         {
             // Distinct plus the X-then-Y sort is the precondition of the monotone chain; with
