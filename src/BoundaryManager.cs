@@ -1,10 +1,7 @@
 using Autodesk.AutoCAD.Geometry;
 using System;
-    using ALNOTRO;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.ConstrainedExecution;
-using System.Windows;
 
 namespace ALNOTRO
 {
@@ -26,7 +23,7 @@ namespace ALNOTRO
             return Boundaries.Where(b => b.TinName == tinName).ToList();
         }
 
-        // Calcula el casco convexo (versión corregida) de una lista de Point2d
+        // Calcula el casco convexo de una lista de Point2d
         public static List<Point2d> CalcularCascoConvexo(List<Point2d> puntos)
         {
             // Distinct plus the X-then-Y sort is the precondition of the monotone chain; with

@@ -289,11 +289,7 @@ namespace ALNOTRO
             var segments = new List<ContourSegment>();
             foreach (var tri in tin.Triangles)
             {
-                AcadPoint3d P1 = tri.V1.Coordinates;
-                AcadPoint3d P2 = tri.V2.Coordinates;
-                AcadPoint3d P3 = tri.V3.Coordinates;
-
-                var pts = new AcadPoint3d[] { P1, P2, P3 };
+                var pts = new AcadPoint3d[] { tri.V1.Coordinates, tri.V2.Coordinates, tri.V3.Coordinates };
                 var intersecciones = new List<AcadPoint3d>(2);
                 for (int i = 0; i < 3; i++)
                 {
@@ -536,7 +532,7 @@ namespace ALNOTRO
                     double tolBorde = 0.01;
 
                     // Filtra solo los segmentos que están dentro (no sobre) la frontera
-                    List<ContourSegment> segmentosFiltrados = segments.Where(s =>
+                    segments = segments.Where(s =>
                     {
                         // Si por alguna razón no hay hull disponible, acepta todo sin filtrar
                         if (frontera2D == null || frontera2D.Count < 3)
@@ -556,7 +552,6 @@ namespace ALNOTRO
                             return false;
                         return true;
                     }).ToList();
-                    segments = segmentosFiltrados;
 
                     if (!segments.Any()) continue;
 
@@ -586,8 +581,7 @@ namespace ALNOTRO
                             seg.IsVisited = true;
                             chain.Add(current);
                             // The walk continues from the end of the segment it did not arrive at.
-                            var nextPt = seg.P1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1;
-                            current = nextPt;
+                            current = seg.P1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1;
                             var neighbors = adj.ContainsKey(current) ? adj[current].Where(s => !s.IsVisited).ToList() : new List<ContourSegment>();
                             if (neighbors.Count == 0)
                             {
@@ -596,8 +590,7 @@ namespace ALNOTRO
                             else if (neighbors.Count == 1)
                             {
                                 seg = neighbors[0];
-                                var seg_p1 = seg.P1;
-                                dir = ((seg_p1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1) - current).GetNormal();
+                                dir = ((seg.P1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1) - current).GetNormal();
                             }
                             else
                             {
@@ -607,8 +600,7 @@ namespace ALNOTRO
                                     .Select(s => new { seg = s, angle = dir.GetAngleTo(((s.P1.IsEqualTo(current, defaultTolerance) ? s.P2 : s.P1) - current).GetNormal()) })
                                     .OrderBy(x => Math.Abs(x.angle))
                                     .First().seg;
-                                var seg_p1 = seg.P1;
-                                dir = ((seg_p1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1) - current).GetNormal();
+                                dir = ((seg.P1.IsEqualTo(current, defaultTolerance) ? seg.P2 : seg.P1) - current).GetNormal();
                             }
                         }
                         // The final endpoint is added because the loop adds only the point it is
@@ -653,8 +645,7 @@ namespace ALNOTRO
                         }
                         else
                         {
-                            var plinePts = vertices;
-                            if (plinePts.Count < 2) continue;
+                            if (vertices.Count < 2) continue;
                             using (var pline = new Autodesk.AutoCAD.DatabaseServices.Polyline())
                             {
                                 pline.SetDatabaseDefaults(db);
@@ -664,10 +655,10 @@ namespace ALNOTRO
                                 // A lightweight polyline is flat, so the contour height is stored
                                 // as its Elevation and the vertices are 2D.
                                 pline.Elevation = elev;
-                                pline.Closed = plinePts.First().IsEqualTo(plinePts.Last(), defaultTolerance);
-                                for (int k = 0; k < plinePts.Count; k++)
+                                pline.Closed = vertices.First().IsEqualTo(vertices.Last(), defaultTolerance);
+                                for (int k = 0; k < vertices.Count; k++)
                                 {
-                                    var pt = new Autodesk.AutoCAD.Geometry.Point2d(plinePts[k].X, plinePts[k].Y);
+                                    var pt = new Autodesk.AutoCAD.Geometry.Point2d(vertices[k].X, vertices[k].Y);
                                     pline.AddVertexAt(k, pt, 0.0, 0.0, 0.0);
                                 }
                                 // A chain that ends where it began repeats its first point. The
@@ -869,7 +860,7 @@ namespace ALNOTRO
                                 // Colorea la curva y coloca la etiqueta
                                 if (yaProcesado && Math.Abs(Math.IEEERemainder(elevation, mainInterval)) < epsilon)
                                 {
-                                    ent.ColorIndex = (int)curveColor;
+                                    ent.ColorIndex = curveColor;
                                     PlaceContourLabel(db, tr, btr, verts, elevation, mainInterval, textHeight, labelColor);
                                     count++;
                                 }
@@ -892,7 +883,7 @@ namespace ALNOTRO
                                 // Colorea la curva y coloca la etiqueta
                                 if (yaProcesado && Math.Abs(Math.IEEERemainder(elevation, mainInterval)) < epsilon)
                                 {
-                                    ent.ColorIndex = (int)curveColor;
+                                    ent.ColorIndex = curveColor;
                                     PlaceContourLabel(db, tr, btr, verts, elevation, mainInterval, textHeight, labelColor);
                                     count++;
                                 }
