@@ -150,111 +150,111 @@ namespace ALNOTRO
                     if (pl3d != null)
                     {
                         // 4) Extraer posiciones de los vértices 3D
-                        List<Point3d> pts3dAboy = new List<Point3d>();
+                        List<Point3d> pts3d = new List<Point3d>();
                         // A Polyline3d stores its vertices as separate objects, so each one is
                         // opened to read its position.
                         foreach (ObjectId vid in pl3d)
                         {
                             PolylineVertex3d v3 = tr.GetObject(vid, OpenMode.ForRead)
                                                      as PolylineVertex3d;
-                            pts3dAboy.Add(v3.Position);
+                            pts3d.Add(v3.Position);
                         }
                         // Closed is checked only after reading the vertices; the message covers
                         // both conditions.
-                        if (pts3dAboy.Count < 3 || !pl3d.Closed)
+                        if (pts3d.Count < 3 || !pl3d.Closed)
                         {
                             ed.WriteMessage("\nDebe seleccionar una polilínea 3D cerrada con al menos 3 vértices.");
                             return;
                         }
 
                         // 5) Calcular área y centroide proyectado en XY
-                        List<Point2d> pts2dAboy = new List<Point2d>();
-                        foreach (Point3d p3 in pts3dAboy)
-                            pts2dAboy.Add(new Point2d(p3.X, p3.Y));
+                        List<Point2d> pts2d = new List<Point2d>();
+                        foreach (Point3d p3 in pts3d)
+                            pts2d.Add(new Point2d(p3.X, p3.Y));
                         // The area is the XY projection, not the true surface area of a non-planar
                         // 3D outline.
-                        double area2dAboy = Math.Abs(CalcularArea2D(pts2dAboy));
-                        Point2d centro2dAboy = CalcularCentroide2D(pts2dAboy);
+                        double area2d = Math.Abs(CalcularArea2D(pts2d));
+                        Point2d centro2d = CalcularCentroide2D(pts2d);
                         // Centroide 3D para conservar Z
-                        double sumAboy = 0.0;
-                        foreach (Point3d p in pts3dAboy)
-                            sumAboy += p.Z;
+                        double sum = 0.0;
+                        foreach (Point3d p in pts3d)
+                            sum += p.Z;
                         // The centroid gets the mean Z of the vertices so the title sits at
                         // roughly the height of the shape.
-                        double avgZAboy = sumAboy / pts3dAboy.Count;
-                        Point3d centro3dAboy = new Point3d(
-                            centro2dAboy.X,
-                            centro2dAboy.Y,
-                            avgZAboy);
+                        double avgZ = sum / pts3d.Count;
+                        Point3d centro3d = new Point3d(
+                            centro2d.X,
+                            centro2d.Y,
+                            avgZ);
 
                         // 6) Definir tamaños INTELIGENTES (igual que en Polyline)
-                        double alturaTituloAboy = Math.Min(8.0,
-                                          0.15 * Math.Pow(area2dAboy, 0.41));
+                        double alturaTitulo = Math.Min(8.0,
+                                          0.15 * Math.Pow(area2d, 0.41));
 
                         // 7) Calcular altura inteligente del texto de longitud
-                        double rawAboy = 0.22 * Math.Pow(area2dAboy, 0.27);
-                        double alturaTextoAboy = Math.Max(0.7,
-                                            Math.Min(rawAboy, alturaTituloAboy * 0.45));
+                        double raw = 0.22 * Math.Pow(area2d, 0.27);
+                        double alturaTexto = Math.Max(0.7,
+                                            Math.Min(raw, alturaTitulo * 0.45));
 
                         // 8) Offset de etiquetas
-                        double offsetInicialAboy = alturaTextoAboy * 0.9;
+                        double offsetInicial = alturaTexto * 0.9;
 
                         // 9) Insertar el título del área en la Z del centroide
-                        MText mtAreaAboy = new MText();
-                        mtAreaAboy.Contents = area2dAboy.ToString("F2") + "m²";
-                        mtAreaAboy.Location = centro3dAboy;
-                        mtAreaAboy.TextHeight = alturaTituloAboy;
-                        mtAreaAboy.Attachment = AttachmentPoint.MiddleCenter;
-                        mtAreaAboy.Color = Color.FromColor(System.Drawing.Color.Red);
+                        MText mtArea = new MText();
+                        mtArea.Contents = area2d.ToString("F2") + "m²";
+                        mtArea.Location = centro3d;
+                        mtArea.TextHeight = alturaTitulo;
+                        mtArea.Attachment = AttachmentPoint.MiddleCenter;
+                        mtArea.Color = Color.FromColor(System.Drawing.Color.Red);
 
-                        modelSpace.AppendEntity(mtAreaAboy);
-                        tr.AddNewlyCreatedDBObject(mtAreaAboy, true);
+                        modelSpace.AppendEntity(mtArea);
+                        tr.AddNewlyCreatedDBObject(mtArea, true);
 
                         // 10) Recorrer cada segmento y etiquetar la longitud en 3D
-                        int nVertsAboy = pts3dAboy.Count;
-                        for (int i = 0; i < nVertsAboy; i++)
+                        int nVerts = pts3d.Count;
+                        for (int i = 0; i < nVerts; i++)
                         {
-                            Point3d pt1 = pts3dAboy[i];
-                            Point3d pt2 = pts3dAboy[(i + 1) % nVertsAboy];
-                            double distAboy = pt1.DistanceTo(pt2);
+                            Point3d pt1 = pts3d[i];
+                            Point3d pt2 = pts3d[(i + 1) % nVerts];
+                            double dist = pt1.DistanceTo(pt2);
 
-                            Point3d midPointAboy = new Point3d(
+                            Point3d midPoint = new Point3d(
                                 (pt1.X + pt2.X) / 2.0,
                                 (pt1.Y + pt2.Y) / 2.0,
                                 (pt1.Z + pt2.Z) / 2.0);
 
-                            Vector2d dir2dAboy = new Vector2d(
+                            Vector2d dir2d = new Vector2d(
                                                      pt2.X - pt1.X,
                                                      pt2.Y - pt1.Y);
-                            Vector2d normal2dAboy = new Vector2d(-dir2dAboy.Y, dir2dAboy.X).GetNormal();
+                            Vector2d normal2d = new Vector2d(-dir2d.Y, dir2d.X).GetNormal();
 
                             // Forzar apuntar hacia afuera del centroide
-                            Point2d segAboy = new Point2d(midPointAboy.X, midPointAboy.Y);
-                            Vector2d toCentroAboy = new Vector2d(centro2dAboy.X - segAboy.X,
-                                                                 centro2dAboy.Y - segAboy.Y);
-                            if (normal2dAboy.DotProduct(toCentroAboy) > 0.0)
-                                normal2dAboy = normal2dAboy.Negate();
+                            Point2d seg = new Point2d(midPoint.X, midPoint.Y);
+                            Vector2d toCentro = new Vector2d(centro2d.X - seg.X,
+                                                             centro2d.Y - seg.Y);
+                            if (normal2d.DotProduct(toCentro) > 0.0)
+                                normal2d = normal2d.Negate();
 
-                            Point3d offsetPointAboy = new Point3d(
-                                 midPointAboy.X + normal2dAboy.X * offsetInicialAboy,
-                                 midPointAboy.Y + normal2dAboy.Y * offsetInicialAboy,
-                                 midPointAboy.Z);
+                            Point3d offsetPoint = new Point3d(
+                                 midPoint.X + normal2d.X * offsetInicial,
+                                 midPoint.Y + normal2d.Y * offsetInicial,
+                                 midPoint.Z);
 
-                            MText mtLenAboy = new MText();
-                            mtLenAboy.Contents = distAboy.ToString("F2") + "m";
-                            mtLenAboy.Location = offsetPointAboy;
-                            mtLenAboy.TextHeight = alturaTextoAboy;
-                            mtLenAboy.Attachment = AttachmentPoint.MiddleCenter;
+                            MText mtLen = new MText();
+                            mtLen.Contents = dist.ToString("F2") + "m";
+                            mtLen.Location = offsetPoint;
+                            mtLen.TextHeight = alturaTexto;
+                            mtLen.Attachment = AttachmentPoint.MiddleCenter;
 
-                            double angAboy = Math.Atan2(
+                            double ang = Math.Atan2(
                                                 pt2.Y - pt1.Y,
                                                 pt2.X - pt1.X);
-                            if (angAboy > Math.PI / 2 || angAboy < -Math.PI / 2)
-                                angAboy += Math.PI;
-                            mtLenAboy.Rotation = angAboy;
+                            if (ang > Math.PI / 2 || ang < -Math.PI / 2)
+                                ang += Math.PI;
+                            mtLen.Rotation = ang;
 
-                            modelSpace.AppendEntity(mtLenAboy);
-                            tr.AddNewlyCreatedDBObject(mtLenAboy, true);
+                            modelSpace.AppendEntity(mtLen);
+                            tr.AddNewlyCreatedDBObject(mtLen, true);
                         }
                     }
                     else
