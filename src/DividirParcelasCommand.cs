@@ -35,9 +35,9 @@ namespace ALNOTRO
                 }
 
                 // Abs keeps the area handed to the dialog non-negative.
-                double lb_area = Math.Abs((pline as Curve).Area);
+                double areaTotal = Math.Abs(pline.Area);
 
-                using (var dlg = new DividirParcelasForm(pline.ObjectId, ed, doc, lb_area))
+                using (var dlg = new DividirParcelasForm(pline.ObjectId, ed, doc, areaTotal))
                 {
                     if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dlg) != System.Windows.Forms.DialogResult.OK)
                         return;
