@@ -244,12 +244,11 @@ namespace ALNOTRO
             StripInfo info = new StripInfo { Area = 0, Centroid = Point2d.Origin };
             // Fewer than three points enclose no area, so the strip reports area 0 at the origin.
             if (verts.Count < 3) return info;
-            var sorted = verts;
             double A = 0, Cx = 0, Cy = 0;
-            for (int i = 0; i < sorted.Count; i++)
+            for (int i = 0; i < verts.Count; i++)
             {
-                var p1 = sorted[i];
-                var p2 = sorted[(i + 1) % sorted.Count];
+                var p1 = verts[i];
+                var p2 = verts[(i + 1) % verts.Count];
                 // Shoelace sums. Area is |A|/2 and the centroid is (Cx, Cy)/(3A). For the unit
                 // square, A = 2, which gives area 1 and centroid (0.5, 0.5).
                 double cross = p1.X * p2.Y - p2.X * p1.Y;
@@ -264,8 +263,8 @@ namespace ALNOTRO
             // is used instead.
             if (Math.Abs(A) > 1e-9)
                 info.Centroid = new Point2d(Cx / (3 * A), Cy / (3 * A));
-            else if (sorted.Any())
-                info.Centroid = new Point2d(sorted.Average(p => p.X), sorted.Average(p => p.Y));
+            else if (verts.Any())
+                info.Centroid = new Point2d(verts.Average(p => p.X), verts.Average(p => p.Y));
             return info;
         }
 
