@@ -101,7 +101,7 @@ namespace ALNOTRO
                     {
                         // Factors are fractions of the rotated width, not of the area. For
                         // example, 0.25 over a width of 40 cuts at minX + 10.
-                        divisorX = dlg.Factors.Select(f => minX + f * width).ToList();
+                        divisorX = factors.Select(f => minX + f * width).ToList();
                     }
                     else if (parcels > 2)
                     {
