@@ -503,7 +503,7 @@ namespace ALNOTRO
                     }
                     tr.Commit();
                 }
-                // These fields are only stored here. EsVerticePolilinea is never given them in the
+                // These fields are only stored here. IndiceVerticePolilinea is never given them in the
                 // shown code, so picked points are not matched to vertices.
                 _ultimaPolylineManual = pl;
                 _ultimaPolyline2dManual = pl2d;
@@ -689,7 +689,7 @@ namespace ALNOTRO
         /// Returns the index of the first vertex within the tolerance, in collection order, or -1.
         /// When several vertices are in range, the earliest one wins, not the closest.
         /// </summary>
-        private int EsVerticePolilinea(Point3d pt, Point3dCollection vertices, double tolerancia)
+        private int IndiceVerticePolilinea(Point3d pt, Point3dCollection vertices, double tolerancia)
         {
             for (int i = 0; i < vertices.Count; i++)
             {
