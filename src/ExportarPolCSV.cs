@@ -503,8 +503,8 @@ namespace ALNOTRO
                     }
                     tr.Commit();
                 }
-                // These fields are only stored here. IndiceVerticePolilinea is never given them in the
-                // shown code, so picked points are not matched to vertices.
+                // These fields are only stored here. IndiceVerticePolilinea is never given them, so
+                // picked points are not matched to vertices.
                 _ultimaPolylineManual = pl;
                 _ultimaPolyline2dManual = pl2d;
                 _verticesUltimaPolyline = vertices;
