@@ -526,7 +526,6 @@ namespace ALNOTRO
 
                     using (Transaction tr2 = doc.Database.TransactionManager.StartTransaction())
                     {
-                        BlockTable bt = (BlockTable)tr2.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
                         // Markers go into the current space (model or paper), each in its own
                         // committed transaction, so they stay visible while the next points are
                         // picked.
