@@ -579,7 +579,7 @@ namespace ALNOTRO
 
                     // --- ALTURA ---
                     double altura = 0.0;
-                    PromptDoubleOptions pdo = new PromptDoubleOptions($"\nAltura para el punto <0>:")
+                    PromptDoubleOptions pdo = new PromptDoubleOptions("\nAltura para el punto <0>:")
                     {
                         AllowNegative = true,
                         AllowZero = true,
