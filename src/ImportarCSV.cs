@@ -205,7 +205,7 @@ namespace ALNOTRO
                         // An altitude of zero or below, or one that failed to parse, leaves ALT
                         // empty, so the ALT attribute is not added further down. For example,
                         // 12.34567 shows as "12.346".
-                        string alt2 = (tabla.Columns.Contains("Altitud") && alt > 0) ? alt.ToString("0.###", CultureInfo.InvariantCulture) : "";
+                        string altTexto = (tabla.Columns.Contains("Altitud") && alt > 0) ? alt.ToString("0.###", CultureInfo.InvariantCulture) : "";
 
                         foreach (ObjectId atId in btr)
                         {
@@ -221,7 +221,7 @@ namespace ALNOTRO
                                 {
                                     case "ETIQ": attRef.TextString = etiq; break;
                                     case "DESC": attRef.TextString = desc; break;
-                                    case "ALT": attRef.TextString = alt2; break;
+                                    case "ALT": attRef.TextString = altTexto; break;
                                 }
 
                                 // Attributes with empty text are never appended, so a reference
