@@ -902,13 +902,13 @@ namespace ALNOTRO
                 if (string.IsNullOrWhiteSpace(fila[campoY.ColCsvSeleccionada.Value].ToString())) continue;
 
                 var nRow = TablaImportada.NewRow();
-                bool fuente = true;
+                bool filaCompleta = true;
                 foreach (var campo in activos)
                 {
                     if (!campo.ColCsvSeleccionada.HasValue) continue;
                     int idxCol = campo.ColCsvSeleccionada.Value;
                     // A row shorter than a mapped column is discarded whole.
-                    if (idxCol >= fila.ItemArray.Length) { fuente = false; break; }
+                    if (idxCol >= fila.ItemArray.Length) { filaCompleta = false; break; }
                     if (campo.Nombre.Contains("(X)") || campo.Nombre.Contains("(Y)") || campo.Nombre.Contains("Altitud"))
                     {
                         // Numeric cells that fail to parse become DBNull instead of aborting
@@ -935,7 +935,7 @@ namespace ALNOTRO
                     nRow["Norte (Y)"] = double.Parse(nY, CultureInfo.InvariantCulture);
                     nRow["Este (X)"] = double.Parse(nX, CultureInfo.InvariantCulture);
                 }
-                if (fuente) TablaImportada.Rows.Add(nRow);
+                if (filaCompleta) TablaImportada.Rows.Add(nRow);
             }
             string sistemaSalida = _sistemaSeleccionado.ToString();
             if (_sistemaSeleccionado == TipoSistema.CRTM05 && chkCrtm05_Sirgas.Checked)
