@@ -357,7 +357,7 @@ namespace ALNOTRO
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); // row2 fila ini
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); // row3 sistema
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); // row4 conv
-            root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); // row5 nuevo texto
+            root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); // row5 tamaño texto
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 42)); // row6 mapeo
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 58)); // row7 preview
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); // row8 botones
