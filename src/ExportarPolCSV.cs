@@ -9,7 +9,6 @@ using MaterialSkin.Controls;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -504,8 +503,8 @@ namespace ALNOTRO
                     }
                     tr.Commit();
                 }
-                // These fields are only stored here. EsVerticePolilinea is never given them in the
-                // shown code, so picked points are not matched to vertices.
+                // These fields are only stored here. IndiceVerticePolilinea is never given them, so
+                // picked points are not matched to vertices.
                 _ultimaPolylineManual = pl;
                 _ultimaPolyline2dManual = pl2d;
                 _verticesUltimaPolyline = vertices;
@@ -527,7 +526,6 @@ namespace ALNOTRO
 
                     using (Transaction tr2 = doc.Database.TransactionManager.StartTransaction())
                     {
-                        BlockTable bt = (BlockTable)tr2.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
                         // Markers go into the current space (model or paper), each in its own
                         // committed transaction, so they stay visible while the next points are
                         // picked.
@@ -581,7 +579,7 @@ namespace ALNOTRO
 
                     // --- ALTURA ---
                     double altura = 0.0;
-                    PromptDoubleOptions pdo = new PromptDoubleOptions($"\nAltura para el punto <0>:")
+                    PromptDoubleOptions pdo = new PromptDoubleOptions("\nAltura para el punto <0>:")
                     {
                         AllowNegative = true,
                         AllowZero = true,
@@ -690,7 +688,7 @@ namespace ALNOTRO
         /// Returns the index of the first vertex within the tolerance, in collection order, or -1.
         /// When several vertices are in range, the earliest one wins, not the closest.
         /// </summary>
-        private int EsVerticePolilinea(Point3d pt, Point3dCollection vertices, double tolerancia)
+        private int IndiceVerticePolilinea(Point3d pt, Point3dCollection vertices, double tolerancia)
         {
             for (int i = 0; i < vertices.Count; i++)
             {
