@@ -176,13 +176,13 @@ namespace ALNOTRO
             foreach (var t in tramos)
             {
                 double r = t.AzimutDecimal * Math.PI / 180.0;
-                sumN += t.Distancia * Math.Sin(r);
-                sumE += t.Distancia * Math.Cos(r);
+                sumE += t.Distancia * Math.Sin(r);
+                sumN += t.Distancia * Math.Cos(r);
             }
-            double d  = Math.Sqrt(sumN * sumN + sumE * sumE);
+            double d  = Math.Sqrt(sumE * sumE + sumN * sumN);
             // Adding 360 before the modulo keeps the result in [0, 360) even though Atan2 can
             // return negative angles.
-            double az = ((Math.Atan2(-sumN, -sumE) * 180.0 / Math.PI) + 360.0) % 360.0;
+            double az = ((Math.Atan2(-sumE, -sumN) * 180.0 / Math.PI) + 360.0) % 360.0;
             return new TramoAzimut { AzimutDecimal = az, Distancia = d };
         }
 
@@ -355,10 +355,10 @@ namespace ALNOTRO
             foreach (var t in tramos)
             {
                 double rad = t.AzimutDecimal * Math.PI / 180.0;
-                sumaN += t.Distancia * Math.Sin(rad);
-                sumaE += t.Distancia * Math.Cos(rad);
+                sumaE += t.Distancia * Math.Sin(rad);
+                sumaN += t.Distancia * Math.Cos(rad);
             }
-            errorLineal = Math.Sqrt(sumaN * sumaN + sumaE * sumaE);
+            errorLineal = Math.Sqrt(sumaE * sumaE + sumaN * sumaN);
             return errorLineal < 0.01;
         }
     }
