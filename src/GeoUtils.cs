@@ -33,12 +33,12 @@ namespace ALNOTRO
         {
             //      CRTM05 proyectado  ->  Geográficas (WGS84)
 
-            CRTM05_Proyectadas_a_Geograficas(norte, este, 6378137.0, 1.0 / 298.257223563, out double lat, out double lon);
+            CRTM05_Proyectadas_a_Geograficas(norte, este, a_wgs, f_wgs, out double lat, out double lon);
 
 
             //      Geográficas  ->  Geocéntricas (WGS84)
 
-            GeodeticasToGeocentricas(lat, lon, altitud, 6378137.0, 1.0 / 298.257223563, out double X_grs, out double Y_grs, out double Z_grs);
+            GeodeticasToGeocentricas(lat, lon, altitud, a_wgs, f_wgs, out double X_grs, out double Y_grs, out double Z_grs);
 
 
             //      Transformación Molodensky-Badekas 2D → 3D (GRS80)
@@ -47,11 +47,11 @@ namespace ALNOTRO
 
             //      Geocéntricas (GRS80) → Geográficas
 
-            GeocentricasToGeodeticas(X_sirgas, Y_sirgas, Z_sirgas, 6378137.0, 1.0 / 298.257222101, out double lat_sirgas, out double lon_sirgas, out double h_sirgas);
+            GeocentricasToGeodeticas(X_sirgas, Y_sirgas, Z_sirgas, a_grs, f_grs, out double lat_sirgas, out double lon_sirgas, out double h_sirgas);
 
             //      Geográficas → CRTM05 proyectado
 
-            Geograficas_a_CRTM05_Proyectado(lat_sirgas, lon_sirgas, 6378137.0, 1.0 / 298.257222101, out norte_sirgas, out este_sirgas);
+            Geograficas_a_CRTM05_Proyectado(lat_sirgas, lon_sirgas, a_grs, f_grs, out norte_sirgas, out este_sirgas);
 
             // The height comes from the ellipsoid fit after the datum shift, not from the input
             // altitude.
@@ -113,11 +113,11 @@ namespace ALNOTRO
         public static void MolodenskyBadekas_Oficial(double X, double Y, double Z, out double X2, out double Y2, out double Z2)
         {
             // Coeficientes en RADIANES
-            double rx = -0.03385 * (Math.PI / 180.0) / 3600.0;
-            double ry = 0.16325 * (Math.PI / 180.0) / 3600.0;
-            double rz = -0.03446 * (Math.PI / 180.0) / 3600.0;
+            double rx = Rx_sec * (Math.PI / 180.0) / 3600.0;
+            double ry = Ry_sec * (Math.PI / 180.0) / 3600.0;
+            double rz = Rz_sec * (Math.PI / 180.0) / 3600.0;
             // Example: 0.03693 ppm gives k = 3.693e-8, about 0.24 m across the 6378137 m radius.
-            double k = 0.03693 * 1e-6;      // escala
+            double k = k_ppm * 1e-6;      // escala
 
             // Entrada
             double x = X;
