@@ -119,15 +119,10 @@ namespace ALNOTRO
             // Example: 0.03693 ppm gives k = 3.693e-8, about 0.24 m across the 6378137 m radius.
             double k = k_ppm * 1e-6;      // escala
 
-            // Entrada
-            double x = X;
-            double y = Y;
-            double z = Z;
-
             // Transformación directa
-            X2 = Tx + (1 + k) * x + (+rz) * y - (+ry) * z;
-            Y2 = Ty - (+rz) * x + (1 + k) * y + (+rx) * z;
-            Z2 = Tz + (+ry) * x - (+rx) * y + (1 + k) * z;
+            X2 = Tx + (1 + k) * X + (+rz) * Y - (+ry) * Z;
+            Y2 = Ty - (+rz) * X + (1 + k) * Y + (+rx) * Z;
+            Z2 = Tz + (+ry) * X - (+rx) * Y + (1 + k) * Z;
         }
         //      Transformaciones
         //| Desde                       | Hacia                   | Función(es) |
