@@ -146,18 +146,18 @@ namespace ALNOTRO
             double lam3 = 151 * Math.Pow(r, 3) / 96;
             double lam4 = 1097 * Math.Pow(r, 4) / 512;
             double theta = (phRaiz + lam1 * Math.Sin(2 * phRaiz) + lam2 * Math.Sin(4 * phRaiz) + lam3 * Math.Sin(6 * phRaiz) + lam4 * Math.Sin(8 * phRaiz));
-            double psri = er2 / (1 - er2);
-            double C = psri * Math.Cos(theta) * Math.Cos(theta);
+            double ep2 = er2 / (1 - er2);
+            double C = ep2 * Math.Cos(theta) * Math.Cos(theta);
             double t = Math.Tan(theta) * Math.Tan(theta);
             double M = a * (1 - er2) / Math.Pow((1 - er2 * Math.Sin(theta) * Math.Sin(theta)), (3d / 2d));
             double N = a / Math.Sqrt(1 - (er2 * Math.Sin(theta) * Math.Sin(theta)));
             double D = ep / (N * 0.9999);
             // Series latitude comes out in radians first and is converted to degrees below.
-            lat = theta - ((N * Math.Tan(theta)) / M) * ((D * D) / 2 - ((5 + 3 * t + 10 * C - 4 * C * C - 9 * psri) * Math.Pow(D, 4)) / 24 + ((61 + 90 * t + 298 * C + 45 * t * t - 252 * psri - 3 * C * C) * Math.Pow(D, 6)) / 720);
+            lat = theta - ((N * Math.Tan(theta)) / M) * ((D * D) / 2 - ((5 + 3 * t + 10 * C - 4 * C * C - 9 * ep2) * Math.Pow(D, 4)) / 24 + ((61 + 90 * t + 298 * C + 45 * t * t - 252 * ep2 - 3 * C * C) * Math.Pow(D, 6)) / 720);
             lat = lat * 180d / Math.PI;
             // The central meridian is held in radians, and the same literal is used in the forward
             // projection. Keep the two in step.
-            lon = -1.4660765716752369 + ((D - ((1 + 2 * t + C) * Math.Pow(D, 3)) / 6 + (5 - 2 * C + 28 * t - 3 * C * C + 8 * psri + 24 * t * t) * Math.Pow(D, 5) / 120) / Math.Cos(theta));
+            lon = -1.4660765716752369 + ((D - ((1 + 2 * t + C) * Math.Pow(D, 3)) / 6 + (5 - 2 * C + 28 * t - 3 * C * C + 8 * ep2 + 24 * t * t) * Math.Pow(D, 5) / 120) / Math.Cos(theta));
             lon = lon * 180d / Math.PI;
         }
         public static void Geograficas_a_CRTM05_Proyectado(double lat, double lon, double a, double f, out double norte, out double este)
@@ -167,17 +167,17 @@ namespace ALNOTRO
             double gma = lon * Math.PI / 180d; // L
             double N = a / Math.Sqrt(1 - er2 * Math.Sin(phi) * Math.Sin(phi));
             double t = Math.Tan(phi) * Math.Tan(phi);
-            double psri = er2 / (1 - er2) * Math.Cos(phi) * Math.Cos(phi);
+            double C = er2 / (1 - er2) * Math.Cos(phi) * Math.Cos(phi);
             // Longitude difference from the central meridian times cos φ; the odd and even power
             // series below use it for easting and northing.
-            double psrii = (gma - -1.4660765716752369d) * Math.Cos(phi);
+            double A = (gma - -1.4660765716752369d) * Math.Cos(phi);
             // Meridian arc length S from the equator, using an eccentricity series to e⁶.
             double S = a * ((1 - er2 / 4 - 3 * er2 * er2 / 64 - 5 * er2 * er2 * er2 / 256) * phi - (3 * er2 / 8 + 3 * er2 * er2 / 32 + 45 * er2 * er2 * er2 / 1024) * Math.Sin(2 * phi) + (15 * er2 * er2 / 256 + 45 * er2 * er2 * er2 / 1024) * Math.Sin(4 * phi) - (35 * er2 * er2 * er2 / 3072) * Math.Sin(6 * phi));
 
             // Easting is the false easting of 500000 plus the scaled series; a point on the
             // central meridian gives exactly 500000.
-            este = 500000 + (0.9999 * N) * (psrii + ((1 - t + psri) * Math.Pow(psrii, 3) / 6) + (5 - 18 * t + t * t + 72 * psri - 58 * ((er2) / (1 - er2))) * Math.Pow(psrii, 5) / 120);
-            norte = 0 + 0.9999 * (S + N * Math.Tan(phi) * (psrii * psrii / 2 + (5 - t + 9 * psri + 4 * psri * psri) * Math.Pow(psrii, 4) / 24 + (61 - 58 * t + t * t + 600 * psri - 330 * ((er2) / (1 - er2))) * Math.Pow(psrii, 6) / 720));
+            este = 500000 + (0.9999 * N) * (A + ((1 - t + C) * Math.Pow(A, 3) / 6) + (5 - 18 * t + t * t + 72 * C - 58 * ((er2) / (1 - er2))) * Math.Pow(A, 5) / 120);
+            norte = 0 + 0.9999 * (S + N * Math.Tan(phi) * (A * A / 2 + (5 - t + 9 * C + 4 * C * C) * Math.Pow(A, 4) / 24 + (61 - 58 * t + t * t + 600 * C - 330 * ((er2) / (1 - er2))) * Math.Pow(A, 6) / 720));
         }
 
         // `GeodeticasToGeocentricas` – Convierte coordenadas geodésicas (en grados°) a geocéntricas.
