@@ -1024,11 +1024,9 @@ namespace ALNOTRO
                         int importedCount = 0;
                         foreach (var coord in coordenadas)
                         {
-                            // The properties are read by name through reflection. An item lacking
-                            // Norte or Este yields null, fails the parse and is skipped.
-                            var nortePropVal = coord.GetType().GetProperty("Norte")?.GetValue(coord)?.ToString();
-                            var estePropVal = coord.GetType().GetProperty("Este")?.GetValue(coord)?.ToString();
-                            var alturaPropVal = coord.GetType().GetProperty("Altura")?.GetValue(coord)?.ToString();
+                            var nortePropVal = coord.Norte;
+                            var estePropVal = coord.Este;
+                            var alturaPropVal = coord.Altura;
 
                             double norteNum, esteNum;
                             if (double.TryParse(nortePropVal?.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out norteNum) &&
