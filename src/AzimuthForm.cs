@@ -889,9 +889,9 @@ namespace ALNOTRO
 
             // NumberStyles.Float allows a sign, a decimal point and an exponent, but no thousands
             // separators.
-            if (double.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double durVal))
+            if (double.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double decVal))
             {
-                return (durVal % 360 + 360) % 360;
+                return (decVal % 360 + 360) % 360;
             }
             throw new FormatException($"'{input}' no es un formato de ángulo válido.");
         }
