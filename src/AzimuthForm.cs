@@ -1039,7 +1039,6 @@ namespace ALNOTRO
                                 // Añadir a la lista original (Este, Norte, Altura)
                                 PuntosOriginales.Add(new Point3d(esteNum, norteNum, alturaNum));
 
-                                // --- LÓGICA DE CONVERSIÓN APLICADA AQUÍ ---
                                 double latFinal, lonFinal;       // Coordenadas geográficas finales a mostrar/usar
                                 double esteFinalParaMostrar;     // Este final a mostrar/usar en la tabla
                                 double norteFinalParaMostrar;    // Norte final a mostrar/usar en la tabla
