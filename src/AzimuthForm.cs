@@ -889,9 +889,9 @@ namespace ALNOTRO
 
             // NumberStyles.Float allows a sign, a decimal point and an exponent, but no thousands
             // separators.
-            if (double.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double durVal))
+            if (double.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double decVal))
             {
-                return (durVal % 360 + 360) % 360;
+                return (decVal % 360 + 360) % 360;
             }
             throw new FormatException($"'{input}' no es un formato de ángulo válido.");
         }
@@ -1024,11 +1024,9 @@ namespace ALNOTRO
                         int importedCount = 0;
                         foreach (var coord in coordenadas)
                         {
-                            // The properties are read by name through reflection. An item lacking
-                            // Norte or Este yields null, fails the parse and is skipped.
-                            var nortePropVal = coord.GetType().GetProperty("Norte")?.GetValue(coord)?.ToString();
-                            var estePropVal = coord.GetType().GetProperty("Este")?.GetValue(coord)?.ToString();
-                            var alturaPropVal = coord.GetType().GetProperty("Altura")?.GetValue(coord)?.ToString();
+                            var nortePropVal = coord.Norte;
+                            var estePropVal = coord.Este;
+                            var alturaPropVal = coord.Altura;
 
                             double norteNum, esteNum;
                             if (double.TryParse(nortePropVal?.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out norteNum) &&
@@ -1041,7 +1039,6 @@ namespace ALNOTRO
                                 // Añadir a la lista original (Este, Norte, Altura)
                                 PuntosOriginales.Add(new Point3d(esteNum, norteNum, alturaNum));
 
-                                // --- LÓGICA DE CONVERSIÓN APLICADA AQUÍ ---
                                 double latFinal, lonFinal;       // Coordenadas geográficas finales a mostrar/usar
                                 double esteFinalParaMostrar;     // Este final a mostrar/usar en la tabla
                                 double norteFinalParaMostrar;    // Norte final a mostrar/usar en la tabla

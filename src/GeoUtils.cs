@@ -33,12 +33,12 @@ namespace ALNOTRO
         {
             //      CRTM05 proyectado  ->  Geográficas (WGS84)
 
-            CRTM05_Proyectadas_a_Geograficas(norte, este, 6378137.0, 1.0 / 298.257223563, out double lat, out double lon);
+            CRTM05_Proyectadas_a_Geograficas(norte, este, a_wgs, f_wgs, out double lat, out double lon);
 
 
             //      Geográficas  ->  Geocéntricas (WGS84)
 
-            GeodeticasToGeocentricas(lat, lon, altitud, 6378137.0, 1.0 / 298.257223563, out double X_grs, out double Y_grs, out double Z_grs);
+            GeodeticasToGeocentricas(lat, lon, altitud, a_wgs, f_wgs, out double X_grs, out double Y_grs, out double Z_grs);
 
 
             //      Transformación Molodensky-Badekas 2D → 3D (GRS80)
@@ -47,11 +47,11 @@ namespace ALNOTRO
 
             //      Geocéntricas (GRS80) → Geográficas
 
-            GeocentricasToGeodeticas(X_sirgas, Y_sirgas, Z_sirgas, 6378137.0, 1.0 / 298.257222101, out double lat_sirgas, out double lon_sirgas, out double h_sirgas);
+            GeocentricasToGeodeticas(X_sirgas, Y_sirgas, Z_sirgas, a_grs, f_grs, out double lat_sirgas, out double lon_sirgas, out double h_sirgas);
 
             //      Geográficas → CRTM05 proyectado
 
-            Geograficas_a_CRTM05_Proyectado(lat_sirgas, lon_sirgas, 6378137.0, 1.0 / 298.257222101, out norte_sirgas, out este_sirgas);
+            Geograficas_a_CRTM05_Proyectado(lat_sirgas, lon_sirgas, a_grs, f_grs, out norte_sirgas, out este_sirgas);
 
             // The height comes from the ellipsoid fit after the datum shift, not from the input
             // altitude.
@@ -113,21 +113,16 @@ namespace ALNOTRO
         public static void MolodenskyBadekas_Oficial(double X, double Y, double Z, out double X2, out double Y2, out double Z2)
         {
             // Coeficientes en RADIANES
-            double rx = -0.03385 * (Math.PI / 180.0) / 3600.0;
-            double ry = 0.16325 * (Math.PI / 180.0) / 3600.0;
-            double rz = -0.03446 * (Math.PI / 180.0) / 3600.0;
+            double rx = Rx_sec * (Math.PI / 180.0) / 3600.0;
+            double ry = Ry_sec * (Math.PI / 180.0) / 3600.0;
+            double rz = Rz_sec * (Math.PI / 180.0) / 3600.0;
             // Example: 0.03693 ppm gives k = 3.693e-8, about 0.24 m across the 6378137 m radius.
-            double k = 0.03693 * 1e-6;      // escala
-
-            // Entrada
-            double x = X;
-            double y = Y;
-            double z = Z;
+            double k = k_ppm * 1e-6;      // escala
 
             // Transformación directa
-            X2 = Tx + (1 + k) * x + (+rz) * y - (+ry) * z;
-            Y2 = Ty - (+rz) * x + (1 + k) * y + (+rx) * z;
-            Z2 = Tz + (+ry) * x - (+rx) * y + (1 + k) * z;
+            X2 = Tx + (1 + k) * X + (+rz) * Y - (+ry) * Z;
+            Y2 = Ty - (+rz) * X + (1 + k) * Y + (+rx) * Z;
+            Z2 = Tz + (+ry) * X - (+rx) * Y + (1 + k) * Z;
         }
         //      Transformaciones
         //| Desde                       | Hacia                   | Función(es) |
@@ -151,18 +146,18 @@ namespace ALNOTRO
             double lam3 = 151 * Math.Pow(r, 3) / 96;
             double lam4 = 1097 * Math.Pow(r, 4) / 512;
             double theta = (phRaiz + lam1 * Math.Sin(2 * phRaiz) + lam2 * Math.Sin(4 * phRaiz) + lam3 * Math.Sin(6 * phRaiz) + lam4 * Math.Sin(8 * phRaiz));
-            double psri = er2 / (1 - er2);
-            double C = psri * Math.Cos(theta) * Math.Cos(theta);
+            double ep2 = er2 / (1 - er2);
+            double C = ep2 * Math.Cos(theta) * Math.Cos(theta);
             double t = Math.Tan(theta) * Math.Tan(theta);
             double M = a * (1 - er2) / Math.Pow((1 - er2 * Math.Sin(theta) * Math.Sin(theta)), (3d / 2d));
             double N = a / Math.Sqrt(1 - (er2 * Math.Sin(theta) * Math.Sin(theta)));
             double D = ep / (N * 0.9999);
             // Series latitude comes out in radians first and is converted to degrees below.
-            lat = theta - ((N * Math.Tan(theta)) / M) * ((D * D) / 2 - ((5 + 3 * t + 10 * C - 4 * C * C - 9 * psri) * Math.Pow(D, 4)) / 24 + ((61 + 90 * t + 298 * C + 45 * t * t - 252 * psri - 3 * C * C) * Math.Pow(D, 6)) / 720);
+            lat = theta - ((N * Math.Tan(theta)) / M) * ((D * D) / 2 - ((5 + 3 * t + 10 * C - 4 * C * C - 9 * ep2) * Math.Pow(D, 4)) / 24 + ((61 + 90 * t + 298 * C + 45 * t * t - 252 * ep2 - 3 * C * C) * Math.Pow(D, 6)) / 720);
             lat = lat * 180d / Math.PI;
             // The central meridian is held in radians, and the same literal is used in the forward
             // projection. Keep the two in step.
-            lon = -1.4660765716752369 + ((D - ((1 + 2 * t + C) * Math.Pow(D, 3)) / 6 + (5 - 2 * C + 28 * t - 3 * C * C + 8 * psri + 24 * t * t) * Math.Pow(D, 5) / 120) / Math.Cos(theta));
+            lon = -1.4660765716752369 + ((D - ((1 + 2 * t + C) * Math.Pow(D, 3)) / 6 + (5 - 2 * C + 28 * t - 3 * C * C + 8 * ep2 + 24 * t * t) * Math.Pow(D, 5) / 120) / Math.Cos(theta));
             lon = lon * 180d / Math.PI;
         }
         public static void Geograficas_a_CRTM05_Proyectado(double lat, double lon, double a, double f, out double norte, out double este)
@@ -172,17 +167,17 @@ namespace ALNOTRO
             double gma = lon * Math.PI / 180d; // L
             double N = a / Math.Sqrt(1 - er2 * Math.Sin(phi) * Math.Sin(phi));
             double t = Math.Tan(phi) * Math.Tan(phi);
-            double psri = er2 / (1 - er2) * Math.Cos(phi) * Math.Cos(phi);
+            double C = er2 / (1 - er2) * Math.Cos(phi) * Math.Cos(phi);
             // Longitude difference from the central meridian times cos φ; the odd and even power
             // series below use it for easting and northing.
-            double psrii = (gma - -1.4660765716752369d) * Math.Cos(phi);
+            double A = (gma - -1.4660765716752369d) * Math.Cos(phi);
             // Meridian arc length S from the equator, using an eccentricity series to e⁶.
             double S = a * ((1 - er2 / 4 - 3 * er2 * er2 / 64 - 5 * er2 * er2 * er2 / 256) * phi - (3 * er2 / 8 + 3 * er2 * er2 / 32 + 45 * er2 * er2 * er2 / 1024) * Math.Sin(2 * phi) + (15 * er2 * er2 / 256 + 45 * er2 * er2 * er2 / 1024) * Math.Sin(4 * phi) - (35 * er2 * er2 * er2 / 3072) * Math.Sin(6 * phi));
 
             // Easting is the false easting of 500000 plus the scaled series; a point on the
             // central meridian gives exactly 500000.
-            este = 500000 + (0.9999 * N) * (psrii + ((1 - t + psri) * Math.Pow(psrii, 3) / 6) + (5 - 18 * t + t * t + 72 * psri - 58 * ((er2) / (1 - er2))) * Math.Pow(psrii, 5) / 120);
-            norte = 0 + 0.9999 * (S + N * Math.Tan(phi) * (psrii * psrii / 2 + (5 - t + 9 * psri + 4 * psri * psri) * Math.Pow(psrii, 4) / 24 + (61 - 58 * t + t * t + 600 * psri - 330 * ((er2) / (1 - er2))) * Math.Pow(psrii, 6) / 720));
+            este = 500000 + (0.9999 * N) * (A + ((1 - t + C) * Math.Pow(A, 3) / 6) + (5 - 18 * t + t * t + 72 * C - 58 * ((er2) / (1 - er2))) * Math.Pow(A, 5) / 120);
+            norte = 0 + 0.9999 * (S + N * Math.Tan(phi) * (A * A / 2 + (5 - t + 9 * C + 4 * C * C) * Math.Pow(A, 4) / 24 + (61 - 58 * t + t * t + 600 * C - 330 * ((er2) / (1 - er2))) * Math.Pow(A, 6) / 720));
         }
 
         // `GeodeticasToGeocentricas` – Convierte coordenadas geodésicas (en grados°) a geocéntricas.
