@@ -1051,7 +1051,7 @@ namespace ALNOTRO
                                     GeoUtils.CRTM05_Proyectado_a_SIRGAS2014_59(norteNum, esteNum, alturaNum, out norteFinalParaMostrar, out esteFinalParaMostrar, out _);
 
                                     // PASO 2: Latitud/Longitud de la tabla se calculan de las coordenadas convertidas.
-                                    GeoUtils.CRTM05_Proyectadas_a_Geograficas(norteFinalParaMostrar, esteFinalParaMostrar, 6378137.0, 0.003352810681182319, out latFinal, out lonFinal);
+                                    GeoUtils.CRTM05_Proyectadas_a_Geograficas(norteFinalParaMostrar, esteFinalParaMostrar, GeoUtils.a_grs, GeoUtils.f_grs, out latFinal, out lonFinal);
                                 }
                                 else
                                 {
@@ -1540,7 +1540,7 @@ namespace ALNOTRO
                         double latOut, lonOut;
                         // These values are the semi-major axis and flattening of the GRS80
                         // ellipsoid named in crsCRTM05.
-                        GeoUtils.CRTM05_Proyectadas_a_Geograficas(nCRTM05, eCRTM05, 6378137.0, 0.003352810681182319, out latOut, out lonOut);
+                        GeoUtils.CRTM05_Proyectadas_a_Geograficas(nCRTM05, eCRTM05, GeoUtils.a_grs, GeoUtils.f_grs, out latOut, out lonOut);
                         row.Cells[colLatIdx].Value = latOut.ToString("0.00000000", CultureInfo.InvariantCulture);
                         row.Cells[colLonIdx].Value = lonOut.ToString("0.00000000", CultureInfo.InvariantCulture);
                         if (i < this.PuntosCoordenadas.Count)
@@ -1559,7 +1559,7 @@ namespace ALNOTRO
                         row.Cells[colAlturaIdx].Value = original.Z.ToString("0.000", CultureInfo.InvariantCulture);
 
                         double latOut, lonOut;
-                        GeoUtils.CRTM05_Proyectadas_a_Geograficas(original.Y, original.X, 6378137.0, 0.003352810681182319, out latOut, out lonOut);
+                        GeoUtils.CRTM05_Proyectadas_a_Geograficas(original.Y, original.X, GeoUtils.a_grs, GeoUtils.f_grs, out latOut, out lonOut);
                         row.Cells[colLatIdx].Value = latOut.ToString("0.00000000", CultureInfo.InvariantCulture);
                         row.Cells[colLonIdx].Value = lonOut.ToString("0.00000000", CultureInfo.InvariantCulture);
 

@@ -26,8 +26,8 @@ namespace ALNOTRO
         private const double f_wgs = 1d / 298.257223563;
 
         // GRS‑80 (destino)    (a, f)
-        private const double a_grs = 6378137.0;
-        private const double f_grs = 1d / 298.257222101;
+        internal const double a_grs = 6378137.0;
+        internal const double f_grs = 1d / 298.257222101;
 
         public static void CRTM05_Proyectado_a_SIRGAS2014_59(double norte, double este,double altitud, out double norte_sirgas, out double este_sirgas, out double altitud_sirgas)
         {
